@@ -1,0 +1,13 @@
+namespace TorriTra
+{
+    /// <summary>
+    /// Company-scoped lookup name.
+    /// </summary>
+    public class Location
+    {
+        public string Name { get; set; }
+        public int ID { get; set; }
+        public int CompanyID { get; set; }
+        public virtual Company Company { get; set; }
+    }
+}
