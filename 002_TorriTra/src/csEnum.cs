@@ -29,7 +29,8 @@ namespace TorriTra
             Success,
             AlreadyExists,
             NotFound,
-            Failed
+            Failed,
+            GeneralError_NotHandled
         }
     }
 }

@@ -90,4 +90,37 @@ namespace TorriTra.DataAccessLayer
         public System.Collections.Generic.List<int> UpdatedRowIds { get; } =
             new System.Collections.Generic.List<int>();
     }
+
+    /// <summary>
+    /// A moved weight point: the absolute position of one row, or, with IsCategory, a delta added
+    /// to every row of Category. Positions are in metres.
+    /// </summary>
+    public class WeightPositionChange
+    {
+        public bool IsCategory { get; set; }
+        public string Category { get; set; }
+        public int WeightInfoID { get; set; }
+        public double LCG { get; set; }
+        public double TCG { get; set; }
+        public double VCG { get; set; }
+    }
+
+    /// <summary>
+    /// Values measured from a row's linked objects: the absolute position in metres, and the
+    /// quantity, total weight (kg, written only with UpdateWeight) and density to apply with it.
+    /// </summary>
+    public class WeightObjectChange
+    {
+        public int WeightInfoID { get; set; }
+        public double LCG { get; set; }
+        public double TCG { get; set; }
+        public double VCG { get; set; }
+        public bool UpdateWeight { get; set; }
+        public double Weight { get; set; }
+        /// <summary>
+        /// Null keeps the stored density and quantity.
+        /// </summary>
+        public double? Density { get; set; }
+        public int? Quantity { get; set; }
+    }
 }

@@ -622,7 +622,8 @@ namespace TorriTra.DataAccessLayer
                     }
 
                     // Without removeFromLoadCases, line items still pointing at these tanks can
-                    // make this save fail, which is returned as Failed with the messages.
+                    // make this save fail, which is returned as GeneralError_NotHandled with the
+                    // messages.
                     db.SaveChanges();
                 }
                 return csEnum.DatabaseResult.Success;
@@ -638,7 +639,7 @@ namespace TorriTra.DataAccessLayer
                 {
                     errorMessage += Environment.NewLine + ex.InnerException.InnerException.Message;
                 }
-                return csEnum.DatabaseResult.Failed;
+                return csEnum.DatabaseResult.GeneralError_NotHandled;
             }
         }
 
