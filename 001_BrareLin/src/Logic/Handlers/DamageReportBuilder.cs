@@ -5,8 +5,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using NhsSection = MigraDoc.DocumentObjectModel.Section;
+using MigraDocCore.DocumentObjectModel;
+using NhsSection = MigraDocCore.DocumentObjectModel.Section;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -292,7 +292,7 @@ namespace BrareLin.Logic.Handlers
             }
             // Landscape is set only once there are rows, because the thirteen columns sum to about
             // 21 cm and need the wider page.
-            sec.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Landscape;
+            sec.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Landscape;
 
             var grey = new Color(225, 225, 225);
             var table = sec.AddTable();
@@ -318,8 +318,8 @@ namespace BrareLin.Logic.Handlers
             {
                 h.Cells[i].AddParagraph(headers[i]);
                 h.Cells[i].Format.Alignment = i == 0
-                    ? MigraDoc.DocumentObjectModel.ParagraphAlignment.Left
-                    : MigraDoc.DocumentObjectModel.ParagraphAlignment.Center;
+                    ? MigraDocCore.DocumentObjectModel.ParagraphAlignment.Left
+                    : MigraDocCore.DocumentObjectModel.ParagraphAlignment.Center;
             }
 
             // Tanks before compartments, each alphabetically.
@@ -346,7 +346,7 @@ namespace BrareLin.Logic.Handlers
                 row.Cells[k++].AddParagraph(Fmt(c.Volume, "0.00"));
                 // Column 0 (the name) stays left aligned; every numeric column is right aligned.
                 for (int i = 1; i < headers.Length; i++)
-                    row.Cells[i].Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Right;
+                    row.Cells[i].Format.Alignment = MigraDocCore.DocumentObjectModel.ParagraphAlignment.Right;
                 if (comp)
                     row.Format.Font.Color = new Color(150, 60, 30);
             }
@@ -379,7 +379,7 @@ namespace BrareLin.Logic.Handlers
 
             // Beyond five case columns the 6 cm room column plus 1.6 cm per column no longer fits
             // a portrait page.
-            if (activeCases.Count > 5) sec.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Landscape;
+            if (activeCases.Count > 5) sec.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Landscape;
             var grey = new Color(225, 225, 225);
             var table = sec.AddTable();
             table.Borders.Width = 0.4;
@@ -397,7 +397,7 @@ namespace BrareLin.Logic.Handlers
             for (int i = 0; i < activeCases.Count; i++)
                 h.Cells[i + 2].AddParagraph(activeCases[i].Name ?? ("Case " + (i + 1)));
             for (int i = 1; i < h.Cells.Count; i++)
-                h.Cells[i].Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Center;
+                h.Cells[i].Format.Alignment = MigraDocCore.DocumentObjectModel.ParagraphAlignment.Center;
 
             // Same ordering as the definition table, tanks before compartments and each
             // alphabetical, so rows line up between the two tables.
@@ -415,7 +415,7 @@ namespace BrareLin.Logic.Handlers
                     if (hit) p.Format.Font.Bold = true;
                 }
                 for (int i = 1; i < row.Cells.Count; i++)
-                    row.Cells[i].Format.Alignment = MigraDoc.DocumentObjectModel.ParagraphAlignment.Center;
+                    row.Cells[i].Format.Alignment = MigraDocCore.DocumentObjectModel.ParagraphAlignment.Center;
                 if (csRoomTypes.IsCompartment(r))
                     row.Format.Font.Color = new Color(150, 60, 30);
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using Rhino;
 using Rhino.Geometry;
 using TorriTra;
+using DataAccessLayer = TorriTra.DataAccessLayer;
 using BrareLin.Logic.Handlers.Assumptions;
 using BrareLin.Logic.UI.ViewModels;
 using BrareLin.Logic.UI.Views;

@@ -3,10 +3,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace BrareLin.Logic.Handlers
 {
@@ -51,13 +54,15 @@ namespace BrareLin.Logic.Handlers
         /// <summary>Multi-condition booklet.</summary>
         public static void Build(string pdfPath, string companyName, string? logoPath, string projectName,
             List<StabilityConditionResult> conditions, string? title = null,
-            Action<MigraDoc.DocumentObjectModel.Document>? frontMatter = null)
+            Action<MigraDocCore.DocumentObjectModel.Document>? frontMatter = null)
         {
             // A null list is treated as empty, which yields a booklet with only the cover, an
             // empty contents page and any front matter or checklist.
             if (conditions == null) conditions = new List<StabilityConditionResult>();
 
-            var doc = new MigraDoc.DocumentObjectModel.Document();
+            // Images reach the document through an image source, which is set once.
+            if (ImageSource.ImageSourceImpl == null) ImageSource.ImageSourceImpl = new ImageSharpImageSource<Rgba32>();
+            var doc = new MigraDocCore.DocumentObjectModel.Document();
             doc.Info.Title = string.IsNullOrWhiteSpace(title) ? "Stability Booklet" : title!;
             doc.Info.Author = string.IsNullOrWhiteSpace(companyName) ? "Valvivel Stability" : companyName;
             DefineStyles(doc);
@@ -86,7 +91,7 @@ namespace BrareLin.Logic.Handlers
             renderer.PdfDocument.Save(pdfPath);
         }
 
-        private static void AppendIso611Checklist(MigraDoc.DocumentObjectModel.Document doc)
+        private static void AppendIso611Checklist(MigraDocCore.DocumentObjectModel.Document doc)
         {
             var sec = NewSection(doc);
             sec.AddParagraph("ISO 12217-1 — 6.1.1 Downflooding Openings (checklist)").Style = "Heading1";
@@ -121,7 +126,7 @@ namespace BrareLin.Logic.Handlers
         // =====================================================================
         // Document setup
         // =====================================================================
-        static void DefineStyles(MigraDoc.DocumentObjectModel.Document doc)
+        static void DefineStyles(MigraDocCore.DocumentObjectModel.Document doc)
         {
             var normal = doc.Styles["Normal"];
             normal.Font.Name = "Arial";
@@ -141,11 +146,11 @@ namespace BrareLin.Logic.Handlers
             toc.ParagraphFormat.SpaceAfter = "4pt";
         }
 
-        internal static MigraDoc.DocumentObjectModel.Section NewSection(MigraDoc.DocumentObjectModel.Document doc)
+        internal static MigraDocCore.DocumentObjectModel.Section NewSection(MigraDocCore.DocumentObjectModel.Document doc)
         {
             var sec = doc.AddSection();
-            sec.PageSetup.PageFormat = MigraDoc.DocumentObjectModel.PageFormat.A4;
-            sec.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Portrait;
+            sec.PageSetup.PageFormat = MigraDocCore.DocumentObjectModel.PageFormat.A4;
+            sec.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Portrait;
             sec.PageSetup.LeftMargin = "2.5cm";
             sec.PageSetup.RightMargin = "2.0cm";
             sec.PageSetup.TopMargin = "2.0cm";
@@ -161,7 +166,7 @@ namespace BrareLin.Logic.Handlers
             return sec;
         }
 
-        internal static void SubHeading(MigraDoc.DocumentObjectModel.Section sec, string text)
+        internal static void SubHeading(MigraDocCore.DocumentObjectModel.Section sec, string text)
         {
             var p = sec.AddParagraph(text);
             p.Format.Font.Bold = true;
@@ -170,20 +175,20 @@ namespace BrareLin.Logic.Handlers
             p.Format.SpaceAfter = "4pt";
         }
 
-        internal static void Spacer(MigraDoc.DocumentObjectModel.Section sec, string after = "6pt")
+        internal static void Spacer(MigraDocCore.DocumentObjectModel.Section sec, string after = "6pt")
         {
             sec.AddParagraph().Format.SpaceAfter = after;
         }
 
         /// <summary>Renders the profile and top-down views of an arrangement, centred, with captions.</summary>
-        internal static void ArrangementFigure(MigraDoc.DocumentObjectModel.Section sec,
+        internal static void ArrangementFigure(MigraDocCore.DocumentObjectModel.Section sec,
             string? profilePath, string? planPath, string width = "15.5cm")
         {
             AddCaptionedImage(sec, profilePath, "PROFILE", width);
             AddCaptionedImage(sec, planPath, "PLAN", width);
         }
 
-        private static void AddCaptionedImage(MigraDoc.DocumentObjectModel.Section sec,
+        private static void AddCaptionedImage(MigraDocCore.DocumentObjectModel.Section sec,
             string? path, string caption, string width)
         {
             // A missing or blank path skips the figure and its caption entirely, so no caption is
@@ -191,7 +196,7 @@ namespace BrareLin.Logic.Handlers
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return;
             try
             {
-                var img = sec.AddImage(path);
+                var img = sec.AddImage(ImageSource.FromFile(path));
                 img.LockAspectRatio = true;
                 img.Width = width;
                 img.Left = ShapePosition.Center;
@@ -208,7 +213,7 @@ namespace BrareLin.Logic.Handlers
         // =====================================================================
         // Cover page
         // =====================================================================
-        private static void BuildCover(MigraDoc.DocumentObjectModel.Document doc, string companyName,
+        private static void BuildCover(MigraDocCore.DocumentObjectModel.Document doc, string companyName,
             string? logoPath, string projectName, string? bookletTitle = null)
         {
             var sec = NewSection(doc);
@@ -220,7 +225,7 @@ namespace BrareLin.Logic.Handlers
             {
                 try
                 {
-                    var img = sec.AddImage(logoPath!);
+                    var img = sec.AddImage(ImageSource.FromFile(logoPath!));
                     img.LockAspectRatio = true;
                     img.Width = "7cm";
                     img.Left = ShapePosition.Center;
@@ -272,7 +277,7 @@ namespace BrareLin.Logic.Handlers
         // =====================================================================
         // Table of contents
         // =====================================================================
-        private static void BuildToc(MigraDoc.DocumentObjectModel.Document doc, List<StabilityConditionResult> conditions)
+        private static void BuildToc(MigraDocCore.DocumentObjectModel.Document doc, List<StabilityConditionResult> conditions)
         {
             var sec = NewSection(doc);
             sec.AddParagraph("Contents").Style = "Heading1";
@@ -285,7 +290,7 @@ namespace BrareLin.Logic.Handlers
             }
         }
 
-        private static void AddTocEntry(MigraDoc.DocumentObjectModel.Section sec, string bookmark, string text)
+        private static void AddTocEntry(MigraDocCore.DocumentObjectModel.Section sec, string bookmark, string text)
         {
             var p = sec.AddParagraph();
             p.Style = "TOCEntry";
@@ -298,7 +303,7 @@ namespace BrareLin.Logic.Handlers
         // =====================================================================
         // Per-condition section
         // =====================================================================
-        private static void BuildConditionSection(MigraDoc.DocumentObjectModel.Document doc, int index, StabilityConditionResult cond)
+        private static void BuildConditionSection(MigraDocCore.DocumentObjectModel.Document doc, int index, StabilityConditionResult cond)
         {
             var sec = NewSection(doc);
             string title = string.IsNullOrWhiteSpace(cond.Name) ? $"Loading Condition {index}" : cond.Name;
@@ -351,7 +356,7 @@ namespace BrareLin.Logic.Handlers
             BuildCriteriaBlock(sec, cond.Criteria);
         }
 
-        private static void BuildDamagedRoomsBlock(MigraDoc.DocumentObjectModel.Section sec,
+        private static void BuildDamagedRoomsBlock(MigraDocCore.DocumentObjectModel.Section sec,
             List<Tuple<string, double>> rooms)
         {
             SubHeading(sec, "Compartments Damaged");
@@ -382,7 +387,7 @@ namespace BrareLin.Logic.Handlers
             note.Format.SpaceBefore = "3pt";
         }
 
-        private static void BuildKeyPointBlock(MigraDoc.DocumentObjectModel.Section sec,
+        private static void BuildKeyPointBlock(MigraDocCore.DocumentObjectModel.Section sec,
             List<Tuple<string, double>> points, double firstDownfloodingDeg)
         {
             SubHeading(sec, "Key Points");
@@ -415,7 +420,7 @@ namespace BrareLin.Logic.Handlers
             fd.Cells[1].Format.Alignment = ParagraphAlignment.Right;
         }
 
-        private static void BuildHydroParticulars(MigraDoc.DocumentObjectModel.Section sec,
+        private static void BuildHydroParticulars(MigraDocCore.DocumentObjectModel.Section sec,
             GZReportInputs? inp, double initialGMt)
         {
             SubHeading(sec, "Hydrostatic Particulars");
@@ -476,7 +481,7 @@ namespace BrareLin.Logic.Handlers
             }
         }
 
-        private static void BuildWeightOverviewTable(MigraDoc.DocumentObjectModel.Section sec, List<WeightOverviewRow> rows)
+        private static void BuildWeightOverviewTable(MigraDocCore.DocumentObjectModel.Section sec, List<WeightOverviewRow> rows)
         {
             var pArea = sec.AddParagraph("Weight overview Table");
             pArea.Format.Font.Bold = true;
@@ -553,7 +558,7 @@ namespace BrareLin.Logic.Handlers
             }
         }
 
-        private static void BuildGZCurveBlock(MigraDoc.DocumentObjectModel.Section sec,
+        private static void BuildGZCurveBlock(MigraDocCore.DocumentObjectModel.Section sec,
             List<double> anglesDeg, List<double> gz_m, string? imagePath)
         {
             SubHeading(sec, "GZ Curve");
@@ -569,7 +574,7 @@ namespace BrareLin.Logic.Handlers
             {
                 try
                 {
-                    var img = sec.AddImage(imagePath!);
+                    var img = sec.AddImage(ImageSource.FromFile(imagePath!));
                     img.LockAspectRatio = true;
                     img.Width = "15cm";
                 }
@@ -594,7 +599,7 @@ namespace BrareLin.Logic.Handlers
             }
         }
 
-        private static void BuildCriteriaBlock(MigraDoc.DocumentObjectModel.Section sec, List<CriterionResult>? criteria)
+        private static void BuildCriteriaBlock(MigraDocCore.DocumentObjectModel.Section sec, List<CriterionResult>? criteria)
         {
             SubHeading(sec, "Stability Criteria");
             var t = sec.AddTable();

@@ -764,7 +764,7 @@ namespace BrareLin.Logic.Handlers
         }
 
         public static ObjectCg ComputeCombinedCg(RhinoDoc doc, IEnumerable<RhinoObject> objs,
-                                                  double? recordDensity)
+                                                  double? recordDensity = null)
         {
             var result = new ObjectCg();
             if (objs == null) return result;

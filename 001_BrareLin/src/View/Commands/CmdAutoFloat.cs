@@ -31,9 +31,9 @@ namespace BrareLin.View.Commands
         {
             RhinoPanelManager.EnsurePanelOpen();
 
-            // Opening the panel is not enough on its own: if the panel hosts any other control,
-            // the command reports Failure rather than Success.
-            if (!(Panels.GetPanel(RhinoPanelManager.PanelId) is ucAutoFloat))
+            // Opening the panel is not enough on its own: if the panel hosts any other control than
+            // the tab host, the command reports Failure rather than Success.
+            if (!(Panels.GetPanel(RhinoPanelManager.PanelId) is ucAutoFloatTabControl))
                 return Rhino.Commands.Result.Failure;
 
             return Rhino.Commands.Result.Success;

@@ -189,7 +189,7 @@ namespace BrareLin.View.Commands
                                     var vmp = VolumeMassProperties.Compute(p);
                                     if (vmp == null) continue;
 
-                                    if (cutter.IsPointInside(vmp.Centroid, tol, strictlyInside: true))
+                                    if (cutter.IsPointInside(vmp.Centroid, tol, strictlyIn: true))
                                         bottom.Add(p);
                                 }
                                 parts = bottom.ToArray();

@@ -430,13 +430,13 @@ namespace BrareLin.View.Commands
                     // A new workbook already has a first sheet, so it is reused for the first tank
                     // and the rest are appended after the last sheet.
                     WriteTankToSheet(ws0, MakeUniqueSheetName(tanks[0].Name, used), tanks[0]);
-                    Marshal.ReleaseComObject(ws0);
+                    if (Marshal.IsComObject(ws0)) Marshal.ReleaseComObject(ws0);
 
                     for (int i = 1; i < tanks.Count; i++)
                     {
                         Excel.Worksheet ws = (Excel.Worksheet)wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
                         WriteTankToSheet(ws, MakeUniqueSheetName(tanks[i].Name, used), tanks[i]);
-                        Marshal.ReleaseComObject(ws);
+                        if (Marshal.IsComObject(ws)) Marshal.ReleaseComObject(ws);
                     }
 
                     // SaveAs: .xls = xlWorkbookNormal
@@ -455,8 +455,8 @@ namespace BrareLin.View.Commands
                     // released so no COM reference keeps Excel alive.
                     if (app != null) app.Quit();
 
-                    if (wb != null) Marshal.ReleaseComObject(wb);
-                    if (app != null) Marshal.ReleaseComObject(app);
+                    if (wb != null && Marshal.IsComObject(wb)) Marshal.ReleaseComObject(wb);
+                    if (app != null && Marshal.IsComObject(app)) Marshal.ReleaseComObject(app);
                 }
             }
 
@@ -484,7 +484,7 @@ namespace BrareLin.View.Commands
                 // tuËnÏ z·hlavÌ
                 var hdr = ws.Range["A1", "G1"];
                 hdr.Font.Bold = true;
-                Marshal.ReleaseComObject(hdr);
+                if (Marshal.IsComObject(hdr)) Marshal.ReleaseComObject(hdr);
 
                 r++;
 

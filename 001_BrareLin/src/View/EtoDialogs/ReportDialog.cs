@@ -747,7 +747,7 @@ namespace BrareLin.View.EtoDialogs
                     if (ro == null) continue;
                     var existing = csWeightObjectLink.GetLinkedWeightId(ro, yachtId);
                     if (existing.HasValue && existing.Value != weightId) continue; // keep a different existing link
-                    if (csWeightObjectLink.LinkObjectToWeight(doc, ro, weightId, yachtId, itemName: itemName))
+                    if (csWeightObjectLink.LinkObjectToWeight(doc, ro, weightId, yachtId, entryName: itemName))
                         linked++;
                 }
                 // The new link is exactly what was pushed: record it as the baseline right away,

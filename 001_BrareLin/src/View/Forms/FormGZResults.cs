@@ -15,6 +15,7 @@ using OxyPlot.Axes;
 using OxyPlot.WindowsForms;
 using BrareLin.Properties;
 using Excel = Microsoft.Office.Interop.Excel;
+using HorizontalAlignment = System.Windows.Forms.HorizontalAlignment;
 
 namespace BrareLin.View.Forms
 {
@@ -356,10 +357,9 @@ namespace BrareLin.View.Forms
             Excel.Workbook workbook = null;
             try
             {
-                // Excel is created from its COM class id rather than a typed constructor; if Excel
-                // is not installed this throws, and the caller reports it to the user.
-                excel = (Excel.Application)Activator.CreateInstance(
-                    Marshal.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+                // Excel is created with its typed constructor, as the sounding-table export does; if
+                // Excel is not installed this throws, and the caller reports it to the user.
+                excel = new Excel.Application();
                 // Suppresses Excel prompts so SaveAs can overwrite an existing file chosen in the
                 // save dialog without a hidden modal dialog blocking automation.
                 excel.DisplayAlerts = false;
@@ -380,7 +380,7 @@ namespace BrareLin.View.Forms
                 }
                 // Worksheet references are released as soon as each sheet is done so no COM
                 // reference outlives the workbook.
-                Marshal.ReleaseComObject(wsGz);
+                if (Marshal.IsComObject(wsGz)) Marshal.ReleaseComObject(wsGz);
 
                 // The criteria sheet is appended after the last existing sheet, so it lands after
                 // "GZ Curve" however many default sheets the new workbook has.
@@ -402,7 +402,7 @@ namespace BrareLin.View.Forms
                     wsCr.Cells[rr, 5] = StatusText(c, out ignored);
                     rr++;
                 }
-                Marshal.ReleaseComObject(wsCr);
+                if (Marshal.IsComObject(wsCr)) Marshal.ReleaseComObject(wsCr);
 
                 ((Excel._Workbook)workbook).SaveAs(
                     filePath,
@@ -425,8 +425,8 @@ namespace BrareLin.View.Forms
                 // Quit on and can keep an EXCEL.EXE process alive.
                 if (workbook != null) ((Excel._Workbook)workbook).Close(false, Type.Missing, Type.Missing);
                 if (excel != null) excel.Quit();
-                if (workbook != null) Marshal.ReleaseComObject(workbook);
-                if (excel != null) Marshal.ReleaseComObject(excel);
+                if (workbook != null && Marshal.IsComObject(workbook)) Marshal.ReleaseComObject(workbook);
+                if (excel != null && Marshal.IsComObject(excel)) Marshal.ReleaseComObject(excel);
             }
         }
 

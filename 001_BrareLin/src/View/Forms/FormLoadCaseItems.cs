@@ -2,6 +2,7 @@ using BrareLin.Logic.Extensions;
 using BrareLin.Logic.Handlers;
 using BrareLin.Properties;
 using TorriTra;
+using DataAccessLayer = TorriTra.DataAccessLayer;
 using Rhino;
 using Rhino.Geometry;
 using System;

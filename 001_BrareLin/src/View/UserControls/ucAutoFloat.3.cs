@@ -1,6 +1,6 @@
 using Eto;
 using BrareLin.Logic.Handlers;
-using BrareLin.Logic.Handlers.HydrostaticSolver;
+using static BrareLin.Logic.Handlers.HydrostaticSolver;
 using BrareLin.Logic.Extensions;
 using BrareLin.View.Forms;
 using TorriTra.DataAccessLayer;

@@ -20,7 +20,7 @@ namespace BrareLin.View.UserControls
     public partial class ucAutoFloat : System.Windows.Forms.UserControl
     {
         public (double[], BoundingBox) 
-        asd
+        DisplacementMode
         (
             double displacementTons,
             double density,
@@ -629,7 +629,7 @@ namespace BrareLin.View.UserControls
             }
             catch (Exception ex)
             {
-                csLogger.log("❌ asd error: " + ex);
+                csLogger.log("❌ DisplacementMode error: " + ex);
                 return (Array.Empty<double>(), BoundingBox.Empty);
             }
             finally

@@ -525,8 +525,7 @@ namespace BrareLin.View.UserControls
             csAppConfig.yachtId = selectedId;
             csAppConfig.SetLastYachtId(selectedId);
 
-            var repo = TorriTra.DataAccessLayer.repoYacht;
-            var conditions = repo.getLoadCasesByYachtId(csAppConfig.yachtId);
+            var conditions = TorriTra.DataAccessLayer.repoYacht.getLoadCasesByYachtId(csAppConfig.yachtId);
             cboxConditionType.DataSource = conditions;
             cboxConditionType.DisplayMember = "Name";
             cboxConditionType.ValueMember = "ID";

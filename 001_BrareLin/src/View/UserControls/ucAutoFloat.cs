@@ -20,7 +20,6 @@ namespace BrareLin.View.UserControls
     /// <summary>
     /// Autofloat user control.
     /// </summary>
-    [System.Runtime.InteropServices.Guid("98B4FDD0-4B13-47A9-A788-2F8C44091433")]
     public partial class ucAutoFloat : UserControl
     {
         #region Fields
@@ -509,9 +508,9 @@ namespace BrareLin.View.UserControls
         }
 
 
-        private void ApplyHullButtonLayout(bool showLoadButton)
+        private void ApplyHullButtonLayout(bool sampleMode)
         {
-            _showLoadHullButton = showLoadButton;
+            _showLoadHullButton = sampleMode;
             LayoutAutoFloatControls();
         }
 

@@ -1,6 +1,7 @@
 using BrareLin.Logic;
 using BrareLin.Logic.Handlers;
 using TorriTra;
+using DataAccessLayer = TorriTra.DataAccessLayer;
 using BrareLin.View.Forms;
 using System;
 using System.Collections.Generic;

@@ -25,7 +25,7 @@ using Rhino.Render;
 using Rhino.Geometry.Morphs;
 using RhinoCylinder = Rhino.Geometry.Cylinder;
 using RhinoSphere = Rhino.Geometry.Sphere;
-using BrareLin.View.Commands.CmdTankCalibrationVolume;
+using static BrareLin.View.Commands.CmdTankCalibrationVolume;
 
 namespace BrareLin.View.UserControls
 {
