@@ -403,7 +403,7 @@ namespace BrareLin.View.Forms
                 rs = new RoomSolid();
                 // Parsed once per room; the same entry also serves GetFreeSurfaceProfileCached.
                 rs.Ok = TankVolumeCentroidHandler.TryGetRoomSolid(
-                    compartment, requireClosed: true, out rs.Brep, out rs.Mesh);
+                    compartment, includeSafetyRoof: true, out rs.Brep, out rs.Mesh);
                 _roomSolidCache[compartment.ID] = rs;
             }
 
@@ -452,7 +452,7 @@ namespace BrareLin.View.Forms
             {
                 rs = new RoomSolid();
                 rs.Ok = TankVolumeCentroidHandler.TryGetRoomSolid(
-                    compartment, requireClosed: true, out rs.Brep, out rs.Mesh);
+                    compartment, includeSafetyRoof: true, out rs.Brep, out rs.Mesh);
                 _roomSolidCache[compartment.ID] = rs;
             }
             // A failed solid yields null, which is cached, so that room uses the bounding box from

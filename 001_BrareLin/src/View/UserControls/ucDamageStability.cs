@@ -897,7 +897,7 @@ namespace BrareLin.View.UserControls
             runner.HeelToDeg = heelTo;
             runner.HeelStepDeg = step;
             runner.DirectionSign = +1.0;
-            runner.TrimMode = chkFreeToTrim.Checked ? GZTrimMode.FloatInTrim : GZTrimMode.FixedTrim;
+            runner.TrimMode = chkFreeToTrim.Checked ? GZTrimMode.FreeToTrim : GZTrimMode.FixedTrim;
             runner.FixedTrimM = 0.0;
             runner.ShowPreview = chkPreview.Checked;
 
