@@ -66,12 +66,15 @@ namespace Rhino.Commands
             return command;
         }
 
+        /// <summary>What the last command that ran reported.</summary>
+        public static Result LastCommandResult { get; private set; }
+
         internal Result Execute(RhinoDoc doc, RunMode mode)
         {
             s_running++;
             try
             {
-                return RunCommand(doc, mode);
+                return LastCommandResult = RunCommand(doc, mode);
             }
             finally
             {

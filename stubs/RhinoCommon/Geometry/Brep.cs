@@ -54,6 +54,9 @@ namespace Rhino.Geometry
         [NonSerialized]
         private BrepFaceList m_faces;
 
+        [NonSerialized]
+        private List<int>[] m_faceTris;
+
         internal Brep()
         {
         }
@@ -72,6 +75,23 @@ namespace Rhino.Geometry
         internal void Changed()
         {
             m_faces = null;
+            m_faceTris = null;
+        }
+
+        /// <summary>The triangle indices of each face (cached until the Brep changes).</summary>
+        internal List<int> FaceTriangles(int face)
+        {
+            if (m_faceTris == null || m_faceTris.Length != m_srf.Count)
+            {
+                var lists = new List<int>[m_srf.Count];
+                for (int i = 0; i < lists.Length; i++)
+                    lists[i] = new List<int>();
+                for (int t = 0; t < m_tf.Count; t++)
+                    if (m_tf[t] >= 0 && m_tf[t] < lists.Length)
+                        lists[m_tf[t]].Add(t);
+                m_faceTris = lists;
+            }
+            return face >= 0 && face < m_faceTris.Length ? m_faceTris[face] : new List<int>();
         }
 
         /// <summary>The faces.</summary>
@@ -388,8 +408,9 @@ namespace Rhino.Geometry
         }
 
         /// <summary>
-        /// The union of closed Breps. Breps that do not touch come back as separate pieces and a Brep inside
-        /// another is absorbed; overlapping Breps that cross each other give null (a failed Boolean).
+        /// The union of closed Breps, merged one by one. Each pair that overlaps or touches must have a convex
+        /// member (its face planes clip the other); otherwise null, as on a failed Boolean. Breps apart from
+        /// the rest come back as separate pieces.
         /// </summary>
         public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance)
         {
@@ -449,7 +470,7 @@ namespace Rhino.Geometry
         /// <summary>True when the face has triangles.</summary>
         public override bool IsValid
         {
-            get { return m_brep.m_tf.Contains(m_index); }
+            get { return m_brep.FaceTriangles(m_index).Count > 0; }
         }
 
         /// <summary>

@@ -105,13 +105,28 @@ namespace Rhino.Geometry
             return tm;
         }
 
+        /// <summary>The triangles of one Brep face, with only the vertices they use.</summary>
         internal static TriMesh FromBrepFace(Brep b, int face)
         {
             var tm = new TriMesh();
-            tm.V = new List<Point3d>(b.m_v);
-            for (int t = 0; t < b.m_tf.Count; t++)
-                if (b.m_tf[t] == face)
-                    tm.AddTriangle(b.m_t[3 * t], b.m_t[3 * t + 1], b.m_t[3 * t + 2], face);
+            var map = new Dictionary<int, int>();
+            foreach (var t in b.FaceTriangles(face))
+            {
+                var c = new int[3];
+                for (int k = 0; k < 3; k++)
+                {
+                    int v = b.m_t[3 * t + k];
+                    int id;
+                    if (!map.TryGetValue(v, out id))
+                    {
+                        id = tm.V.Count;
+                        tm.V.Add(b.m_v[v]);
+                        map[v] = id;
+                    }
+                    c[k] = id;
+                }
+                tm.AddTriangle(c[0], c[1], c[2], face);
+            }
             return tm;
         }
 

@@ -225,13 +225,20 @@ namespace Rhino.Geometry
         // ---------------------------------------------------------------- solids and convexity
 
         /// <summary>
-        /// A closed, outward-oriented welded copy of a Brep or mesh, or null when it is not closed.
+        /// A closed, outward-oriented welded copy of a Brep or mesh (faces turned to agree where needed), or null
+        /// when it is not closed.
         /// </summary>
         internal static TriMesh Solid(TriMesh tm)
         {
             var w = tm.Welded();
-            if (w.TriangleCount == 0 || !w.IsClosedOriented())
+            if (w.TriangleCount == 0)
                 return null;
+            if (!w.IsClosedOriented())
+            {
+                UnifyOrientation(w);
+                if (!w.IsClosedOriented())
+                    return null;
+            }
             Point3d c;
             if (w.SignedVolume(out c) < 0)
                 w.FlipAll();
@@ -459,6 +466,29 @@ namespace Rhino.Geometry
         }
 
         /// <summary>
+        /// The index of the face plane of the convex solid that a triangle lies on from outside (facing away, within
+        /// that face), or -1.
+        /// </summary>
+        private static int TouchingFace(TriMesh m, int t, List<Plane> planes, double eps)
+        {
+            var c = (m.V[m.T[3 * t]] + m.V[m.T[3 * t + 1]] + m.V[m.T[3 * t + 2]]) / 3.0;
+            int on = -1;
+            for (int i = 0; i < planes.Count; i++)
+            {
+                double d = planes[i].DistanceTo(c);
+                if (d > eps)
+                    return -1;
+                if (d >= -eps)
+                {
+                    if (on >= 0 || m.TriangleNormal(t) * planes[i].m_z >= 0)
+                        return -1;
+                    on = i;
+                }
+            }
+            return on;
+        }
+
+        /// <summary>
         /// A ∪ B for closed meshes when B is convex: A's surface outside B, and each face of B less the part of it
         /// inside A (the faces of A ∩ B on B's planes). Null when the result does not close.
         /// </summary>
@@ -471,9 +501,7 @@ namespace Rhino.Geometry
             int label = capBase;
             var capPlane = new Dictionary<int, int>();
             var inside = ClipByConvex(sa, planes, eps, ref label, capPlane);
-            if (inside.TriangleCount == 0)
-                return new List<TriMesh> { sa, sb };
-            if (capPlane.Count == 0)
+            if (inside.TriangleCount > 0 && capPlane.Count == 0)
                 return new List<TriMesh> { sb };
             var cur = sa;
             foreach (var pl in planes)
@@ -481,11 +509,24 @@ namespace Rhino.Geometry
                 List<int> side;
                 cur = SplitByPlane(cur, pl, eps, out side);
             }
+            // A's faces lying on a face of B from outside (touching solids) are shared walls: both go.
+            var touchPlane = new int[cur.TriangleCount];
+            bool touching = false;
             var result = new TriMesh();
             result.V.AddRange(cur.V);
             for (int t = 0; t < cur.TriangleCount; t++)
+            {
+                touchPlane[t] = TouchingFace(cur, t, planes, eps);
+                if (touchPlane[t] >= 0)
+                {
+                    touching = true;
+                    continue;
+                }
                 if (!InsideConvex(cur, t, planes, eps))
                     result.AddTriangle(cur.T[3 * t], cur.T[3 * t + 1], cur.T[3 * t + 2], cur.F[t]);
+            }
+            if (inside.TriangleCount == 0 && !touching)
+                return new List<TriMesh> { sa, sb };
             int faceLabel = label;
             for (int i = 0; i < planes.Count; i++)
             {
@@ -499,13 +540,21 @@ namespace Rhino.Geometry
                         continue;
                     face.AddTriangle(sb.T[3 * t], sb.T[3 * t + 1], sb.T[3 * t + 2], faceLabel);
                 }
-                var caps = new TriMesh { V = inside.V };
+                var caps = new TriMesh();
+                caps.V.AddRange(inside.V);
                 for (int t = 0; t < inside.TriangleCount; t++)
                 {
                     int pi;
                     if (inside.F[t] >= capBase && capPlane.TryGetValue(inside.F[t], out pi) && pi == i)
                         caps.AddTriangle(inside.T[3 * t], inside.T[3 * t + 1], inside.T[3 * t + 2], faceLabel);
                 }
+                // Touching faces of A cover B's face too (turned to face B's way).
+                int to = caps.V.Count;
+                caps.V.AddRange(cur.V);
+                for (int t = 0; t < cur.TriangleCount; t++)
+                    if (touchPlane[t] == i)
+                        caps.AddTriangle(cur.T[3 * t] + to, cur.T[3 * t + 2] + to, cur.T[3 * t + 1] + to, faceLabel);
+                caps = caps.Welded();
                 List<int[]> tris;
                 List<Point3d> pts;
                 if (caps.TriangleCount == 0)
@@ -598,7 +647,6 @@ namespace Rhino.Geometry
                         edges.Add(e);
                 }
             }
-            var boundary = new HashSet<long>(edges.Select(e => e));
             foreach (var e in capEdges)
             {
                 int a = (int)(e >> 32), b = (int)(e & 0xffffffff);
@@ -1208,7 +1256,6 @@ namespace Rhino.Geometry
                 int segIn = k - 1, segOut = k;
                 if (railClosed && k == 0)
                     segIn = nseg - 1;
-                var fr = frames[Math.Min(segOut, nseg - 1)];
                 var origin = rp[k];
                 for (int i = 0; i < np; i++)
                 {

@@ -222,7 +222,10 @@ namespace BrareLin.View.UserControls
                 {
                     // DeviceDpi is per monitor, so the factor follows the screen the panel is on.
                     // Example: 144 DPI gives 1.5, so S(16) returns 24.
-                    float s = DeviceDpi / 96f;
+                    // Read in a local function, so that a runtime without DeviceDpi (Mono) fails
+                    // inside this try and falls back to 1.0.
+                    int Dpi() => DeviceDpi;
+                    float s = Dpi() / 96f;
                     // Guard against bizarre values that could break layout (negative or
                     // astronomical DPI). Returns 1.0 as a safe default.
                     return (s < 0.5f || s > 4f) ? 1f : s;
