@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BrareLin.Tests.Jobs.Sample;
 using TorriTra;
 using TorriTra.DataAccessLayer;
 using TorriTra.Objects;
@@ -11,11 +12,17 @@ namespace BrareLin.Tests.TorriTra
     /// <summary>
     /// The sample project as the repositories serve it: exported rows come back through the
     /// repositories' own read paths for the sample id, and writes for it never reach a database.
+    /// Each test puts the embedded sample back for the tests that follow.
     /// </summary>
     [Collection("Sample project")]
-    public class SampleProjectTests
+    public class SampleProjectTests : IDisposable
     {
         private static readonly byte[] Hull = { 1, 2, 3, 4 };
+
+        public void Dispose()
+        {
+            EmbeddedSample.Restore();
+        }
 
         private static void RegisterExport()
         {
