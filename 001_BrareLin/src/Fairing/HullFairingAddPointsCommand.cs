@@ -24,9 +24,8 @@ namespace BrareLin.Fairing
     ///      neighbouring rows/columns in the appropriate direction and inserts a
     ///      new control row/column by interpolating between those two rows/columns.
     ///
-    /// After insertion, existing control points are NOT moved (non-parametric
-    /// in the sense that we do not redistribute knots). The new points are placed
-    /// at the picked position between their neighbours.
+    /// The insertion is a knot insertion: the surface keeps its shape, and for
+    /// degrees above 1 the neighbouring control points shift to make room.
     ///
     /// A live preview shows the proposed new row/column position as a yellow
     /// guide curve before committing.
@@ -155,10 +154,11 @@ namespace BrareLin.Fairing
             // Compute interpolation factor within that gap
             double t = ComputeInterpolationFactor(srf, insertIndex, finalParam, insertInU);
 
-            // Build new surface with one extra row or column
-            NurbsSurface newSrf = insertInU
-                ? InsertRow(srf, insertIndex, t)
-                : InsertColumn(srf, insertIndex, t);
+            // Build new surface with one extra row or column: a knot inserted where t falls between
+            // the two Greville abscissae, so the surface keeps its shape.
+            double knot = GetGreville(srf, insertIndex, insertInU) * (1 - t) + GetGreville(srf, insertIndex + 1, insertInU) * t;
+            NurbsSurface newSrf = (NurbsSurface)srf.Duplicate();
+            if (!(insertInU ? newSrf.KnotsU : newSrf.KnotsV).InsertKnot(knot)) newSrf = null;
 
             if (newSrf == null)
             {
@@ -187,7 +187,7 @@ namespace BrareLin.Fairing
             RhinoApp.WriteLine(
                 $"{( insertRow ? "Row" : "Column")} inserted — " +
                 $"surface now has {newCols} × {newRows} control points. " +
-                $"Existing points unchanged.");
+                $"Shape unchanged.");
 
             return Result.Success;
         }

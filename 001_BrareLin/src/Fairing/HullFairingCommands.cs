@@ -136,13 +136,13 @@ namespace BrareLin.Fairing
             // fully onto the average.
             var optStrength = new OptionDouble(0.5, 0.0, 1.0);
             var optPasses   = new OptionInteger(1, 1, 20);
-            var optDir      = new OptionToggle(true, "UandV", "UOnly");
+            var optDir      = new OptionToggle(true, "UOnly", "UandV");
 
             gs.AddOptionDouble("Strength", ref optStrength, "0 = no change, 1 = full average");
             gs.AddOptionInteger("Passes",   ref optPasses);
             gs.AddOptionToggle("Direction", ref optDir);
             gs.AcceptNothing(true);
-            gs.Get();
+            while (gs.Get() == GetResult.Option) { }
             // Only Cancel aborts; pressing Enter returns Nothing and applies the current option
             // values.
             if (gs.CommandResult() == Result.Cancel) return Result.Cancel;

@@ -193,6 +193,10 @@ namespace Rhino.Geometry
             for (int i = 1; i < k.Length; i++)
                 if (k[i] < k[i - 1])
                     return false;
+            // No knot may occur more often than the degree.
+            for (int i = 0; i + order - 1 < k.Length; i++)
+                if (k[i + order - 1] == k[i])
+                    return false;
             return k[count - 1] > k[order - 2];
         }
 
@@ -212,6 +216,63 @@ namespace Rhino.Geometry
             if (direction == 0)
                 return new Interval(m_knotsU[m_orderU - 2], m_knotsU[m_countU - 1]);
             return new Interval(m_knotsV[m_orderV - 2], m_knotsV[m_countV - 1]);
+        }
+
+        /// <summary>
+        /// Inserts a knot in a direction (0 = u, 1 = v) by Boehm's rule: one more row of control
+        /// points, those around the knot recomputed in homogeneous form, so the surface keeps its
+        /// shape and parameters. False when the value is not inside the domain or the knot would
+        /// occur more often than the degree.
+        /// </summary>
+        internal bool InsertKnot(int direction, double value)
+        {
+            bool inU = direction == 0;
+            int p = (inU ? m_orderU : m_orderV) - 1;
+            int n = inU ? m_countU : m_countV;
+            int m = inU ? m_countV : m_countU;
+            double[] k = inU ? m_knotsU : m_knotsV;
+            var dom = Domain(direction);
+            if (!IsValid || !(value > dom.T0 && value < dom.T1) || Array.FindAll(k, x => x == value).Length >= p)
+                return false;
+            var U = NurbsBasis.FullKnots(k);
+            int span = NurbsBasis.FindSpan(n, p, value, U);
+            var cv = new ControlPoint[(n + 1) * m];
+            for (int j = 0; j < m; j++)
+            {
+                for (int i = 0; i <= n; i++)
+                {
+                    ControlPoint q;
+                    if (i <= span - p)
+                        q = inU ? CV(i, j) : CV(j, i);
+                    else if (i > span)
+                        q = inU ? CV(i - 1, j) : CV(j, i - 1);
+                    else
+                    {
+                        double a = (value - U[i]) / (U[i + p] - U[i]);
+                        var p1 = inU ? CV(i, j) : CV(j, i);
+                        var p0 = inU ? CV(i - 1, j) : CV(j, i - 1);
+                        double w1 = m_rational ? p1.m_weight : 1.0, w0 = m_rational ? p0.m_weight : 1.0;
+                        double w = a * w1 + (1 - a) * w0;
+                        q = new ControlPoint((p1.m_location * (a * w1) + p0.m_location * ((1 - a) * w0)) * (1.0 / w), w);
+                    }
+                    cv[inU ? i * m + j : j * (n + 1) + i] = q;
+                }
+            }
+            var knots = new List<double>(k);
+            int at = knots.FindIndex(x => x > value);
+            knots.Insert(at, value);
+            if (inU)
+            {
+                m_countU++;
+                m_knotsU = knots.ToArray();
+            }
+            else
+            {
+                m_countV++;
+                m_knotsV = knots.ToArray();
+            }
+            m_cv = cv;
+            return true;
         }
 
         internal ControlPoint CV(int i, int j)
@@ -644,6 +705,15 @@ namespace Rhino.Geometry.Collections
         {
             get { return Knots[index]; }
             set { Knots[index] = value; }
+        }
+
+        /// <summary>
+        /// Inserts a knot; the control points change so the surface keeps its shape and
+        /// parameters. False when it cannot be inserted.
+        /// </summary>
+        public bool InsertKnot(double value)
+        {
+            return m_srf.InsertKnot(m_direction, value);
         }
     }
 }
