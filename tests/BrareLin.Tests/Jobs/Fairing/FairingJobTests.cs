@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -21,9 +22,10 @@ namespace BrareLin.Tests.Jobs.Fairing
     /// command line show what they did. Then the rules they rest on.
     /// </summary>
     [Collection("Plug-in")]
-    public class FairingJobTests
+    public class FairingJobTests : IDisposable
     {
         private readonly RhinoDoc doc = RhinoDoc.ActiveDoc;
+        private readonly HashSet<Guid> before;
         private readonly FairingConduit conduit = new FairingConduit();
         private readonly FairingState state = new FairingState();
         private readonly Guid a;
@@ -35,12 +37,21 @@ namespace BrareLin.Tests.Jobs.Fairing
         /// </summary>
         public FairingJobTests(PluginFixture fixture)
         {
+            before = new HashSet<Guid>(doc.Objects.Select(o => o.Id));
             var plugin = BrareLinPlugin.Instance;
             plugin.Conduit.Enabled = false;
             typeof(BrareLinPlugin).GetProperty("Conduit").SetValue(plugin, conduit);
             typeof(BrareLinPlugin).GetProperty("State").SetValue(plugin, state);
             a = doc.Objects.Add(Panel(0), new ObjectAttributes());
             b = doc.Objects.Add(Panel(20000), new ObjectAttributes());
+        }
+
+        /// <summary>Turns the overlay off and deletes what the test added to the document.</summary>
+        public void Dispose()
+        {
+            conduit.Enabled = false;
+            foreach (var added in doc.Objects.Where(o => !before.Contains(o.Id)).ToList())
+                doc.Objects.Delete(added, true);
         }
 
         /// <summary>
@@ -62,7 +73,7 @@ namespace BrareLin.Tests.Jobs.Fairing
         }
 
         /// <summary>Runs a macro with nothing selected; answers what the command line showed.</summary>
-        internal static string Run(string macro)
+        private static string Run(string macro)
         {
             RhinoDoc.ActiveDoc.Objects.UnselectAll();
             TextWriter console = Console.Out;
@@ -89,7 +100,7 @@ namespace BrareLin.Tests.Jobs.Fairing
 
         private Point3d Cv(Guid id, int u, int v) => Surface(id).Points.GetControlPoint(u, v).Location;
 
-        /// <summary>How many items an overlay buffer of the conduit holds.</summary>
+        /// <summary>An overlay buffer of the conduit: what it draws.</summary>
         private IList Overlay(string buffer) =>
             (IList)typeof(FairingConduit).GetField(buffer, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(conduit);
 
