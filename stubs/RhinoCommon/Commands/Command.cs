@@ -33,6 +33,7 @@ namespace Rhino.Commands
         private static readonly Dictionary<string, Command> s_commands =
             new Dictionary<string, Command>(StringComparer.OrdinalIgnoreCase);
         private static int s_running;
+        private static readonly List<Guid> s_postSelected = new List<Guid>();
 
         /// <summary>The name typed at the command line.</summary>
         public abstract string EnglishName { get; }
@@ -79,7 +80,21 @@ namespace Rhino.Commands
             finally
             {
                 s_running--;
+                // As in Rhino, objects picked at a prompt are unselected when the command ends.
+                if (s_running == 0)
+                {
+                    foreach (Guid id in s_postSelected)
+                        doc.Objects.Select(id, false);
+                    s_postSelected.Clear();
+                }
             }
+        }
+
+        // Notes objects picked at a prompt while a command runs.
+        internal static void NotePostSelected(IEnumerable<Guid> ids)
+        {
+            if (s_running > 0)
+                s_postSelected.AddRange(ids);
         }
     }
 }

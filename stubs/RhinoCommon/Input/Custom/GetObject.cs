@@ -105,7 +105,10 @@ namespace Rhino.Input.Custom
             });
 
             if (result == GetResult.Object)
+            {
                 m_picked.AddRange(picks.Select(o => new ObjRef(o)));
+                Rhino.Commands.Command.NotePostSelected(picks.Select(o => o.Id));
+            }
             else if (result != GetResult.Option)
                 foreach (RhinoObject obj in picks)
                     doc.Objects.Deselect(obj);
