@@ -63,9 +63,9 @@ namespace BrareLin.Tests.Jobs.Weights
         public ucWeightPoints Tab { get; }
 
         /// <summary>A weight item of the project (positions in metres).</summary>
-        public int Item(string name, double kg, double lcg, double tcg, double vcg, double margin = 0)
+        public int Item(string name, double kg, double lcg, double tcg, double vcg, double margin = 0, string category = "Hull")
         {
-            return repoWeightInfo.InsertWeightItem(YachtId, "Hull", Db.HullCategoryId, null, name, kg, margin, lcg, tcg, vcg);
+            return repoWeightInfo.InsertWeightItem(YachtId, category, Db.HullCategoryId, null, name, kg, margin, lcg, tcg, vcg);
         }
 
         public WeightInfo Record(int id)
