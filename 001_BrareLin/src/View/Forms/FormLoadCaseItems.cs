@@ -824,7 +824,7 @@ namespace BrareLin.View.Forms
                     else
                     {
                         DataAccessLayer.repoYacht.SaveLoadCaseItems(
-                            csAppConfig.yachtId, tanks, tboxName.Text, totalMass, lcb, tcb, vcb);
+                            _yachtId, tanks, tboxName.Text, totalMass, lcb, tcb, vcb);
                     }
                 }
 

@@ -136,15 +136,6 @@ namespace BrareLin.Tests.Jobs.Tanks
             grid.EndEdit();
         }
 
-        /// <summary>Picks a value in a grid's drop-down cell.</summary>
-        public static void Choose(DataGridView grid, int row, string column, int index)
-        {
-            grid.CurrentCell = grid.Rows[row].Cells[column];
-            grid.BeginEdit(true);
-            ((ComboBox)grid.EditingControl).SelectedIndex = index;
-            grid.EndEdit();
-        }
-
         /// <summary>The open forms of a type.</summary>
         public static List<T> Forms<T>() where T : Form
         {
