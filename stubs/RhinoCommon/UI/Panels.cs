@@ -105,13 +105,18 @@ namespace Rhino.UI
                 };
                 control.Dock = DockStyle.Fill;
                 host.Controls.Add(control);
-                // Closing the window by its title bar hides it, as closing a Rhino panel does.
+                // Closing the window by its title bar hides it, as closing a Rhino panel does. A
+                // Rhino panel is no WinForms form, so Application.Exit leaves it open.
                 host.FormClosing += (s, e) =>
                 {
                     if (!info.Closing && e.CloseReason == CloseReason.UserClosing)
                     {
                         e.Cancel = true;
                         host.Hide();
+                    }
+                    else if (!info.Closing && e.CloseReason == CloseReason.ApplicationExitCall)
+                    {
+                        e.Cancel = true;
                     }
                 };
                 info.Host = host;

@@ -27,7 +27,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
 
         public void Dispose()
         {
-            CloseAll<FormLoadCaseItems>();
+            Leave<FormLoadCaseItems>();
         }
 
         /// <summary>A new load case of the project, opened with Add.</summary>

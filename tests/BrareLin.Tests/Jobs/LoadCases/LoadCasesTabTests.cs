@@ -29,7 +29,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
 
         public void Dispose()
         {
-            CloseAll<FormLoadCaseItems>();
+            Leave<FormLoadCaseItems>();
         }
 
         private static ListView List(ucLoadCases tab)

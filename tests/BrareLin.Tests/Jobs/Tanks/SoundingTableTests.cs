@@ -32,7 +32,7 @@ namespace BrareLin.Tests.Jobs.Tanks
 
         public void Dispose()
         {
-            CloseAll<TankVolumesForm>();
+            Leave<TankVolumesForm>();
         }
 
         /// <summary>The table window's tanks and, per tank, its rows as shown.</summary>

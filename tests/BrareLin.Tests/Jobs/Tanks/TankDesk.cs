@@ -136,6 +136,19 @@ namespace BrareLin.Tests.Jobs.Tanks
             grid.EndEdit();
         }
 
+        /// <summary>
+        /// Closes the forms a test left open and brings the Hydrostatics tab back to the front,
+        /// so that the panel is as the next test expects it.
+        /// </summary>
+        public static void Leave<T>() where T : Form
+        {
+            CloseAll<T>();
+            if (ucAutoFloatTabControl.Instance != null)
+            {
+                Show<ucAutoFloat>(ucAutoFloatTabControl.Instance);
+            }
+        }
+
         /// <summary>The open forms of a type.</summary>
         public static List<T> Forms<T>() where T : Form
         {

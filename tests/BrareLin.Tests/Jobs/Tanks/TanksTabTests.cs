@@ -36,7 +36,7 @@ namespace BrareLin.Tests.Jobs.Tanks
 
         public void Dispose()
         {
-            CloseAll<FormTankBase>();
+            Leave<FormTankBase>();
         }
 
         private static Compartment FoPort()
