@@ -71,7 +71,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
             var tab = OpenCases(fixture, "New case", out int yachtId, false, Box("Void", 0, 0, 0, 0, 0, 0));
             Assert.Equal(new[] { "Hull Not Selected: Please select a hull before creating a load case." }, Click(tab, "btnAddTank"));
 
-            var panel = (ucAutoFloatTabControl)tab.Parent.Parent.Parent;
+            var panel = ucAutoFloatTabControl.Instance;
             Field<Button>(Show<ucAutoFloat>(panel), "btnLoadHull").PerformClick();
             Show<ucLoadCases>(panel);
             Assert.Equal(new[] { "Undefined Tanks: Some tanks are not defined. Please define them first." }, Click(tab, "btnAddTank"));
@@ -80,15 +80,17 @@ namespace BrareLin.Tests.Jobs.LoadCases
             Assert.Empty(Click(tab, "btnAddTank"));
             FormLoadCaseItems form = Editor(tab);
             Assert.Equal("NewLoadCase", Field<TextBox>(form, "tboxName").Text);
+            // The tanks come in the order the database gives them.
+            string[] lines = Lines(form);
             Assert.Equal(new[]
             {
                 "LightShip|1|20.000|20.000|0.000|0.000|4.000|0.000|1.500|",
-                "FW|%50|4.000|2.000|4.000|2.000|6.000|0.000|0.250|",
                 "DO|%50|1.700|0.850|2.000|1.000|1.500|0.000|0.125|",
+                "FW|%50|4.000|2.000|4.000|2.000|6.000|0.000|0.250|",
                 "Total Loadcase|||22.850|6.000|3.000|4.082|0.000|1.339|0.000",
                 "FS correction||||||||0.000|0.000",
                 "VCG fluid||||||||1.339|"
-            }, Lines(form));
+            }, lines.Take(1).Concat(lines.Skip(1).Take(2).OrderBy(l => l)).Concat(lines.Skip(3)));
 
             // One editor at a time: Add again brings the open one forward.
             Click(tab, "btnAddTank");
@@ -165,23 +167,23 @@ namespace BrareLin.Tests.Jobs.LoadCases
 
             // A fill typed as a fraction (Mono raises no CellParsing, so "25" would stay 25); the
             // FSM type pasted by its name (Mono's drop-down cell commits the name, not the code).
-            Type(grid, 1, "colQuantity", "0.25");
-            Paste(form, 1, "colFsmType", "Max");
+            Type(grid, Row(form, "FW"), "colQuantity", "0.25");
+            Paste(form, Row(form, "FW"), "colFsmType", "Max");
             Assert.Equal("FW|%25|4.000|1.000|4.000|1.000|6.000|0.000|0.125|1.333", Line(form, "FW"));
 
             // A load of our own, added below the current row and moved up with Alt+↑.
             Click(form, "btnAddLoad");
             int crew = grid.CurrentCell.RowIndex;
-            Assert.Equal(2, crew);
+            Assert.Equal(Row(form, "FW") + 1, crew);
             Type(grid, crew, "colItemName", "Crew");
             Type(grid, crew, "colQuantity", "4");
             Type(grid, crew, "colUnitMassTonne", "0.08");
             Raise(grid, "OnKeyDown", new KeyEventArgs(Keys.Alt | Keys.Up));
-            Assert.Equal(new[] { "LightShip", "Crew", "FW", "DO" }, Lines(form).Take(4).Select(l => l.Split('|')[0]));
+            Assert.Equal((crew - 1, crew), (Row(form, "Crew"), Row(form, "FW")));
             // Mono's grid moves the current cell on ↑ even when the key was handled: click Crew again.
-            grid.CurrentCell = grid.Rows[1].Cells["colItemName"];
+            grid.CurrentCell = grid.Rows[crew - 1].Cells["colItemName"];
             Click(form, "btnMoveDown");
-            Assert.Equal(new[] { "LightShip", "FW", "Crew", "DO" }, Lines(form).Take(4).Select(l => l.Split('|')[0]));
+            Assert.Equal((crew, crew - 1), (Row(form, "Crew"), Row(form, "FW")));
 
             // Pasted text: a percentage for a tank; text that is no number leaves a mass alone.
             Paste(form, Row(form, "DO"), "colQuantity", "40");
@@ -192,8 +194,8 @@ namespace BrareLin.Tests.Jobs.LoadCases
 
             // Ctrl+C copies the selected cells as shown.
             grid.ClearSelection();
-            grid.Rows[1].Cells["colItemName"].Selected = true;
-            grid.Rows[1].Cells["colQuantity"].Selected = true;
+            grid.Rows[Row(form, "FW")].Cells["colItemName"].Selected = true;
+            grid.Rows[Row(form, "FW")].Cells["colQuantity"].Selected = true;
             Raise(grid, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.C));
             Assert.Equal("FW\t%25", Clipboard.GetText());
 
@@ -214,16 +216,17 @@ namespace BrareLin.Tests.Jobs.LoadCases
             Click(tab, "btnAddTank");
             FormLoadCaseItems form = Editor(tab);
             Field<TextBox>(form, "tboxName").Text = "Departure";
-            Type(Grid(form), 2, "colItemName", "");
+            int diesel = Row(form, "DO");
+            Type(Grid(form), diesel, "colItemName", "");
             Assert.Equal(new[] { "Validation Error: The highlighted row (mass 0.850 t, LCG 1.500, TCG 0.000, VCG 0.125) has no item name. Type a name or delete the row." },
                 Click(form, "btnSave"));
-            Assert.Equal(2, Grid(form).CurrentCell.RowIndex);
+            Assert.Equal(diesel, Grid(form).CurrentCell.RowIndex);
 
             // Another project picked meanwhile on the Hydrostatics tab: the case stays with its own.
-            var panel = (ucAutoFloatTabControl)tab.Parent.Parent.Parent;
+            var panel = ucAutoFloatTabControl.Instance;
             var hydro = Show<ucAutoFloat>(panel);
             PanelTests.SelectProject(hydro, Db.ProjectDbTests.NewProject(fixture.Db, "Save case other"));
-            Type(Grid(form), 2, "colItemName", "Diesel");
+            Type(Grid(form), diesel, "colItemName", "Diesel");
             Assert.Equal(new[] { "Information: Load case items have been saved successfully." }, Click(form, "btnSave"));
             Assert.True(form.IsDisposed);
             PanelTests.SelectProject(hydro, yachtId);
@@ -232,8 +235,8 @@ namespace BrareLin.Tests.Jobs.LoadCases
 
             LoadCase saved = repoYacht.getLoadCasesByYachtId(yachtId).Single(c => c.Name == "Departure");
             Assert.Equal(("HydroStab", 22.85), (saved.Source, saved.TotalMassTonne.Value));
-            Assert.Equal(new[] { "LightShip|20.000000", "FW|2.000000", "Diesel|0.850000" },
-                repoLoadCase.GetLoadCaseItemsByLoadCaseId(saved.ID).Select(i => i.CustomItemName + "|" + i.TotalMassTonne));
+            Assert.Equal(new[] { "Diesel|0.850000", "FW|2.000000", "LightShip|20.000000" },
+                repoLoadCase.GetLoadCaseItemsByLoadCaseId(saved.ID).Select(i => i.CustomItemName + "|" + i.TotalMassTonne).OrderBy(l => l));
         }
     }
 }
