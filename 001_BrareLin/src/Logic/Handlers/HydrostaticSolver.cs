@@ -434,7 +434,7 @@ namespace BrareLin.Logic.Handlers
             $"BML: {bml.ToStr(3)} m",
             $"GMt: {vcg.ToStr(3)} m",
             $"Waterplane Area: {(wparea / 1e6).ToStr(3)} m^2",
-            $"Immersion Tcp: {(wparea / 1e5 / density).ToStr(3)} ton/cm"
+            $"Immersion Tcp: {(wparea * density * 1e-11).ToStr(3)} ton/cm"
             };
         }
 
@@ -1682,7 +1682,7 @@ namespace BrareLin.Logic.Handlers
             var areaSeries = new LineSeries { Title = "Section Area", MarkerType = MarkerType.Circle };
             for (int i = 0; i < count; i++)
             {
-                double xPosM = xStart + i * sliceSpacingM + sliceSpacingM / 2.0;
+                double xPosM = xStart + i * sliceSpacingM;
                 areaSeries.Points.Add(new DataPoint(xPosM, sliceAreas[i] / 1e6));
             }
             plotModel.Series.Add(areaSeries);

@@ -38,7 +38,7 @@ namespace BrareLin.View.UserControls
             lblLcg = new Label { Text = "LCG (m)" };
             lblKg = new Label { Text = "KG (m)" };
             lblFluidDensity = new Label { Text = "Fluid density (kg/m³)" };
-            lblDraftZ = new Label { Text = "Waterline Z (m)" };
+            lblDraftZ = new Label { Text = "Waterline Z (mm)" };
             lblTrimAngle = new Label { Text = "Trim (°)" };
             tbDisplacement = new TextBox { Text = Properties.Settings.Default.formAutoFloatDisplacement.ToString() };
             tbLCG = new TextBox { Text = Properties.Settings.Default.formAutoFloatLCG.ToString() };
@@ -51,7 +51,7 @@ namespace BrareLin.View.UserControls
             btnCalculateUpright = new Button { Text = "Upright" };
             btnTrimmedFloat = new Button { Text = "Trimmed Float" };
             btnCalculate = new Button { Text = "Calculate" };
-            label1 = new Label { Text = "Draft" };
+            label1 = new Label { Text = "Waterline Z (mm)" };
             label2 = new Label { Text = "Trim (°)" };
             lblResultDraft = new Label();
             lblResultTrim = new Label();
