@@ -91,7 +91,9 @@ namespace Rhino.UI
 
         private static void Open(PanelInfo info)
         {
-            if (info.Instance == null)
+            // A panel destroyed with its window (an application exit closes every window) is
+            // made anew, as Rhino makes a panel for a new container.
+            if (info.Instance == null || (info.Instance as Control)?.IsDisposed == true)
                 info.Instance = Activator.CreateInstance(info.Type);
             if (info.Host == null || info.Host.IsDisposed)
             {
