@@ -58,13 +58,13 @@ namespace BrareLin.Tests.Jobs.Hydro
 
             Click(hydro, "btnLoadHull");
             var doc = RhinoDoc.ActiveDoc;
-            Assert.Single(doc.Objects.Where(o => o.Attributes.GetUserString("NHS_LoadedHull") != null));
+            Assert.Single(doc.Objects, o => o.Attributes.GetUserString("NHS_LoadedHull") != null);
 
             // Another project: the loaded copy leaves the document and no hull stays selected.
             var projects = Field<ComboBox>(hydro, "cboxProject");
             projects.SelectedIndex = projects.Items.Cast<csYacht>().ToList().FindIndex(y => y.Id == b);
             Assert.Equal(b, csAppConfig.yachtId);
-            Assert.Empty(doc.Objects.Where(o => o.Attributes.GetUserString("NHS_LoadedHull") != null));
+            Assert.DoesNotContain(doc.Objects, o => o.Attributes.GetUserString("NHS_LoadedHull") != null);
             Assert.Equal(Guid.Empty, csAppConfig.HullId);
             Assert.Equal(new[] { "LightShip" }, cases.Items.Cast<LoadCase>().Select(c => c.Name));
             Assert.Equal(new[] { ": Please select a hull first." }, Click(hydro, "btnCalculateUpright"));
@@ -152,9 +152,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         /// <summary>
-        /// Free trim with the LCG 0.2 m aft of mid-length: the box sinks by the stern about its
-        /// centre of flotation until the LCB lies under the LCG; a box's LCB moves BML·tan θ, so
-        /// tan θ = 0.2 / BML with BML = L²/12T.
+        /// Free trim with the LCG 0.2 m aft of mid-length: the box trims by the stern about its
+        /// centre of flotation until its LCB (in hull axes) is at the LCG; a box's LCB moves
+        /// BML·tan θ, so tan θ = 0.2 / BML with BML = L²/12T.
         /// </summary>
         [Fact]
         public void J39_TrimmedFloatTrimsByTheLcgOffset()

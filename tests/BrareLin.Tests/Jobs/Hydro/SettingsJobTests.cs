@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using System.Windows.Forms;
@@ -24,9 +25,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         /// <summary>Runs nhsSettings; <paramref name="inDialog"/> works the dialog after it shows.</summary>
-        private static string Settings(Action<FormCalculationSettings> inDialog, out System.Collections.Generic.List<string> seen)
+        private static string Settings(Action<FormCalculationSettings> inDialog, out List<string> seen)
         {
-            System.Collections.Generic.List<string> shown = null;
+            List<string> shown = null;
             string said = CommandLine(() => shown = Modals.Answer(() => RhinoApp.RunScript("_nhsSettings", false),
                 f => f.BeginInvoke(new Action(() => inDialog((FormCalculationSettings)f)))));
             seen = shown;

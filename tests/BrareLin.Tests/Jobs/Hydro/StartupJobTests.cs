@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Linq;
@@ -99,7 +100,7 @@ namespace BrareLin.Tests.Jobs.Hydro
             }
         }
 
-        private static System.Collections.Generic.List<string> CheckForUpdate(ucAutoFloat hydro, params string[] answers)
+        private static List<string> CheckForUpdate(ucAutoFloat hydro, params string[] answers)
         {
             return Modals.Answer(() =>
             {
