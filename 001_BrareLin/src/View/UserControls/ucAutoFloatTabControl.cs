@@ -97,6 +97,9 @@ namespace BrareLin.View.UserControls
             this.tabMain.SelectedIndex = 0;
             this.tabMain.TabIndex = 0;
             this.tabMain.SelectedIndexChanged += new System.EventHandler(this.tabMain_SelectedIndexChanged);
+            // A tab made before it is first shown (Mono makes a tab early when it measures text
+            // while it is built) has had its Load already, so that showing is refreshed here too.
+            this.tabMain.Selecting += (s, e) => { if (e.TabPage != null && e.TabPage.Controls.Count > 0 && e.TabPage.Controls[0].IsHandleCreated) _shownTabs.Add(e.TabPage.Controls[0]); };
             // 
             // tab pages, one user control each, docked to fill
             // 
