@@ -55,14 +55,15 @@ namespace BrareLin.Tests.Jobs.Flooding
             return p;
         }
 
-        /// <summary>Adds a box room (mm) through the repository and returns its id.</summary>
+        /// <summary>Adds a box room (mm) inside the hull through the repository and returns its id.</summary>
         public int AddRoom(string name, string type, double aft, double fore, double port, double stb, double bottom, double top, double permeability = 95)
         {
             var c = new Compartment
             {
                 YachtID = YachtId, Name = name, Type = type, FluidType = type == "Tank" ? "Fuel Oil" : null,
                 IntactPermability = permeability, DamagedPermability = permeability, SpecificGravity = 0.85,
-                Aft = aft, Fore = fore, Port = port, Starboard = stb, Bottom = bottom, Top = top
+                Aft = aft, Fore = fore, Port = port, Starboard = stb, Bottom = bottom, Top = top,
+                Volume = (fore - aft) * (stb - port) * (top - bottom) / 1e9
             };
             repoYacht.AddCompartment(c);
             return c.ID;
