@@ -26,13 +26,18 @@ namespace BrareLin.Tests.Jobs.Damage
     /// mark after a room's limits move.
     /// </summary>
     [Collection("Plug-in")]
-    public class DamageJobTests
+    public class DamageJobTests : IDisposable
     {
         private readonly PluginFixture fixture;
 
         public DamageJobTests(PluginFixture fixture)
         {
             this.fixture = fixture;
+        }
+
+        public void Dispose()
+        {
+            BoxProject.Leave();
         }
 
         /// <summary>Draft (mm) of the box with the engine room (l = 4 m, μ = 0.95) open to the sea: lost buoyancy sinkage.</summary>

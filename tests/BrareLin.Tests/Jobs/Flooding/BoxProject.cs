@@ -78,6 +78,19 @@ namespace BrareLin.Tests.Jobs.Flooding
             return content;
         }
 
+        /// <summary>
+        /// Brings the Hydrostatics tab of the open panel back to the front, where the other tests
+        /// expect the panel to start.
+        /// </summary>
+        public static void Leave()
+        {
+            var panel = Rhino.UI.Panels.GetPanel(RhinoPanelManager.PanelId) as ucAutoFloatTabControl;
+            if (panel != null && !panel.IsDisposed)
+            {
+                Modals.Answer(() => panel.Controls.OfType<TabControl>().Single().SelectedIndex = 0);
+            }
+        }
+
         /// <summary>Clicks a button a tab keeps in a field and returns the windows it opened (see <see cref="Modals.Answer"/>).</summary>
         public static List<string> Click(object tab, string button, Action<Form> onForm = null, params string[] answers)
         {

@@ -21,13 +21,18 @@ namespace BrareLin.Tests.Jobs.Flooding
     /// downflooding angle of an opening against its closed form.
     /// </summary>
     [Collection("Plug-in")]
-    public class DownfloodingJobTests
+    public class DownfloodingJobTests : IDisposable
     {
         private readonly PluginFixture fixture;
 
         public DownfloodingJobTests(PluginFixture fixture)
         {
             this.fixture = fixture;
+        }
+
+        public void Dispose()
+        {
+            BoxProject.Leave();
         }
 
         /// <summary>The project with the given points (m) stored, and its tab shown once its list is read.</summary>

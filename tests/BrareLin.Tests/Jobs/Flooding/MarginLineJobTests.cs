@@ -16,7 +16,7 @@ namespace BrareLin.Tests.Jobs.Flooding
     /// margin line at equilibrium.
     /// </summary>
     [Collection("Plug-in")]
-    public class MarginLineJobTests
+    public class MarginLineJobTests : IDisposable
     {
         private const string NotDefined = "Not defined. Pick the deck-edge curve(s); the GZ criteria will compute the freeboard at equilibrium from them.";
 
@@ -25,6 +25,11 @@ namespace BrareLin.Tests.Jobs.Flooding
         public MarginLineJobTests(PluginFixture fixture)
         {
             this.fixture = fixture;
+        }
+
+        public void Dispose()
+        {
+            BoxProject.Leave();
         }
 
         /// <summary>The two deck edges of the box hull, selected, as a user picks them before Define.</summary>
