@@ -142,6 +142,8 @@ namespace BrareLin.Tests.Jobs.Damage
             List<DamageCase> cases = repoDamageCase.GetByYachtId(project.YachtId);
             cases[0].FloodedRoomIds.Add(engineRoom);
             repoDamageCase.SaveAll(project.YachtId, cases);
+            // A length left in the box by an earlier project is kept on reload; start empty.
+            PanelTests.Field<TextBox>(tab, "tbLpp").Text = "";
             tab.RefreshProjectContext();
             Assert.Equal("20.000", PanelTests.Field<TextBox>(tab, "tbLpp").Text);
 
