@@ -91,9 +91,7 @@ namespace Rhino.UI
 
         private static void Open(PanelInfo info)
         {
-            // A panel whose window was closed with the application (Application.Exit disposes it)
-            // is made anew.
-            if (info.Instance == null || (info.Instance as Control)?.IsDisposed == true)
+            if (info.Instance == null)
                 info.Instance = Activator.CreateInstance(info.Type);
             if (info.Host == null || info.Host.IsDisposed)
             {
