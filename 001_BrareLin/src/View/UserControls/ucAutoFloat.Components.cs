@@ -28,9 +28,9 @@ namespace BrareLin.View.UserControls
             groupBoxConditionWeight = new GroupBox { Text = "Load Case" };
             pictureBox1 = new PictureBox { Size = new Size(48, 48), SizeMode = PictureBoxSizeMode.Zoom };
             label8 = new Label { AutoSize = true };
-            rBtnDisplacement = new RadioButton { Text = "Displacement", AutoSize = true, Location = new System.Drawing.Point(10, 20) };
-            rBtnDraft = new RadioButton { Text = "Draft", AutoSize = true, Location = new System.Drawing.Point(130, 20) };
-            cboxBringFromWeight = new CheckBox { Text = "From project", AutoSize = true, Location = new System.Drawing.Point(210, 20) };
+            rBtnDisplacement = new RadioButton { Text = "Displacement", Location = new System.Drawing.Point(10, 20), Size = new Size(110, 20) };
+            rBtnDraft = new RadioButton { Text = "Draft", Location = new System.Drawing.Point(125, 20), Size = new Size(70, 20) };
+            cboxBringFromWeight = new CheckBox { Text = "From project", Location = new System.Drawing.Point(200, 20), Size = new Size(130, 20) };
             cboxProject = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
             btnNewProject = new Button { Text = "New" };
             cboxConditionType = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
