@@ -105,10 +105,11 @@ namespace Rhino.UI
                 };
                 control.Dock = DockStyle.Fill;
                 host.Controls.Add(control);
-                // Closing the window by its title bar hides it, as closing a Rhino panel does.
+                // Closing the window by its title bar hides it, as closing a Rhino panel does; so
+                // does a WinForms Application.Exit, which does not close a Rhino panel.
                 host.FormClosing += (s, e) =>
                 {
-                    if (!info.Closing && e.CloseReason == CloseReason.UserClosing)
+                    if (!info.Closing)
                     {
                         e.Cancel = true;
                         host.Hide();

@@ -222,7 +222,9 @@ namespace BrareLin.Logic.Weight
             goTgt.SubObjectSelect = false;
             goTgt.GroupSelect = true;
             // Clears the source selection so the source is not matched to itself. The id check
-            // below also guards this when it is picked again.
+            // below also guards this when it is picked again. The source is still selected from
+            // the first prompt, so preselection is off: it would answer this prompt with it.
+            goTgt.EnablePreSelect(false, true);
             goTgt.DeselectAllBeforePostSelect = true;
             goTgt.GetMultiple(1, 0);
             if (goTgt.CommandResult() != Result.Success) return;
