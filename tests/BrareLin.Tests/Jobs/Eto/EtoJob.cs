@@ -18,13 +18,16 @@ namespace BrareLin.Tests.Jobs.Eto
     /// One run of a geometry-weight job as a user starts it: a new document, no project chosen,
     /// the panel open on its first tab, the local app data folder in a fresh temp folder, the
     /// command line and the Eto message boxes recorded. Disposing resets the static Eto hooks and
-    /// puts the command line, the folder and the panel's first tab back.
+    /// puts the command line, the folder, the panel's first tab and its project-based
+    /// weight tick back.
     /// </summary>
     internal sealed class EtoJob : IDisposable
     {
         private readonly string oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         private readonly TextWriter oldOut = Console.Out;
         private readonly StringWriter commandLine = new StringWriter();
+        private readonly System.Windows.Forms.CheckBox projectBased;
+        private readonly bool wasProjectBased;
 
         public EtoJob()
         {
@@ -33,12 +36,14 @@ namespace BrareLin.Tests.Jobs.Eto
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
             MaterialStore.InvalidateCache();
             WeightData.InvalidateLibraryCache();
-            csAppConfig.yachtId = -1;
-            csAppConfig.projectName = string.Empty;
             Doc = RhinoDoc.New();
             Panel = PanelTests.OpenPanel();
             Weights = PanelTests.Tab<ucWeightPoints>(Panel);
             Tabs.SelectedIndex = 0;
+            // Unticking project-based weight leaves no project chosen.
+            projectBased = PanelTests.Field<System.Windows.Forms.CheckBox>(PanelTests.Tab<ucAutoFloat>(Panel), "cboxBringFromWeight");
+            wasProjectBased = projectBased.Checked;
+            projectBased.Checked = false;
             Console.SetOut(commandLine);
             HeadlessPlatform.MessageBoxHook = box =>
             {
@@ -158,6 +163,7 @@ namespace BrareLin.Tests.Jobs.Eto
             HeadlessPlatform.ContextMenuHook = null;
             Report?.Close();
             Tabs.SelectedIndex = 0;
+            projectBased.Checked = wasProjectBased;
             Console.SetOut(oldOut);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldDataHome);
             MaterialStore.InvalidateCache();
