@@ -195,7 +195,7 @@ namespace BrareLin.View.UserControls
 
             }
 
-            DrawWaterlineGrid(doc, frames, waterlines, wlYOffset,
+            DrawWaterlineGrid(doc, frames, buttocks, wlYOffset,
                 bbx, bby, bbz, frameSpacing, buttockSpacing, wlSpacing);
 
             RhinoApp.WriteLine("[NHS] Lines plan sections: " + sectioner.Summary() + ".");

@@ -896,7 +896,7 @@ namespace BrareLin.View.UserControls
             runner.HeelFromDeg = 0.0;
             runner.HeelToDeg = heelTo;
             runner.HeelStepDeg = step;
-            runner.DirectionSign = +1.0;
+            runner.DirectionSign = 0.0;
             runner.TrimMode = chkFreeToTrim.Checked ? GZTrimMode.FreeToTrim : GZTrimMode.FixedTrim;
             runner.FixedTrimM = 0.0;
             runner.ShowPreview = chkPreview.Checked;

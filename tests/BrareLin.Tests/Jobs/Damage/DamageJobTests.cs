@@ -206,17 +206,22 @@ namespace BrareLin.Tests.Jobs.Damage
 
             PanelTests.Field<ListView>(tab, "lvResults").Items[0].Selected = true;
             string[] criteria = null;
-            int points = 0;
+            List<OxyPlot.DataPoint> points = null;
             List<string> seen = BoxProject.Click(tab, "btnDetails", f =>
             {
                 criteria = BoxProject.Rows(PanelTests.Field<ListView>(f, "_listCriteria"));
-                points = PanelTests.Field<PlotView>(f, "_plotView").Model.Series.OfType<LineSeries>().First().Points.Count;
+                points = PanelTests.Field<PlotView>(f, "_plotView").Model.Series.OfType<LineSeries>().First().Points;
                 f.Close();
             });
 
             Assert.Equal(new[] { "FormGZResults: Loadcase - Departure / Damage Case - Wing" }, seen);
-            Assert.Equal(13, points);
+            Assert.Equal(13, points.Count);
             Assert.Equal("11.3 Damage Stability,11.3.1.4 Equilibrium angle,<= 7 deg,2.038 deg,Pass", criteria[1]);
+            // The wing tank lists the ship to −heel, and the curve is swept to that side: GZ is
+            // negative upright and about zero at the equilibrium heel.
+            Assert.Equal(-1.0, Assert.Single(PanelTests.Field<List<DamageRunResult>>(tab, "_results")).SweptDirectionSign);
+            Assert.True(points[0].Y < 0);
+            Assert.Equal(0.0, points[0].Y + (points[1].Y - points[0].Y) * 2.038 / 5.0, 2);
             Assert.Equal(new[] { "Equilibrium waterline", "Equilibrium angle", "Range of positive stability", "Value of max. GZ", "GZ area under curve" },
                 criteria.Select(r => r.Split(',')[1].Substring(r.Split(',')[1].IndexOf(' ') + 1)));
         }
@@ -248,6 +253,7 @@ namespace BrareLin.Tests.Jobs.Damage
             Assert.Contains("Damage Stability Booklet", text);
             Assert.Contains("1. Loadcase - Departure / Damage Case - Engine", text);
             Assert.Contains("2. Loadcase - Departure / Damage Case - Wing", text);
+            Assert.Contains("Heel direction Port", text);
             Assert.Contains("Engine room Compartment 95 95 8 12 -3 3 3 0 72.00", text);
             Assert.Contains("Draft amidships " + (EngineDraft / 1000).ToString("0.000") + " m", text);
             Assert.Contains("Buoyancy lost to flooding 8.820 m^3", text);

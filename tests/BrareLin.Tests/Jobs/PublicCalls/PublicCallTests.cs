@@ -44,17 +44,18 @@ namespace BrareLin.Tests.Jobs.PublicCalls
         {
             // The last frame, at x = 20 m, misses the hull.
             var frames = new List<double> { 1000, 6000, 11000, 20000 };
-            var both = new List<double> { 0, 1000 };
+            var buttocks = new List<double> { 0, 1000 };
+            var waterlines = new List<double> { -500, 0, 1000 };
             string shown = null;
             for (int run = 1; run <= 2; run++)
             {
                 int layers = doc.Layers.Count;
                 shown = Invoke(() => LinesPlanGenerator.DrawAllSectionsWithGrids(doc, new HullSectioner(box, doc.ModelAbsoluteTolerance),
-                    frames, both, both, 12000, 4000, 3000, 5000, 1000, 1000, 2));
+                    frames, buttocks, waterlines, 12000, 4000, 3000, 5000, 1000, 1000, 2));
                 Assert.Equal(run, OnLayer("BrareLin::Frames::ST2"));
                 if (run == 2) Assert.Equal(layers, doc.Layers.Count);
             }
-            Assert.Contains("Lines plan sections: 8 cuts, 7 curves, 1 empty, 0 failed.", shown);
+            Assert.Contains("Lines plan sections: 9 cuts, 8 curves, 1 empty, 0 failed.", shown);
             Assert.Equal(-1, doc.Layers.FindByFullPath("BrareLin::Frames::ST3", -1));
             Assert.Equal(2, OnLayer("BrareLin::Buttocks::B1"));
             Assert.Equal(2, OnLayer("BrareLin::Waterlines::WL0"));
@@ -68,6 +69,13 @@ namespace BrareLin.Tests.Jobs.PublicCalls
                 .Select(o => ((TextEntity)o.Geometry).Text).ToList();
             Assert.Contains("ST3", texts);
             Assert.Contains("CL", texts);
+
+            // The plan view (base y = 16 m) gets one full-length grid line per buttock: CL and B1.
+            var planLines = doc.Objects.Select(o => o.Geometry).OfType<LineCurve>()
+                .Where(c => c.PointAtStart.X == 0 && c.PointAtEnd.X == 12000 && c.PointAtStart.Y >= 16000 && c.PointAtStart.Y < 20000)
+                .Select(c => c.PointAtStart.Y).Distinct().OrderBy(y => y);
+            Assert.Equal(new double[] { 16000, 17000 }, planLines);
+            Assert.DoesNotContain("B2", texts);
         }
 
         [Fact]
