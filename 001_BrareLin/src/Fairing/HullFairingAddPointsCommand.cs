@@ -80,10 +80,11 @@ namespace BrareLin.Fairing
             var rhObj = doc.Objects.FindId(srfId);
             if (rhObj == null) return Result.Failure;
 
-            // For a polysurface only the first extracted NURBS face is edited, and the whole
-            // object is replaced by that single surface.
+            // Only single-face objects are edited; a polysurface with several faces is refused,
+            // since replacing the object with one surface would drop the other faces.
             var nurbsList = FairingConduit.ExtractNurbsSurfaces(rhObj);
             if (nurbsList.Count == 0) { RhinoApp.WriteLine("Could not extract NURBS surface."); return Result.Failure; }
+            if (nurbsList.Count > 1) { RhinoApp.WriteLine("Select a single-face surface; polysurfaces with several faces are not supported."); return Result.Failure; }
             var srf = nurbsList[0];
 
             // ---- Step 3: determine surface orientation ----
@@ -427,6 +428,9 @@ namespace BrareLin.Fairing
             int splitIdx = afterIdx + 1;
             // Clamp so we don't go out of range
             if (splitIdx >= oldKnots.Count) splitIdx = oldKnots.Count - 1;
+            // Move past repeated knots so the new knot falls inside a non-empty span
+            while (splitIdx < oldKnots.Count - 1 && oldKnots[splitIdx - 1] >= oldKnots[splitIdx])
+                splitIdx++;
 
             // Copy all old knots up to splitIdx
             for (int i = 0; i < splitIdx; i++)

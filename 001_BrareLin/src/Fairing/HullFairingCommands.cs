@@ -367,7 +367,9 @@ namespace BrareLin.Fairing
 
                 if (geo is Surface s)
                     ns = s.ToNurbsSurface();
-                else if (geo is Brep b)
+                // A polysurface with several faces is skipped: replacing it with one face would
+                // drop the others.
+                else if (geo is Brep b && b.Faces.Count == 1)
                     ns = b.Faces[0].UnderlyingSurface()?.ToNurbsSurface();
 
                 if (ns == null) continue;

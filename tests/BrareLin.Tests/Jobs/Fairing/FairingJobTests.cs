@@ -292,6 +292,13 @@ namespace BrareLin.Tests.Jobs.Fairing
             Assert.True(Surface(a).IsValid && Surface(b).IsValid);
             Assert.Equal(5 * 6 + 6 * 5, Overlay("_uLines").Count);
             Assert.Equal(6 * 5 + 7 * 4, Overlay("_vLines").Count);
+
+            // A tracked polysurface of several faces is refused and keeps all its faces.
+            Guid box = doc.Objects.AddBrep(new BoundingBox(new Point3d(0, 5000, 0), new Point3d(1000, 6000, 1000)).ToBrep(), new ObjectAttributes());
+            Run("_nhsHullFairingToggle _Add {0} _Enter", box);
+            RhinoApp.RunScript("_nhsHullFairingAddPoints _Row " + box + " 500,5000,500", false);
+            Assert.Equal(Result.Failure, Command.LastCommandResult);
+            Assert.Equal(6, ((Brep)doc.Objects.FindId(box).Geometry).Faces.Count);
         }
 
         [Fact]
