@@ -315,8 +315,8 @@ namespace BrareLin.Logic.Handlers
             // LBS = (2LWL + LH) / 3
             double lbs = (2.0 * lwl_m + lh_m) / 3.0;
 
-            // FDS = (AGZ/(15.81·√L_H))^0.30, clamped to [0.5, 1.5]
-            double fds = Clamp(Math.Pow(agz_mdeg / (15.81 * Math.Sqrt(lh_m)), 0.30), 0.50, 1.50);
+            // FDS = (AGZ/(15.81·√L_H))^0.5, clamped to [0.5, 1.5]
+            double fds = Clamp(Math.Pow(agz_mdeg / (15.81 * Math.Sqrt(lh_m)), 0.5), 0.50, 1.50);
 
             // FIR = avs_deg / (125 − m_kg/1600) for m < 40 000 kg, else avs/100,
             // clamped to [0.4, 1.5]

@@ -14,7 +14,8 @@ namespace BrareLin.Tests.Jobs.Hydro
     /// <summary>
     /// The rules under the Hydrostatics tab's jobs, on the 12 × 4 × 3 m box hull through the
     /// solver the GZ and limiting-KG jobs call: the upright float and its trim estimate, GZ at
-    /// small heel, and the limiting KG at which the governing criterion is just met.
+    /// small heel, the limiting KG at which the governing criterion is just met, and STIX's
+    /// dynamic stability factor.
     /// </summary>
     [Collection("Plug-in")]
     public class HydroRuleTests
@@ -86,6 +87,19 @@ namespace BrareLin.Tests.Jobs.Hydro
             Assert.True(area.Pass);
             Assert.Equal(NhsCriteriaSettings.Area0to30Min_mrad, area.Actual.Value, 3);
             Assert.False(Area0To30(limit.LimitKG_m + 0.01).Pass);
+        }
+
+        /// <summary>
+        /// STIX's dynamic stability factor is the square root of AGZ / (15.81·√LH): an area of
+        /// 0.64 × 15.81·√10 m·deg on a 10 m hull gives FDS = 0.8.
+        /// </summary>
+        [Fact]
+        public void StixDynamicStabilityFactorIsTheSquareRootOfItsRatio()
+        {
+            double stix = Iso12217Rules.Stix(10, 9, 3, 0, 5000, 120, 0.64 * 15.81 * Math.Sqrt(10), 0.5, true,
+                50, 6, 0, double.NaN, 0, false, out string breakdown);
+            Assert.False(double.IsNaN(stix), breakdown);
+            Assert.Contains("FDS = 0.8,", breakdown);
         }
 
         /// <summary>The box's GZ curve, 0–90° in 5° steps, with its criteria and GMt, at <paramref name="kg"/>.</summary>
