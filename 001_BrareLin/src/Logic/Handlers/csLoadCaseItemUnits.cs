@@ -142,8 +142,8 @@ namespace BrareLin.Logic.Handlers
                 return 0;
             }
 
-            // Every mass the load case holds, on its rows.
-            foreach (var x in items)
+            // Every mass the load case holds, on its non-summary rows.
+            foreach (var x in real)
             {
                 // Unit mass, total and free-surface moment are all divided by the same factor, so
                 // they stay consistent with each other.
