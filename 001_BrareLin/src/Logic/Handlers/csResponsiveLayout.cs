@@ -45,7 +45,7 @@ namespace BrareLin.Logic.Handlers
             {
                 var c = items[i];
                 // A null entry keeps its slot, so the gap it leaves stays empty.
-                if (c == null) continue;
+                if (c == null) { x += itemW + gutter; continue; }
                 c.Left = x;
                 // The last cell absorbs the rounding, so the row always ends exactly at spanRight.
                 c.Width = (i == n - 1) ? (spanRight - x) : itemW;
