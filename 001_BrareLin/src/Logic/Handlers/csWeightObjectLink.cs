@@ -773,6 +773,7 @@ namespace BrareLin.Logic.Handlers
             double sumSize = 0;
             double sumX = 0, sumY = 0, sumZ = 0;
             double sumW = 0;
+            double sumXw = 0, sumYw = 0, sumZw = 0;
             bool weightKnown = false;
             int n = 0;
 
@@ -792,17 +793,19 @@ namespace BrareLin.Logic.Handlers
                 {
                     weightKnown = true;
                     sumW += oc.Weight;
+                    sumXw += oc.CentroidMm.X * oc.Weight;
+                    sumYw += oc.CentroidMm.Y * oc.Weight;
+                    sumZw += oc.CentroidMm.Z * oc.Weight;
                 }
 
-                // Weight-weighted, else volume-weighted; plain mean when neither is known
-                double weightFactor = oc.HasWeight && oc.Weight > 0 ? oc.Weight
-                                      : oc.VolumeMm3 > 0 ? oc.VolumeMm3 : 0;
-                if (weightFactor > 0)
+                // Volume-weighted, used when no object has a weight; plain mean when neither is known
+                double volumeFactor = oc.VolumeMm3 > 0 ? oc.VolumeMm3 : 0;
+                if (volumeFactor > 0)
                 {
-                    sumXvSize += oc.CentroidMm.X * weightFactor;
-                    sumYvSize += oc.CentroidMm.Y * weightFactor;
-                    sumZvSize += oc.CentroidMm.Z * weightFactor;
-                    sumSize += weightFactor;
+                    sumXvSize += oc.CentroidMm.X * volumeFactor;
+                    sumYvSize += oc.CentroidMm.Y * volumeFactor;
+                    sumZvSize += oc.CentroidMm.Z * volumeFactor;
+                    sumSize += volumeFactor;
                 }
             }
 
@@ -810,7 +813,9 @@ namespace BrareLin.Logic.Handlers
 
             // The plain mean of centroids is used only when no object had weight or volume, for
             // example open surfaces or block instances.
-            Point3d cg = sumSize > 0
+            Point3d cg = sumW > 0
+                ? new Point3d(sumXw / sumW, sumYw / sumW, sumZw / sumW)
+                : sumSize > 0
                 ? new Point3d(sumXvSize / sumSize, sumYvSize / sumSize, sumZvSize / sumSize)
                 : new Point3d(sumX / n, sumY / n, sumZ / n);
 

@@ -50,6 +50,12 @@ namespace BrareLin.Tests.Jobs.Weights
             Assert.Equal(4500, w.Weight, 6);
             Assert.Equal(2, w.Quantity);
             Assert.Equal("Frame\n4.5T", s.DotGeometry(frame).Text);
+
+            // The big cube linked without a density, on a record without one: the point is the
+            // centre of the weight that is known, not pulled by the big cube's volume.
+            csWeightObjectLink.LinkObjectToWeight(s.Doc, s.Doc.Objects.FindId(big), frame, s.YachtId);
+            Assert.True(csWeightObjectLink.RepositionDotToObject(s.Doc, null, frame, s.YachtId));
+            Assert.Equal(new Point3d(1000, 0, 0), s.DotGeometry(frame).Point);
         }
 
         [Fact]
