@@ -20,7 +20,7 @@ namespace BrareLin.Logic.Weight
     internal static class csWeightPointDot
     {
         /// <summary>Labels switch from Kg to metric tons at this magnitude (below = kilograms).</summary>
-        public const double KilogramLabelLimitKg = 50.0;
+        public const double KilogramLabelLimitKg = 1000.0;
 
         /// <summary>
         /// The weight-figure wording of a marker label. Uses the signed value — a deduction (negative
@@ -32,8 +32,8 @@ namespace BrareLin.Logic.Weight
             // with one decimal (35500 kg → 35.5T).
             if (Math.Abs(weightKg) < KilogramLabelLimitKg)
                 return weightKg.ToString("F1", CultureInfo.InvariantCulture) + "kg";
-            // The limit is 50, so values from 50 kg upward are shown in tonnes: 50 kg → "0.1T" and
-            // 35500 kg → "35.5T", while 49.96 kg → "50.0kg".
+            // The limit is 1000, so values from 1000 kg upward are shown in tonnes: 1000 kg → "1.0T" and
+            // 35500 kg → "35.5T", while 999.96 kg → "1000.0kg".
             return (weightKg / 1000.0).ToString("F1", CultureInfo.InvariantCulture) + "T";
         }
 

@@ -60,9 +60,9 @@ namespace BrareLin.Tests.Jobs.Eto
                 Assert.Equal(new object[] { "Hull", fixture.Db.HullCategoryId, fixture.Db.PlatingSubId, 120.0, 10.0, 5.0, 0.5, 1.2 },
                     new object[] { row.Category, row.CategoryID, row.SubCategoryID, row.Weight, row.Margin, row.LCG, row.TCG, row.VCG });
 
-                // Its dot shows the weight with the margin (132 kg reads as tonnes) at the CG in mm.
+                // Its dot shows the weight with the margin (132 kg, below a tonne, reads as kilograms) at the CG in mm.
                 var dot = (TextDot)job.Doc.Objects.Single(o => o.Attributes.GetUserString("WeightInfoID") == row.ID.ToString()).Geometry;
-                Assert.Equal("Anchor\n0.1T", dot.Text);
+                Assert.Equal("Anchor\n132.0kg", dot.Text);
                 Assert.True(dot.Point.DistanceTo(new Point3d(5000, 500, 1200)) < 1e-9);
             }
         }

@@ -60,7 +60,7 @@ namespace BrareLin.Tests.Jobs.Weights
             Assert.Contains("Quantity set to 2 pc, weight 400 kg (200 kg x 2).", said);
             Assert.Equal(2, s.Record(pump).Quantity);
             AssertCg(s, pump, 1.2, 0.5, 0.3);
-            Assert.Equal("Pump\n0.4T", s.DotGeometry(pump).Text);
+            Assert.Equal("Pump\n400.0kg", s.DotGeometry(pump).Text);
             Assert.Equal(new[] { b[0], b[1] }, s.Doc.Objects.Where(o => o.Attributes.GetUserString("NHS_LinkWeightInfoID") == pump.ToString()).Select(o => o.Id));
 
             // The tank takes the second block from the pump (asked) and the third one.

@@ -49,7 +49,7 @@ namespace BrareLin.Tests.Jobs.Weights
             s.Click("btnUpdatePoints");
             s.Click("btnShowPoints");
             s.Click("btnShowPoints");
-            Assert.Equal(new[] { "Mast\n0.3T", "Pump\n0.2T", "Tank\n0.6T" }, Labels(s));
+            Assert.Equal(new[] { "Mast\n300.0kg", "Pump\n200.0kg", "Tank\n550.0kg" }, Labels(s));
             Assert.Equal(new Point3d(3000, 0, 1000), s.DotGeometry(tank).Point);
 
             // A category picked in the filter: the points go, and Show draws that category only.
@@ -58,7 +58,7 @@ namespace BrareLin.Tests.Jobs.Weights
             filter.SelectedItem = "Deck";
             Assert.Empty(Labels(s));
             s.Click("btnShowPoints");
-            Assert.Equal(new[] { "Mast\n0.3T" }, Labels(s));
+            Assert.Equal(new[] { "Mast\n300.0kg" }, Labels(s));
             filter.SelectedIndex = 0;
 
             // Category mode: one point per category, at its weight-weighted centre.
@@ -74,7 +74,7 @@ namespace BrareLin.Tests.Jobs.Weights
             s.Db.Exec("UPDATE dbo.\"WeightInfo\" SET \"Weight\" = 900 WHERE \"ID\" = " + tank);
             s.Db.Exec("DELETE FROM dbo.\"WeightInfo\" WHERE \"ID\" = " + pump);
             s.Click("btnUpdatePoints");
-            Assert.Equal(new[] { "Mast\n0.3T", "Tank\n1.0T" }, Labels(s));
+            Assert.Equal(new[] { "Mast\n300.0kg", "Tank\n990.0kg" }, Labels(s));
 
             s.Click("btnHidePoints");
             Assert.Empty(Labels(s));
@@ -253,13 +253,13 @@ namespace BrareLin.Tests.Jobs.Weights
                 RhinoApp.RaiseIdle();
                 WeightScene.Focus(window);
                 RhinoApp.RaiseIdle();
-                Assert.Equal("Tank\n0.5T", s.DotGeometry(tank).Text);
+                Assert.Equal("Tank\n500.0kg", s.DotGeometry(tank).Text);
 
                 // Changed in the weight program meanwhile; Idle while Rhino stays in front does nothing.
                 s.Db.Exec("UPDATE dbo.\"WeightInfo\" SET \"Weight\" = 900, \"Item\" = 'Big tank' WHERE \"ID\" = " + tank);
                 s.Db.Exec("UPDATE dbo.\"WeightMaterial\" SET \"UnitWeight\" = 20 WHERE \"ID\" = " + paint);
                 RhinoApp.RaiseIdle();
-                Assert.Equal("Tank\n0.5T", s.DotGeometry(tank).Text);
+                Assert.Equal("Tank\n500.0kg", s.DotGeometry(tank).Text);
 
                 // Back after more than 2 s away: the point and the weight layer follow.
                 WeightScene.Focus(IntPtr.Zero);
@@ -267,7 +267,7 @@ namespace BrareLin.Tests.Jobs.Weights
                 Thread.Sleep(2100);
                 WeightScene.Focus(window);
                 RhinoApp.RaiseIdle();
-                Assert.Equal("Big tank\n0.9T", s.DotGeometry(tank).Text);
+                Assert.Equal("Big tank\n900.0kg", s.DotGeometry(tank).Text);
                 Assert.Equal("20", s.Doc.Objects.FindId(deck).Attributes.GetUserString(WeightData.KeyUnitWeight));
             }
             finally
