@@ -19,12 +19,12 @@ namespace BrareLin.View.Commands
         public static class TankSoundingCalculator
         {
             /// <summary>
-            /// The XY extent is padded only by tol. The Z range runs from world zero to the
-            /// absolute height h.
+            /// The XY extent is padded only by tol. The Z range runs from just below the bbox
+            /// bottom to the absolute height h.
             /// </summary>
             private static Brep MakeCutterBoxFromWorldZero(BoundingBox bbox, double h, double tol)
             {
-                double z0 = 0.0;
+                double z0 = bbox.Min.Z - tol;
                 double z1 = h;
 
                 var p0 = new Point3d(bbox.Min.X - tol, bbox.Min.Y - tol, z0);
@@ -41,7 +41,7 @@ namespace BrareLin.View.Commands
             /// </summary>
             private static Mesh MakeCutterMeshFromWorldZero(BoundingBox bbox, double h, double tol, RhinoDoc doc)
             {
-                double z0 = 0.0;
+                double z0 = bbox.Min.Z - tol;
                 double z1 = h;
 
                 var p0 = new Point3d(bbox.Min.X - tol, bbox.Min.Y - tol, z0);
@@ -133,7 +133,7 @@ namespace BrareLin.View.Commands
                     for (int i = 1; i <= rows; i++)
                     {
                         double localH = i * step;
-                        // h is an absolute Z, and the cutter box runs from world Z = 0 up to h.
+                        // h is an absolute Z, and the cutter box runs from below the bbox bottom up to h.
                         double h = minZ + localH;
 
                         var cutter = MakeCutterBoxFromWorldZero(bbox, h, tol);

@@ -178,25 +178,31 @@ namespace BrareLin.Tests.Jobs.Tanks
         [Fact]
         public void BoxTankSoundingVolumesLevelByLevel()
         {
-            // 2 m × 1.5 m, from 100 to 330 mm: 0.15 m³ for each 50 mm, whole steps only, then FULL.
+            // 2 m × 1.5 m and 230 mm high, from 100 mm up and again wholly below world zero: 0.15 m³
+            // for each 50 mm, whole steps only, then FULL.
             RhinoDoc doc = RhinoDoc.ActiveDoc;
-            Brep box = new BoundingBox(new Point3d(1000, -1000, 100), new Point3d(3000, 500, 330)).ToBrep();
-            Assert.Equal(Result.Success, TankSoundingCalculator.CalculateTankSoundingTablesFromBreps(doc, new List<(string, Brep)> { ("T", box) }, 50, out var fromBreps));
-            var mesh = new Mesh();
-            foreach (Mesh face in Mesh.CreateFromBrep(box, MeshingParameters.FastRenderMesh))
+            Brep box = null;
+            foreach (double bottom in new[] { 100.0, -1100.0 })
             {
-                mesh.Append(face);
-            }
-            Assert.Equal(Result.Success, TankSoundingCalculator.CalculateTankSoundingTablesFromMeshes(doc, new List<(string, Mesh)> { ("T", mesh) }, 50, out var fromMeshes));
+                box = new BoundingBox(new Point3d(1000, -1000, bottom), new Point3d(3000, 500, bottom + 230)).ToBrep();
+                Assert.Equal(Result.Success, TankSoundingCalculator.CalculateTankSoundingTablesFromBreps(doc, new List<(string, Brep)> { ("T", box) }, 50, out var fromBreps));
+                var mesh = new Mesh();
+                foreach (Mesh face in Mesh.CreateFromBrep(box, MeshingParameters.FastRenderMesh))
+                {
+                    mesh.Append(face);
+                }
+                Assert.Equal(Result.Success, TankSoundingCalculator.CalculateTankSoundingTablesFromMeshes(doc, new List<(string, Mesh)> { ("T", mesh) }, 50, out var fromMeshes));
 
-            foreach (TankResult tank in new[] { fromBreps.Single(), fromMeshes.Single() })
-            {
-                Assert.Equal(230, tank.TotalHeight, 9);
-                Assert.Equal(new[] { 50.0, 100, 150, 200, 230 }, tank.Rows.Select(r => r.LocalH));
-                Assert.Equal(new[] { false, false, false, false, true }, tank.Rows.Select(r => r.IsFull));
-                Assert.Equal(new[] { 0.15, 0.30, 0.45, 0.60, 0.69 }, tank.Rows.Select(r => Math.Round(r.VolumeDoc * tank.VolFactor, 9)));
-                Assert.Equal(new[] { 0.125, 0.15, 0.175, 0.2, 0.215 }, tank.Rows.Select(r => Math.Round(r.CentroidDoc.Value.Z * tank.LenFactor, 9)));
-                Assert.All(tank.Rows, r => Assert.True(new Point3d(2000, -250, r.CentroidDoc.Value.Z).DistanceTo(r.CentroidDoc.Value) < 1e-6));
+                foreach (TankResult tank in new[] { fromBreps.Single(), fromMeshes.Single() })
+                {
+                    Assert.Equal(230, tank.TotalHeight, 9);
+                    Assert.Equal(new[] { 50.0, 100, 150, 200, 230 }, tank.Rows.Select(r => r.LocalH));
+                    Assert.Equal(new[] { false, false, false, false, true }, tank.Rows.Select(r => r.IsFull));
+                    Assert.Equal(new[] { 0.15, 0.30, 0.45, 0.60, 0.69 }, tank.Rows.Select(r => Math.Round(r.VolumeDoc * tank.VolFactor, 9)));
+                    Assert.Equal(new[] { 25.0, 50, 75, 100, 115 }.Select(z => Math.Round((bottom + z) / 1000, 9)),
+                        tank.Rows.Select(r => Math.Round(r.CentroidDoc.Value.Z * tank.LenFactor, 9)));
+                    Assert.All(tank.Rows, r => Assert.True(new Point3d(2000, -250, r.CentroidDoc.Value.Z).DistanceTo(r.CentroidDoc.Value) < 1e-6));
+                }
             }
 
             // A step no larger than the model tolerance is refused.
