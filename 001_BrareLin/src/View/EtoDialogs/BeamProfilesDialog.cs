@@ -227,7 +227,7 @@ namespace BrareLin.View.EtoDialogs
         // Doplní odloženú obnovu (MouseUp/LostFocus).
         private void FlushPendingRepaint()
         {
-            if (_repaintPending) SafeInvalidate();
+            if (_repaintPending) RefreshGrid();
         }
 
         private void ShowMaterialMenu(BeamProfile p)
