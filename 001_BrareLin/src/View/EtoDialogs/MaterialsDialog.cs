@@ -47,6 +47,9 @@ namespace BrareLin.View.EtoDialogs
         /// <summary>The library was uploaded wholesale (Restore defaults), so the next Save must replace the stored list rather than upsert into it.</summary>
         private bool _libraryReplaced;
 
+        /// <summary>True when the last intermediate save could not be stored.</summary>
+        private bool _intermediateSaveFailed;
+
         /// <summary>Materials ticked "In project" for the current project.</summary>
         private readonly HashSet<MaterialDef> _inProject = new HashSet<MaterialDef>();
 
@@ -189,6 +192,8 @@ namespace BrareLin.View.EtoDialogs
             {
                 // The editors share one library: persist intermediate edits first, then reload ours afterwards.
                 SaveIntermediate();
+                if (_intermediateSaveFailed)
+                    return;
                 new BeamProfilesDialog(() =>
                 {
                     // This reload runs while the beam editor is still open; the one after
@@ -207,6 +212,8 @@ namespace BrareLin.View.EtoDialogs
             createPlateButton.Click += (s, e) =>
             {
                 SaveIntermediate();
+                if (_intermediateSaveFailed)
+                    return;
                 new CreatePlateDialog().ShowModal(this);
                 _items = MaterialStore.Load();
                 LoadProjectSelection();
@@ -320,6 +327,9 @@ namespace BrareLin.View.EtoDialogs
 
                 // This also runs on failure so the user sees the error message.
                 ReapplyToDocument(saved);
+                // On failure the dialog stays open so the edits can be saved again.
+                if (saved.Failed)
+                    return;
 
                 // Store the chosen display setting and apply it when it is on now or was on before.
                 bool want = colorCheck.Checked == true;
@@ -658,6 +668,13 @@ namespace BrareLin.View.EtoDialogs
         private void SaveIntermediate()
         {
             var saved = MaterialStore.Save(_items, _libraryReplaced);
+            // A failed write is shown to the user and the in-memory edits are kept for the caller.
+            _intermediateSaveFailed = saved.Failed;
+            if (saved.Failed)
+            {
+                ReapplyToDocument(saved);
+                return;
+            }
             // After this save the store already holds the replaced list, so later saves go back to
             // upserting.
             _libraryReplaced = false;
@@ -883,6 +900,8 @@ namespace BrareLin.View.EtoDialogs
             // Unsaved preset edits are written first, because the profile sync writes the shared
             // store and the reload below would otherwise lose them.
             SaveIntermediate(); // keep the still-unsaved preset edits, then let the shared store do the one write
+            if (_intermediateSaveFailed)
+                return false;
             profile.Material = material;
             BeamProfileStore.Save(profiles);
             BeamProfileStore.SyncPresets(profiles);
