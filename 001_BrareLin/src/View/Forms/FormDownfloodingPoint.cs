@@ -122,11 +122,16 @@ namespace BrareLin.View.Forms
                 return;
             }
 
-            // Area and recess are not validated: if TryToNumber fails, the out value is whatever
-            // it assigns on failure, then clamped at zero below, so bad text silently becomes a
-            // value rather than an error.
-            _tbArea.Text.TryToNumber(out double area);
-            _tbRecess.Text.TryToNumber(out double recess);
+            // Area and recess must be numeric; a blank field is left as "not used" and clamped at
+            // zero below.
+            if ((!_tbArea.Text.TryToNumber(out double area) && !string.IsNullOrWhiteSpace(_tbArea.Text)) ||
+                (!_tbRecess.Text.TryToNumber(out double recess) && !string.IsNullOrWhiteSpace(_tbRecess.Text)))
+            {
+                MessageBox.Show(this, "Please enter a valid numeric area (cm²) and recess volume (m³).",
+                    "Downflooding Point", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                DialogResult = DialogResult.None;
+                return;
+            }
 
             // A blank or whitespace-only name falls back to "DF"; otherwise surrounding spaces are
             // trimmed.

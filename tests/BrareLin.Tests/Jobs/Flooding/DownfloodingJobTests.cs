@@ -88,6 +88,9 @@ namespace BrareLin.Tests.Jobs.Flooding
             // A coordinate that is not a number is refused in the dialog and nothing is added.
             List<string> seen = BoxProject.Click(tab, "btnAddCoord", Fill(null, "abc"));
             Assert.Equal("Downflooding Point: Please enter valid numeric coordinates (metres).", seen[1]);
+            // So is a mistyped opening area, rather than being taken as 0 (not used).
+            seen = BoxProject.Click(tab, "btnAddCoord", Fill(null, "10", "-1.5", "2.4", "4O"));
+            Assert.Equal("Downflooding Point: Please enter a valid numeric area (cm²) and recess volume (m³).", seen[1]);
             Assert.Empty(Rows(tab));
 
             BoxProject.Click(tab, "btnAddCoord", Fill(null, "10", "-1.5", "2.4", "40"));
