@@ -170,8 +170,8 @@ namespace BrareLin.View.UserControls
                         // This brackets the draft at ±20 % of the best draft so far. If zInit is
                         // near zero the bracket collapses, so a fixed ±100 mm-in-metres window is
                         // used in its place.
-                        zMin = zInit * 0.8;
-                        zMax = zInit * 1.2;
+                        zMin = Math.Min(zInit * 0.8, zInit * 1.2);
+                        zMax = Math.Max(zInit * 0.8, zInit * 1.2);
                         if (Math.Abs(zMax - zMin) < doc.ModelAbsoluteTolerance)
                         {
                             zMin = zInit - 100.0 * unitScale;
@@ -314,9 +314,10 @@ namespace BrareLin.View.UserControls
                             double wlIyyM4 = wlIyy * 1e-12;
                             double initialTrim = HydrostaticSolver.CalculateInitialTrimAngle(LCG, displacementTons, density, iterLcbX / sc, wlIyyM4);
                             // 2.3283064365386963E-10 is used throughout as a near-zero guard.
-                            // Below it, the initial trim counts as zero and the ±10° window is
-                            // kept.
-                            if (Math.Abs(initialTrim) > 2.3283064365386963E-10)
+                            // Below it, or when this pass's trim lies outside ±1° of it, the
+                            // ±10° window is kept, so the bound update below keeps the bracket.
+                            if (Math.Abs(initialTrim) > 2.3283064365386963E-10
+                                && Math.Abs(trimAngle - initialTrim) < RhinoMath.ToRadians(1.0))
                             {
                                 tMin = initialTrim - RhinoMath.ToRadians(1.0);
                                 tMax = initialTrim + RhinoMath.ToRadians(1.0);
