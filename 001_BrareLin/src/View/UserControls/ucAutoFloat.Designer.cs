@@ -118,8 +118,6 @@ namespace BrareLin.View.UserControls
                 double bestFinalVolumeDiff =
                     double.MaxValue;
 
-                bool volumeConvergedFlag = false;
-
                 int effectiveTrimIterations = uprightFlag
                     ? 1
                     : NhsCalculationSettings.TrimIterations;
@@ -161,8 +159,8 @@ namespace BrareLin.View.UserControls
                     }
                     else
                     {
-                        lowerLimit = z * 0.8;
-                        upperLimit = z * 1.2;
+                        lowerLimit = Math.Min(z * 0.8, z * 1.2);
+                        upperLimit = Math.Max(z * 0.8, z * 1.2);
 
                         if (Math.Abs(
                                 upperLimit - lowerLimit) <
@@ -295,7 +293,6 @@ namespace BrareLin.View.UserControls
                         // Secant iteration: optimize draft (heave) until volume matches target
                         if (relativeVolumeError <= meshVolumeTolerance)
                         {
-                            volumeConvergedFlag = true;
                             break;
                         }
 
@@ -401,9 +398,13 @@ namespace BrareLin.View.UserControls
                                             tempBestXCB / 1000.0,
                                             Ib_m4);
 
+                                // Narrowed only when this pass's trim lies inside the new
+                                // window, so the bound update below keeps the bracket.
                                 if (Math.Abs(
                                         IbInitialTrim) >
-                                    2.3283064365386963e-10)
+                                    2.3283064365386963e-10 &&
+                                    Math.Abs(trimAngle - IbInitialTrim) <
+                                    RhinoMath.ToRadians(1.0))
                                 {
                                     double trimPerturbation =
                                         2.0 *
@@ -438,9 +439,6 @@ namespace BrareLin.View.UserControls
                         trimCurrentDraft = trimAngle;
                         trimCurrentError =
                             tempBestXCB - LCG * 1000.0;
-
-                        if (volumeConvergedFlag)
-                            break;
                     }
                 }
 
