@@ -564,7 +564,8 @@ namespace BrareLin.View.UserControls
                     if (last != -1 && yachts != null && yachts.Any(y => y.Id == last)) yachtId = last;
                     csAppConfig.yachtId = yachtId;
                 }
-                else yachtId = csAppConfig.yachtId;
+                else if (yachts != null && yachts.Any(y => y.Id == csAppConfig.yachtId)) yachtId = csAppConfig.yachtId;
+                else csAppConfig.yachtId = yachtId;
                 // Load cases are read for the stored yacht id, which always equals yachtId at this
                 // point.
                 List<TorriTra.LoadCase> conditions = TorriTra.DataAccessLayer.repoYacht.getLoadCasesByYachtId(csAppConfig.yachtId);
