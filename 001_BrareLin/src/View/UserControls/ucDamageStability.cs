@@ -858,9 +858,9 @@ namespace BrareLin.View.UserControls
         {
             if (!RequireProject()) return false;
 
-            // Only inches is rejected here. Lengths are taken to be in millimetres, as SuggestLpp
-            // assumes.
-            if (RhinoDoc.ActiveDoc != null && RhinoDoc.ActiveDoc.ModelUnitSystem == Rhino.UnitSystem.Inches)
+            // Any unit other than millimetres is rejected here. Lengths are taken to be in
+            // millimetres, as SuggestLpp assumes.
+            if (RhinoDoc.ActiveDoc != null && RhinoDoc.ActiveDoc.ModelUnitSystem != Rhino.UnitSystem.Millimeters)
             { csLogger.msgBox("Please change the model unit system to millimetres for calculations."); return false; }
 
             if (csAppConfig.HullId == Guid.Empty) { csLogger.msgBox("Please select a hull on the Hydrostatics tab first."); return false; }

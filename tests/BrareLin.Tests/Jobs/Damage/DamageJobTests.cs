@@ -12,6 +12,7 @@ using BrareLin.Tests.Jobs.Flooding;
 using BrareLin.View.UserControls;
 using OxyPlot.Series;
 using OxyPlot.WindowsForms;
+using Rhino;
 using Rhino.Geometry;
 using TorriTra;
 using TorriTra.DataAccessLayer;
@@ -146,6 +147,11 @@ namespace BrareLin.Tests.Jobs.Damage
             PanelTests.Field<TextBox>(tab, "tbLpp").Text = "";
             tab.RefreshProjectContext();
             Assert.Equal("20.000", PanelTests.Field<TextBox>(tab, "tbLpp").Text);
+
+            // The runner works in millimetres: a model in metres is refused before it runs.
+            RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Meters;
+            Assert.Equal(new[] { "BrareLin: Please change the model unit system to millimetres for calculations." }, Calculate(tab, 1));
+            RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Millimeters;
 
             // The run opens its GZ window; the row shows the lost-buoyancy draft and GMt
             // (KB + BM − KG with the engine room's waterplane lost).
