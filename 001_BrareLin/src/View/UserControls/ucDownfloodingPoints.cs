@@ -564,7 +564,7 @@ namespace BrareLin.View.UserControls
         {
             if (!RequireProject()) return;
 
-            if (RhinoDoc.ActiveDoc != null && RhinoDoc.ActiveDoc.ModelUnitSystem == UnitSystem.Inches)
+            if (RhinoDoc.ActiveDoc != null && RhinoDoc.ActiveDoc.ModelUnitSystem != UnitSystem.Millimeters)
             {
                 csLogger.msgBox("Please change the model unit system to millimetres for calculations.");
                 return;

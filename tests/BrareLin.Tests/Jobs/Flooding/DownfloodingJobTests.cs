@@ -206,6 +206,10 @@ namespace BrareLin.Tests.Jobs.Flooding
 
             cases.SelectedIndex = 1;
             PanelTests.Field<TextBox>(tab, "tbMaxHeel").Text = "40";
+            // The points are placed in millimetres: a model in metres is refused.
+            RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Meters;
+            Assert.Equal(new[] { "BrareLin: Please change the model unit system to millimetres for calculations." }, BoxProject.Click(tab, "btnCompute"));
+            RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Millimeters;
             string summary = Assert.Single(BoxProject.Click(tab, "btnCompute"));
             Assert.Contains("Computed downflooding angles for 3 point(s).\n2 immerse within 40°.", summary);
             Assert.Contains("draft 2.000 m, trim 0.00° upright", summary);
