@@ -572,12 +572,15 @@ namespace TorriTra.DataAccessLayer
                 // allocation will ever drain.
                 db.Database.ExecuteSqlCommand(
                     @"UPDATE WeightInfo
-                   SET CategoryID = {0}, SubCategoryID = {1}, Quantity = {2}, UnitWeight = {3}
-                 WHERE ID = {4}",
+                   SET CategoryID = {0}, SubCategoryID = {1}, Quantity = {2}, UnitWeight = {3},
+                       WeightMaterialID = {4}, WeightBaseMaterialID = {5}, MaterialMeasure = NULL
+                 WHERE ID = {6}",
                     categoryId,
                     (object)subCategoryId ?? DBNull.Value,
                     qty,
                     unitKg,
+                    !hasBase ? (object)linkedId.Value : DBNull.Value,
+                    hasBase ? (object)linkedId.Value : DBNull.Value,
                     weightInfoId);
                 return;
             }

@@ -91,9 +91,10 @@ namespace BrareLin.Tests.Db
             Assert.Equal(3, p.Quantity);
             Assert.Equal(4, p.WeightMaterialID);
             var frame = Row(yachtId, first.IdsByItem["frame"]);
-            // A link without a measure writes no material columns.
+            // A link without a measure keeps its id and writes no measure.
             Assert.Equal(40, frame.UnitWeight);
             Assert.Null(frame.MaterialMeasure);
+            Assert.Equal(new int?[] { null, 9 }, new[] { frame.WeightMaterialID, frame.WeightBaseMaterialID });
 
             var byName = repoWeightInfo.FindExistingByItemNames(yachtId, new[] { " DECK PLATE", "Frame", "none" });
             Assert.Equal(2, byName.Count);
