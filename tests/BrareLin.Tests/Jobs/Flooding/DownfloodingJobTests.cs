@@ -88,6 +88,9 @@ namespace BrareLin.Tests.Jobs.Flooding
             // A coordinate that is not a number is refused in the dialog and nothing is added.
             List<string> seen = BoxProject.Click(tab, "btnAddCoord", Fill(null, "abc"));
             Assert.Equal("Downflooding Point: Please enter valid numeric coordinates (metres).", seen[1]);
+            // So is a mistyped opening area, rather than being taken as 0 (not used).
+            seen = BoxProject.Click(tab, "btnAddCoord", Fill(null, "10", "-1.5", "2.4", "4O"));
+            Assert.Equal("Downflooding Point: Please enter a valid numeric area (cm²) and recess volume (m³).", seen[1]);
             Assert.Empty(Rows(tab));
 
             BoxProject.Click(tab, "btnAddCoord", Fill(null, "10", "-1.5", "2.4", "40"));
@@ -203,6 +206,10 @@ namespace BrareLin.Tests.Jobs.Flooding
 
             cases.SelectedIndex = 1;
             PanelTests.Field<TextBox>(tab, "tbMaxHeel").Text = "40";
+            // The points are placed in millimetres: a model in metres is refused.
+            RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Meters;
+            Assert.Equal(new[] { "BrareLin: Please change the model unit system to millimetres for calculations." }, BoxProject.Click(tab, "btnCompute"));
+            RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Millimeters;
             string summary = Assert.Single(BoxProject.Click(tab, "btnCompute"));
             Assert.Contains("Computed downflooding angles for 3 point(s).\n2 immerse within 40°.", summary);
             Assert.Contains("draft 2.000 m, trim 0.00° upright", summary);
