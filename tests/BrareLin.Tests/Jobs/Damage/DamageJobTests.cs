@@ -21,7 +21,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Damage
 {
     /// <summary>
-    /// The Damage Stability tab on a box-hull database project (jobs J71–J76): an engine room
+    /// The Damage Stability tab on a box-hull database project: an engine room
     /// across the whole breadth amidships and a wing fuel tank on the +Y side, each flooded by its
     /// own damage case. Then a case's verdict against the criteria thresholds, and the out-of-date
     /// mark after a room's limits move.
@@ -100,7 +100,7 @@ namespace BrareLin.Tests.Jobs.Damage
         }
 
         [Fact]
-        public void J71_TheMatrixDefinesAndSavesTheCases()
+        public void TheMatrixDefinesAndSavesTheCases()
         {
             var tab = Open("DS matrix");
             var grid = PanelTests.Field<DataGridView>(tab, "gridMatrix");
@@ -134,7 +134,7 @@ namespace BrareLin.Tests.Jobs.Damage
         }
 
         [Fact]
-        public void J72_CalculateOneCondition()
+        public void CalculateOneCondition()
         {
             var tab = Open("DS one", Tuple.Create("Engine", new int[0]));
             Assert.Equal(new[] { "BrareLin: Damage case 'Engine' has no rooms ticked, so it is identical to the intact condition. Tick the rooms that flood in the matrix above." },
@@ -167,7 +167,7 @@ namespace BrareLin.Tests.Jobs.Damage
         }
 
         [Fact]
-        public void J73_CalculateAllConditions()
+        public void CalculateAllConditions()
         {
             var tab = OpenWithCases("DS all");
             Assert.Equal(new[] { "BrareLin: This will solve 6 condition(s) (2 load case(s) × 2 damage case(s) + intact).\n\nPress Esc during the run to cancel. Continue?" },
@@ -186,10 +186,11 @@ namespace BrareLin.Tests.Jobs.Damage
         }
 
         [Fact]
-        public void J74_ShowTheFloodedRooms()
+        public void ShowTheFloodedRooms()
         {
             var tab = OpenWithCases("DS rooms");
             var choice = PanelTests.Field<ComboBox>(tab, "cboDamageCase");
+            choice.SelectedIndex = 0;
             Assert.Equal(new[] { "BrareLin: The intact condition floods nothing — there is nothing to show." }, BoxProject.Click(tab, "btnShowRooms"));
 
             var overlay = typeof(csCompartmentConduitHandler).GetField("_all", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
@@ -204,7 +205,7 @@ namespace BrareLin.Tests.Jobs.Damage
         }
 
         [Fact]
-        public void J75_DetailsOpenTheGZWindow()
+        public void DetailsOpenTheGZWindow()
         {
             var tab = OpenWithCases("DS details");
             Calculate(tab, 2);
@@ -233,7 +234,7 @@ namespace BrareLin.Tests.Jobs.Damage
         }
 
         [Fact]
-        public void J76_TheBookletPdf()
+        public void TheBookletPdf()
         {
             var tab = OpenWithCases("DS booklet");
             Assert.Equal(new[] { "BrareLin: Calculate at least one condition first." }, BoxProject.Click(tab, "btnBooklet"));

@@ -17,7 +17,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Eto
 {
     /// <summary>
-    /// The material library jobs (J93–J96) and the beam preview (J97), each started from its
+    /// The material library jobs and the beam preview, each started from its
     /// Weight Points button with its Eto dialogs played through the headless platform's hooks.
     /// The company library lives in the test database, shared by the tests, so each test uses
     /// names of its own.
@@ -49,7 +49,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J93MaterialsDialogSavesThePresetsTheProjectChoiceAndTheDisplayColour()
+        public void MaterialsDialogSavesThePresetsTheProjectChoiceAndTheDisplayColour()
         {
             using (var job = new EtoJob())
             {
@@ -100,7 +100,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J94BaseMaterialsDialogEditsTheDensities()
+        public void BaseMaterialsDialogEditsTheDensities()
         {
             using (var job = new EtoJob())
             {
@@ -139,7 +139,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J95BeamProfilesDialogKeepsTheProfilesAndTheirKgPerMetrePresets()
+        public void BeamProfilesDialogKeepsTheProfilesAndTheirKgPerMetrePresets()
         {
             using (var job = new EtoJob())
             {
@@ -171,7 +171,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J96CreatePlateSavesThePresetAndAssignsItToTheSelectedSurfaces()
+        public void CreatePlateSavesThePresetAndAssignsItToTheSelectedSurfaces()
         {
             using (var job = new EtoJob())
             {
@@ -204,7 +204,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J97BeamsPreviewBakeAndClear()
+        public void BeamsPreviewBakeAndClear()
         {
             using (var job = new EtoJob())
             {

@@ -15,7 +15,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Eto
 {
     /// <summary>
-    /// The weight item and geometry weight jobs of the Weight Points tab (J80, J85–J92), each
+    /// The weight item and geometry weight jobs of the Weight Points tab, each
     /// started from its panel button, with its prompts typed ahead and its Eto dialogs played
     /// through the headless platform's hooks.
     /// </summary>
@@ -30,7 +30,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J80CreateWeightItemStoresTheRecordAndDrawsItsDot()
+        public void CreateWeightItemStoresTheRecordAndDrawsItsDot()
         {
             using (var job = new EtoJob())
             {
@@ -68,7 +68,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J85DefineWeightStoresTheLayersOnTheSelection()
+        public void DefineWeightStoresTheLayersOnTheSelection()
         {
             using (var job = new EtoJob())
             {
@@ -116,7 +116,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J86MatchWeightCopiesTheLayersTheTargetsCanCarry()
+        public void MatchWeightCopiesTheLayersTheTargetsCanCarry()
         {
             using (var job = new EtoJob())
             {
@@ -142,7 +142,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J87ClearWeightRemovesTheDefinitionAndOffersToDeleteTheOrphanedRecord()
+        public void ClearWeightRemovesTheDefinitionAndOffersToDeleteTheOrphanedRecord()
         {
             using (var job = new EtoJob())
             {
@@ -173,7 +173,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J88SelectUnassignedPicksGeometryWithoutAWeight()
+        public void SelectUnassignedPicksGeometryWithoutAWeight()
         {
             using (var job = new EtoJob())
             {
@@ -197,7 +197,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J89WeightReportListsTheGroupsAndPlacesTheCgMarker()
+        public void WeightReportListsTheGroupsAndPlacesTheCgMarker()
         {
             using (var job = new EtoJob())
             {
@@ -238,7 +238,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J90PushSendsTheTickedRowsToTheProjectAndLinksTheirObjects()
+        public void PushSendsTheTickedRowsToTheProjectAndLinksTheirObjects()
         {
             using (var job = new EtoJob())
             {
@@ -283,7 +283,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J91ExportCsvWritesTheGroupsTheObjectsAndTheTotal()
+        public void ExportCsvWritesTheGroupsTheObjectsAndTheTotal()
         {
             using (var job = new EtoJob())
             {
@@ -321,7 +321,7 @@ namespace BrareLin.Tests.Jobs.Eto
         }
 
         [Fact]
-        public void J92GeometryPointsShowOneDotPerWeightAndHideRemovesThem()
+        public void GeometryPointsShowOneDotPerWeightAndHideRemovesThem()
         {
             using (var job = new EtoJob())
             {

@@ -17,7 +17,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Fairing
 {
     /// <summary>
-    /// Hull fairing (J25–J33) behind the licence check: the nhsHullFairing commands run through
+    /// Hull fairing behind the licence check: the nhsHullFairing commands run through
     /// macros on two cubic hull side panels, and the overlay buffers, the document and the
     /// command line show what they did. Then the rules they rest on.
     /// </summary>

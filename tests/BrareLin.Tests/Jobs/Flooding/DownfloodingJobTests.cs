@@ -17,7 +17,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Flooding
 {
     /// <summary>
-    /// The Downflooding Points tab on a box-hull database project (jobs J62–J67), and the
+    /// The Downflooding Points tab on a box-hull database project, and the
     /// downflooding angle of an opening against its closed form.
     /// </summary>
     [Collection("Plug-in")]
@@ -81,7 +81,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J62_AddPointsByCoordinatesFromObjectsAndByPicking()
+        public void AddPointsByCoordinatesFromObjectsAndByPicking()
         {
             var tab = Open("DF add", out BoxProject p);
 
@@ -111,7 +111,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J63_DoubleClickEditsPositionAndOpeningData()
+        public void DoubleClickEditsPositionAndOpeningData()
         {
             var tab = Open("DF edit", out BoxProject p, new Point3d(5, 0, 2.5), new Point3d(10, 1, 2.8));
             var list = PanelTests.Field<ListView>(tab, "lvPoints");
@@ -138,7 +138,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J64_ShowUpdateAndHideTheDots()
+        public void ShowUpdateAndHideTheDots()
         {
             var tab = Open("DF show", out BoxProject p, new Point3d(5, 0, 2.5), new Point3d(10, 1, 2.8));
             repoDownfloodingPoint.UpdateAngle(1, p.YachtId, 38.25, "Port");
@@ -158,7 +158,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J65_SyncWritesMovedDotsBack()
+        public void SyncWritesMovedDotsBack()
         {
             var tab = Open("DF sync", out BoxProject p, new Point3d(5, 0, 2.5), new Point3d(10, 1, 2.8));
             BoxProject.Click(tab, "btnShow");
@@ -172,7 +172,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J66_DeleteSelectedAndAll()
+        public void DeleteSelectedAndAll()
         {
             var tab = Open("DF delete", out BoxProject p, new Point3d(5, 0, 2.5), new Point3d(10, 1, 2.8), new Point3d(15, 0, 3));
             BoxProject.Click(tab, "btnShow");
@@ -194,7 +194,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J67_ComputeAnglesAtTheChosenLoadCase()
+        public void ComputeAnglesAtTheChosenLoadCase()
         {
             var tab = Open("DF compute", out BoxProject p, new Point3d(10, -1.5, 2.4), new Point3d(10, 3, 3), new Point3d(5, 0, 3.5));
             var cases = PanelTests.Field<ComboBox>(tab, "cboLoadCase");

@@ -12,7 +12,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Flooding
 {
     /// <summary>
-    /// The Margin Line tab on a box-hull database project (jobs J68–J70), and the freeboard of the
+    /// The Margin Line tab on a box-hull database project, and the freeboard of the
     /// margin line at equilibrium.
     /// </summary>
     [Collection("Plug-in")]
@@ -55,7 +55,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J68_DefineTagsThePickedCurves()
+        public void DefineTagsThePickedCurves()
         {
             var p = BoxProject.Create(fixture, "ML define");
             var tab = p.Show<ucMarginLine>();
@@ -81,7 +81,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J69_ShowSelectsTheLine()
+        public void ShowSelectsTheLine()
         {
             var p = BoxProject.Create(fixture, "ML show");
             var tab = p.Show<ucMarginLine>();
@@ -95,7 +95,7 @@ namespace BrareLin.Tests.Jobs.Flooding
         }
 
         [Fact]
-        public void J70_ClearUntagsAndKeepsTheCurves()
+        public void ClearUntagsAndKeepsTheCurves()
         {
             var p = BoxProject.Create(fixture, "ML clear");
             var tab = p.Show<ucMarginLine>();

@@ -17,8 +17,8 @@ namespace BrareLin.Tests.Jobs.Hydro
 {
     /// <summary>
     /// The GZ results window opened by the Hydrostatics tab's GZ Curve button for the box at
-    /// 1 m draft, KG 1 m, heeled 0–90° in 5° steps: the window and its copy (J100), the .xls
-    /// export (J101) and the PDF booklet (J102), each read back.
+    /// 1 m draft, KG 1 m, heeled 0–90° in 5° steps: the window and its copy, the .xls
+    /// export and the PDF booklet, each read back.
     /// </summary>
     [Collection("Plug-in")]
     public class GzWindowJobTests
@@ -55,7 +55,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J100_WindowShowsCurveAndCriteria_CopyPutsThemOnTheClipboard()
+        public void WindowShowsCurveAndCriteria_CopyPutsThemOnTheClipboard()
         {
             int points = 0;
             var rows = new List<string>();
@@ -77,7 +77,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J101_ExcelExportWritesTheCurveAndTheCriteria()
+        public void ExcelExportWritesTheCurveAndTheCriteria()
         {
             string path = Path.Combine(TempFolder(), "gz");
             var seen = Gz(w => Field<Button>(w, "_btnExcel").PerformClick(), path);
@@ -100,7 +100,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J102_PdfBookletHoldsTheProjectTheCurveAndTheVerdicts()
+        public void PdfBookletHoldsTheProjectTheCurveAndTheVerdicts()
         {
             string path = Path.Combine(TempFolder(), "booklet.pdf");
             var seen = Gz(w => Field<Button>(w, "_btnPdf").PerformClick(), path);

@@ -23,7 +23,7 @@ using static BrareLin.Tests.Jobs.Hydro.HydroUi;
 namespace BrareLin.Tests.Jobs.Hydro
 {
     /// <summary>
-    /// The Hydrostatics tab (J34–J45), run through its controls on a database project with the
+    /// The Hydrostatics tab, run through its controls on a database project with the
     /// 12 × 4 × 3 m box hull.
     /// </summary>
     [Collection("Plug-in")]
@@ -37,10 +37,10 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J34_ProjectAndLoadCaseFillTheInputs_ASwitchRemovesTheLoadedHull()
+        public void ProjectAndLoadCaseFillTheInputs_ASwitchRemovesTheLoadedHull()
         {
-            var hydro = Open(fixture, "J34 B", false, out int b);
-            int a = ProjectDbTests.NewProject(fixture.Db, "J34 A " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            var hydro = Open(fixture, "Switch B", false, out int b);
+            int a = ProjectDbTests.NewProject(fixture.Db, "Switch A " + Guid.NewGuid().ToString("N").Substring(0, 6));
             fixture.Db.Exec("INSERT INTO dbo.\"LoadCase\" (\"Name\", \"YachtID\", \"CreateDate\", \"TotalMassTonne\", \"Longitudinal_Arm\", "
                 + "\"Transversal_Arm\", \"Vertical_Arm\", \"Source\") VALUES ('Full', " + a + ", now(), 49.2, 5.8, 0, 1.1, 'HydroStab')");
             repoYacht.saveObjectData(a, csSerializeHandler.SerializeToBytes(new Dictionary<GeometryBase, ObjectAttributes>
@@ -71,10 +71,10 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J35_NewProjectIsCreatedAndSelected_AnEmptyNameIsRefused()
+        public void NewProjectIsCreatedAndSelected_AnEmptyNameIsRefused()
         {
-            var hydro = Open(fixture, "J35", false, out _);
-            string name = "J35 new " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var hydro = Open(fixture, "New", false, out _);
+            string name = "Created " + Guid.NewGuid().ToString("N").Substring(0, 6);
             var seen = Click(hydro, "btnNewProject", f => f.BeginInvoke(new Action(() =>
             {
                 Button create = All(f).OfType<Button>().Single(x => x.Text == "Create");
@@ -91,9 +91,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J36_SelectHullUploadsIt_ReplacingAsksFirst_NothingPickedKeepsIt()
+        public void SelectHullUploadsIt_ReplacingAsksFirst_NothingPickedKeepsIt()
         {
-            var hydro = Open(fixture, "J36", false, out int yachtId);
+            var hydro = Open(fixture, "Hull upload", false, out int yachtId);
             Guid first = AddBox();
             Assert.Empty(SelectHull(hydro, first));
             Assert.Equal(new[] { first }, csAppConfig.HullIds);
@@ -124,14 +124,14 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         /// <summary>
-        /// Issue 4: the box floats upright at the draft its displacement gives, with displaced
+        /// The box floats upright at the draft its displacement gives, with displaced
         /// volume L·B·T, buoyancy centre at T/2 and mid-length, waterplane area L·B and
         /// transverse BM B²/12T.
         /// </summary>
         [Fact]
-        public void J38_UprightBoxHydrostatics()
+        public void UprightBoxHydrostatics()
         {
-            var hydro = Open(fixture, "J38", true, out _);
+            var hydro = Open(fixture, "Upright", true, out _);
             foreach (double t in new[] { T, 0.5 })
             {
                 Inputs(hydro, Displacement(t), L / 2, 1.0);
@@ -157,9 +157,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         /// BML·tan θ, so tan θ = 0.2 / BML with BML = L²/12T.
         /// </summary>
         [Fact]
-        public void J39_TrimmedFloatTrimsByTheLcgOffset()
+        public void TrimmedFloatTrimsByTheLcgOffset()
         {
-            var hydro = Open(fixture, "J39", true, out _);
+            var hydro = Open(fixture, "Trimmed", true, out _);
             Inputs(hydro, Displacement(T), L / 2 - 0.2, 1.0);
             Assert.Empty(Click(hydro, "btnTrimmedFloat"));
 
@@ -177,9 +177,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J40_DraftModeGivesTheHydrostaticsAtTheWaterline()
+        public void DraftModeGivesTheHydrostaticsAtTheWaterline()
         {
-            var hydro = Open(fixture, "J40", true, out _);
+            var hydro = Open(fixture, "Draft mode", true, out _);
             Field<RadioButton>(hydro, "rBtnDraft").Checked = true;
             Field<TextBox>(hydro, "tBoxDraft").Text = "1500";
             Field<TextBox>(hydro, "tBoxTrim").Text = "0";
@@ -201,9 +201,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J41_GZCurveStreamsIntoTheListAndOpensTheResults()
+        public void GZCurveStreamsIntoTheListAndOpensTheResults()
         {
-            var hydro = Open(fixture, "J41", false, out _);
+            var hydro = Open(fixture, "GZ curve", false, out _);
             Inputs(hydro, Displacement(T), L / 2, 1.0);
             Assert.Equal(new[] { ": Please select a hull first." }, Click(hydro, "BtnShowGZ"));
 
@@ -234,9 +234,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J42_LimitingKGIsReportedWithItsGoverningCriterion()
+        public void LimitingKGIsReportedWithItsGoverningCriterion()
         {
-            var hydro = Open(fixture, "J42", true, out _);
+            var hydro = Open(fixture, "Limit KG", true, out _);
             string message = Assert.Single(Click(hydro, "btnLimitKG"));
             Assert.StartsWith("Limiting KG: Limiting KG = ", message);
             Assert.Contains("Entered KG = 1 m (passes)", message);
@@ -247,9 +247,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J43_CurveOfAreasOfTheFloatingBox()
+        public void CurveOfAreasOfTheFloatingBox()
         {
-            var hydro = Open(fixture, "J43", true, out _);
+            var hydro = Open(fixture, "Areas", true, out _);
             List<OxyPlot.DataPoint> points = null;
             var seen = Click(hydro, "btnCrossArea", f =>
             {
@@ -267,9 +267,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J44_J45_TableIsCopiedAndExportedAsCsv()
+        public void TableIsCopiedAndExportedAsCsv()
         {
-            var hydro = Open(fixture, "J44", true, out _);
+            var hydro = Open(fixture, "Table", true, out _);
             Assert.Equal(new[] { "Information: There is no hydrostatics data to copy." }, Click(hydro, "btnCopyTable"));
             Assert.Equal(new[] { "Information: There is no hydrostatics data to export." }, Click(hydro, "btnExportCsv"));
 

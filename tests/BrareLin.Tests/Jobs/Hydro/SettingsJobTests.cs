@@ -14,8 +14,8 @@ using static BrareLin.Tests.Jobs.Hydro.HydroUi;
 namespace BrareLin.Tests.Jobs.Hydro
 {
     /// <summary>
-    /// nhsSettings (J16) and its dialog: the calculation mode (J98), the criteria and the report
-    /// data (J99). Saved values are put back at the end, as other tests read them.
+    /// nhsSettings and its dialog: the calculation mode, the criteria and the report
+    /// data. Saved values are put back at the end, as other tests read them.
     /// </summary>
     [Collection("Plug-in")]
     public class SettingsJobTests
@@ -41,7 +41,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J16_SettingsOpensFromTheCommandLine_CancelChangesNothing()
+        public void SettingsOpensFromTheCommandLine_CancelChangesNothing()
         {
             CalculationMode before = NhsCalculationSettings.Mode;
             string said = Settings(f =>
@@ -55,7 +55,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J98_CalculationModeIsSetOnOK()
+        public void CalculationModeIsSetOnOK()
         {
             try
             {
@@ -80,7 +80,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J99_CriteriaAndReportDataAreSaved_ANonNumericValueIsRefused()
+        public void CriteriaAndReportDataAreSaved_ANonNumericValueIsRefused()
         {
             string company = Properties.Settings.Default.CompanyName;
             string stored = NhsCriteriaSettings.Area0to30Min_mrad.ToString(System.Globalization.CultureInfo.InvariantCulture);

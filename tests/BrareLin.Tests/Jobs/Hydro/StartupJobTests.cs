@@ -18,8 +18,8 @@ namespace BrareLin.Tests.Jobs.Hydro
 {
     /// <summary>
     /// What runs at plug-in start and from the panel's header and the command line: the EF
-    /// clash check (J03), the panel (J04, J12), the update check (J10), the global refresh
-    /// (J11), nhsDrawTanks (J13) and nhsHelp (J15).
+    /// clash check, the panel, the update check, the global refresh
+    ///, nhsDrawTanks and nhsHelp.
     /// </summary>
     [Collection("Plug-in")]
     public class StartupJobTests
@@ -37,7 +37,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         /// project's connection, the first EF touch fails and the culprit is named.
         /// </summary>
         [Fact]
-        public void J03_AForeignEfConfigurationIsNamed()
+        public void AForeignEfConfigurationIsNamed()
         {
             Assert.Null(csEfBootstrap.ConflictInfo);
 
@@ -46,7 +46,7 @@ namespace BrareLin.Tests.Jobs.Hydro
                 ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
                 ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile
             };
-            AppDomain domain = AppDomain.CreateDomain("J03", null, setup);
+            AppDomain domain = AppDomain.CreateDomain("Clash check", null, setup);
             try
             {
                 var probe = (EfClashProbe)domain.CreateInstanceAndUnwrap(typeof(EfClashProbe).Assembly.FullName, typeof(EfClashProbe).FullName);
@@ -59,7 +59,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J04_J12_PanelClosesAndOpensAgainFromTheCommand()
+        public void PanelClosesAndOpensAgainFromTheCommand()
         {
             var panel = PanelTests.OpenPanel();
             RhinoPanelManager.RegisterPanel();
@@ -77,9 +77,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J10_UpdateCheckOffersANewerBuildOnly()
+        public void UpdateCheckOffersANewerBuildOnly()
         {
-            var hydro = Open(fixture, "J10", false, out _);
+            var hydro = Open(fixture, "Update check", false, out _);
             var note = Field<Label>(hydro, "lblUpToDate");
             int odd = fixture.Db.Scalar("INSERT INTO dbo.\"Version\" (\"Plugin\", \"Number\", \"Info\") VALUES ('BrareLin', 'beta', 'x') RETURNING \"ID\"");
             try
@@ -115,9 +115,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J11_RefreshReloadsTheHydrostaticsAndLoadcasesTabs()
+        public void RefreshReloadsTheHydrostaticsAndLoadcasesTabs()
         {
-            var hydro = Open(fixture, "J11", false, out int yachtId);
+            var hydro = Open(fixture, "Refresh", false, out int yachtId);
             fixture.Db.Exec("INSERT INTO dbo.\"LoadCase\" (\"Name\", \"YachtID\", \"CreateDate\", \"TotalMassTonne\", \"Source\") "
                 + "VALUES ('Arrival', " + yachtId + ", now(), 40, 'HydroStab')");
             Assert.Equal(new[] { "LightShip" }, Field<ComboBox>(hydro, "cboxConditionType").Items.Cast<LoadCase>().Select(c => c.Name));
@@ -131,9 +131,9 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J13_DrawTanksBakesEveryRoomOfTheProject()
+        public void DrawTanksBakesEveryRoomOfTheProject()
         {
-            var hydro = Open(fixture, "J13", true, out int yachtId);
+            var hydro = Open(fixture, "Draw tanks", true, out int yachtId);
             foreach (string room in new[] { "'FO 1', 'Tank', 1000, 3000", "'Void 1', 'Compartment', 4000, 6000" })
             {
                 fixture.Db.Exec("INSERT INTO dbo.\"Compartment\" (\"Name\", \"Type\", \"Aft\", \"Fore\", \"IntactPermability\", \"DamagedPermability\", "
@@ -156,7 +156,7 @@ namespace BrareLin.Tests.Jobs.Hydro
         }
 
         [Fact]
-        public void J15_HelpListsTheCommandsInOneWindow()
+        public void HelpListsTheCommandsInOneWindow()
         {
             Assert.True(RhinoApp.RunScript("_nhsHelp", false));
             Assert.True(RhinoApp.RunScript("_nhsHelp", false));

@@ -14,7 +14,7 @@ using static BrareLin.Tests.Jobs.Tanks.TankDesk;
 namespace BrareLin.Tests.Jobs.LoadCases
 {
     /// <summary>
-    /// The Loadcases tab and its editor on a database project (J56–J61, with FormNewTankFill).
+    /// The Loadcases tab and its editor on a database project (with FormNewTankFill).
     /// FW half full is 2 t at (6, 0, 0.25) m; DO half full is 0.85 t at (1.5, 0, 0.125) m.
     /// </summary>
     [Collection("Plug-in")]
@@ -53,7 +53,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
         }
 
         [Fact]
-        public void J56_ListsTheLoadCases()
+        public void ListsTheLoadCases()
         {
             var tab = OpenCases(fixture, "List cases", out int yachtId);
             Assert.Equal(new[] { "LightShip|20.000|4.000|0.000|1.500" }, ListLines(tab));
@@ -66,7 +66,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
         }
 
         [Fact]
-        public void J57_CreatesALoadCaseWithEveryTankHalfFull()
+        public void CreatesALoadCaseWithEveryTankHalfFull()
         {
             var tab = OpenCases(fixture, "New case", out int yachtId, false, Box("Void", 0, 0, 0, 0, 0, 0));
             Assert.Equal(new[] { "Hull Not Selected: Please select a hull before creating a load case." }, Click(tab, "btnAddTank"));
@@ -98,7 +98,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
         }
 
         [Fact]
-        public void J58_OpensASavedCaseHealsKilogramsAndOffersMissingTanks()
+        public void OpensASavedCaseHealsKilogramsAndOffersMissingTanks()
         {
             var tab = OpenCases(fixture, "Open case", out int yachtId);
             // Stores written in kilograms against a 2 t case.
@@ -138,7 +138,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
         }
 
         [Fact]
-        public void J59_DeletesALoadCase()
+        public void DeletesALoadCase()
         {
             var tab = OpenCases(fixture, "Delete case", out int yachtId);
             SaveCase(yachtId, "Arrival", 2.5, Stores("2.5"));
@@ -157,7 +157,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
         }
 
         [Fact]
-        public void J60_EditsTheItemsInTheGrid()
+        public void EditsTheItemsInTheGrid()
         {
             var tab = OpenCases(fixture, "Edit items", out int yachtId);
             SaveCase(yachtId, "Arrival", 2.5, Stores("2.5"));
@@ -210,7 +210,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
         }
 
         [Fact]
-        public void J61_SavesTheLoadCase()
+        public void SavesTheLoadCase()
         {
             var tab = OpenCases(fixture, "Save case", out int yachtId);
             Click(tab, "btnAddTank");

@@ -14,7 +14,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.PublicCalls
 {
     /// <summary>
-    /// Public calls that no screen reaches (J103–J105), called as their signatures offer behind
+    /// Public calls that no screen reaches, called as their signatures offer behind
     /// the licence check, on a box hull 12 m × 4 m × 3 m with its keel at z = -1 m.
     /// </summary>
     [Collection("Plug-in")]

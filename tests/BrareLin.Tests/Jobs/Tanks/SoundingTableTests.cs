@@ -17,8 +17,8 @@ using static BrareLin.View.Commands.CmdTankCalibrationVolume;
 namespace BrareLin.Tests.Jobs.Tanks
 {
     /// <summary>
-    /// Sounding tables: the command for picked solids (J24), the Tanks tab button (J54), the
-    /// table window's copy and .xls export (J55), and the volumes of a box tank level by level.
+    /// Sounding tables: the command for picked solids, the Tanks tab button, the
+    /// table window's copy and .xls export, and the volumes of a box tank level by level.
     /// </summary>
     [Collection("Plug-in")]
     public class SoundingTableTests : IDisposable
@@ -62,7 +62,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J24_CommandTabulatesThePickedSolids()
+        public void CommandTabulatesThePickedSolids()
         {
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             doc.Objects.UnselectAll();
@@ -91,7 +91,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J54_TanksTabTabulatesTheProjectTanksOrPickedOnes()
+        public void TanksTabTabulatesTheProjectTanksOrPickedOnes()
         {
             var panel = Open(fixture, "Sounding", out _, true,
                 Box("FW", 5000, 6000, -1000, 1000, 0, 500),
@@ -124,7 +124,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J55_CopyAndExportTheTables()
+        public void CopyAndExportTheTables()
         {
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             doc.Objects.UnselectAll();

@@ -18,7 +18,7 @@ using static BrareLin.Tests.Jobs.Tanks.TankDesk;
 namespace BrareLin.Tests.Jobs.Tanks
 {
     /// <summary>
-    /// The Tanks tab on a database project with the box hull loaded (J46–J53). "FO Port" is the
+    /// The Tanks tab on a database project with the box hull loaded. "FO Port" is the
     /// box 1–3 m, y −3…−0.5 m, z −0.5…1 m: cut out of the hull it is 2 × 1.5 × 1 m = 3 m³ with
     /// its half-full centroid at (2, −1.25, 0.25) m. "Bilge" is a picked 1 × 1 × 0.5 m solid.
     /// </summary>
@@ -86,7 +86,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J46_ListsRoomsAndPreviewsTheClickedOne()
+        public void ListsRoomsAndPreviewsTheClickedOne()
         {
             var fo = FoPort();
             fo.Volume = 3;
@@ -111,7 +111,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J47_FillsMissingCentroidsOnProjectSwitch()
+        public void FillsMissingCentroidsOnProjectSwitch()
         {
             var partial = Box("FW", 5000, 6000, -1000, 1000, 0, 500);
             partial.LCG = 7;
@@ -129,7 +129,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J48_AddsABoxRoomAndAPickedSolid()
+        public void AddsABoxRoomAndAPickedSolid()
         {
             var tab = OpenTab("Add rooms", out int yachtId);
             Assert.Empty(Click(tab, "btnAddTank"));
@@ -176,7 +176,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J49_EditsTheSelectedRoom()
+        public void EditsTheSelectedRoom()
         {
             var tab = OpenTab("Edit rooms", out int yachtId, FoPort(), Box("FW", 5000, 6000, -1000, 1000, 0, 500));
             Assert.Equal(new[] { "Warning: Please select a tank to edit." }, Click(tab, "btnEditTank"));
@@ -199,7 +199,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J50_DeletesRoomsWithTheirLoadCaseRowsAndModelObjects()
+        public void DeletesRoomsWithTheirLoadCaseRowsAndModelObjects()
         {
             var tab = OpenTab("Delete rooms", out int yachtId, FoPort(), Box("FW", 5000, 6000, -1000, 1000, 0, 500), Picked("Bilge", BilgeSolid));
             var fo = Stored(yachtId, "FO Port");
@@ -232,7 +232,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J51_MirrorsARoomAboutTheCentreline()
+        public void MirrorsARoomAboutTheCentreline()
         {
             var sump = Picked("Sump P", BilgeSolid, "Tank");
             var tab = OpenTab("Mirror rooms", out int yachtId, FoPort(), sump);
@@ -264,7 +264,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J52_ShowsAllRoomsAsAnOverlay()
+        public void ShowsAllRoomsAsAnOverlay()
         {
             var tab = OpenTab("Show rooms", out _, FoPort(), Box("FW", 5000, 6000, -1000, 1000, 0, 500));
             var show = Field<CheckBox>(tab, "cboxShowAllBox");
@@ -283,7 +283,7 @@ namespace BrareLin.Tests.Jobs.Tanks
         }
 
         [Fact]
-        public void J53_CreatesRoomsInTheModel()
+        public void CreatesRoomsInTheModel()
         {
             var tab = OpenTab("Create rooms", out int yachtId, FoPort(), Picked("Bilge", BilgeSolid), Box("Void", 0, 0, 0, 0, 0, 0));
             RhinoDoc doc = RhinoDoc.ActiveDoc;

@@ -14,7 +14,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Weights
 {
     /// <summary>
-    /// What the plug-in does on document events and on Idle (jobs J06 to J09), driven by the
+    /// What the plug-in does on document events and on Idle, driven by the
     /// document changes a user makes.
     /// </summary>
     public class DocumentEventJobTests : WeightJobTests

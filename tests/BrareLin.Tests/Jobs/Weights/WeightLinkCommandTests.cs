@@ -9,7 +9,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Weights
 {
     /// <summary>
-    /// The weight-link commands (jobs J17 to J23), run as typed, on a database project whose
+    /// The weight-link commands, run as typed, on a database project whose
     /// weight points are shown in Item mode.
     /// </summary>
     public class WeightLinkCommandTests : WeightJobTests

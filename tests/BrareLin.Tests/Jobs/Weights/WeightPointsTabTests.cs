@@ -13,7 +13,7 @@ using Xunit;
 namespace BrareLin.Tests.Jobs.Weights
 {
     /// <summary>
-    /// The Weight Points tab (jobs J77 to J79 and J81 to J84), driven through its controls on a
+    /// The Weight Points tab, driven through its controls on a
     /// database project.
     /// </summary>
     public class WeightPointsTabTests : WeightJobTests
@@ -212,21 +212,21 @@ namespace BrareLin.Tests.Jobs.Weights
             Guid[] b = s.Blocks(new Point3d(1000, 500, 300));
             s.Run("_nhsLinkWeightObject " + s.Dot(pump).Id + " " + b[0] + " _Enter");
             Guid cube = s.Doc.Objects.AddBrep(new BoundingBox(Point3d.Origin, new Point3d(1000, 1000, 1000)).ToBrep(), null);
-            WeightData.Assign(s.Doc.Objects.FindId(cube), "Steel J83", WeightType.Volume, 7850);
+            WeightData.Assign(s.Doc.Objects.FindId(cube), "Cube steel", WeightType.Volume, 7850);
             var list = s.Control<ListView>("lvDefinedWeights");
             var summary = s.Control<Label>("lblDefinedSummary");
 
             // Nothing selected: the document's inventory; a row picked there selects its object.
             s.Click("btnRefreshDefined");
             Assert.StartsWith("Whole document · ", summary.Text);
-            list.Items.Cast<ListViewItem>().Single(i => i.Text == "Steel J83").Selected = true;
+            list.Items.Cast<ListViewItem>().Single(i => i.Text == "Cube steel").Selected = true;
             Assert.Equal(new[] { cube }, s.Doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id));
 
             // The cube and the linked block selected: their rows, measured, and the total.
             s.Doc.Objects.Select(b[0], true);
             Application.DoEvents();
             var rows = list.Items.Cast<ListViewItem>().Select(i => string.Join(" | ", Row(i))).ToList();
-            Assert.Contains("Steel J83 | Volume | 7850 | 1 | 7850 | 0.5 | 0.5 | 0.5", rows);
+            Assert.Contains("Cube steel | Volume | 7850 | 1 | 7850 | 0.5 | 0.5 | 0.5", rows);
             Assert.Contains("→ Pump | Point | 200 | 1 | 200 | 1 | 0.5 | 0.3", rows);
             Assert.Equal("TOTAL |  |  |  | 7850 | 0.5 | 0.5 | 0.5", rows.Last());
             Assert.Equal("2 objects · 2 layers · 7850 kg · 1 linked point (200 kg)", summary.Text);
@@ -239,10 +239,10 @@ namespace BrareLin.Tests.Jobs.Weights
         {
             var s = Scene("Focus");
             int tank = s.Item("Tank", 500, 3, 0, 1);
-            int paint = s.Db.Scalar("INSERT INTO dbo.\"WeightMaterial\" (\"Name\", \"Type\", \"UnitWeight\", \"CompanyID\") VALUES ('Paint J84', 'Area', 14, "
+            int paint = s.Db.Scalar("INSERT INTO dbo.\"WeightMaterial\" (\"Name\", \"Type\", \"UnitWeight\", \"CompanyID\") VALUES ('Deck paint', 'Area', 14, "
                 + s.Db.CompanyId + ") RETURNING \"ID\"");
             Guid deck = s.Doc.Objects.AddBrep(new BoundingBox(Point3d.Origin, new Point3d(1000, 1000, 10)).ToBrep(), null);
-            WeightData.Assign(s.Doc.Objects.FindId(deck), "Paint J84", WeightType.Area, 14, "db:" + paint);
+            WeightData.Assign(s.Doc.Objects.FindId(deck), "Deck paint", WeightType.Area, 14, "db:" + paint);
             s.Click("btnShowPoints");
             s.Click("btnUpdatePoints");
             IntPtr window = s.Tab.FindForm().Handle;
