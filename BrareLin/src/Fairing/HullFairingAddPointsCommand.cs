@@ -222,11 +222,10 @@ namespace BrareLin.Fairing
         /// </summary>
         private static int FindGapAtParam(NurbsSurface srf, double param, bool inU)
         {
-            // This holds the number of control points in the direction, not the degree, so the
-            // loop visits gaps 0 to count-2.
-            int deg  = inU ? srf.Points.CountU : srf.Points.CountV;
+            // The loop visits gaps 0 to count-2.
+            int pointCount = inU ? srf.Points.CountU : srf.Points.CountV;
             // Use Greville abscissae or just iterate control point parameter values
-            for (int i = 0; i < deg - 1; i++)
+            for (int i = 0; i < pointCount - 1; i++)
             {
                 double rangeStart = GetGreville(srf, i,     inU);
                 double rangeEnd   = GetGreville(srf, i + 1, inU);
@@ -240,7 +239,7 @@ namespace BrareLin.Fairing
             // Outside every range, a parameter before the first abscissa maps to gap 0 and
             // anything else maps to the last gap.
             if (param <= start) return 0;
-            return deg - 2;
+            return pointCount - 2;
         }
 
         /// <summary>

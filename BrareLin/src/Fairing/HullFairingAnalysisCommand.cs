@@ -30,7 +30,7 @@ namespace BrareLin.Fairing
 
             // The stored threshold is shown multiplied by 1000, so 0.005 appears as a Sensitivity
             // of 5.
-            double  thDbl  = conduit.BadPointThreshold * 1000.0;
+            double  thDbl  = conduit.BadPointThreshold * THRESHOLD_SCALE;
             double  scale  = conduit.CombScale;
             int     dens   = conduit.CombDensity;
 
