@@ -62,7 +62,7 @@ namespace BrareLin.Logic.Handlers
             Dictionary<int, TankVolumeCentroidHandler.FreeSurfaceProfile> fsProfileCache =
                 new Dictionary<int, TankVolumeCentroidHandler.FreeSurfaceProfile>();
 
-            int rowsRewritten = 0;
+            int loadCasesRewritten = 0;
 
             foreach (LoadCase lc in loadCases)
             {
@@ -136,12 +136,12 @@ namespace BrareLin.Logic.Handlers
                         if (comp == null) continue;
 
                         double full = D(comp.Volume);
-                        double wt = comp.SpecificGravity;
+                        double specificGravity = comp.SpecificGravity;
                         // Quantity is a fill fraction, e.g. 0.5 × 40 m³ = 20 m³; with 1025 kg/m³
                         // that is 20.5 t.
                         double vol = qty * full;
-                        double uMt = MassTonne(full, wt);
-                        double tMt = MassTonne(vol, wt);
+                        double uMt = MassTonne(full, specificGravity);
+                        double tMt = MassTonne(vol, specificGravity);
 
                         item.UnitVolume = full;
                         item.UnitMassTonne = uMt;
@@ -155,7 +155,7 @@ namespace BrareLin.Logic.Handlers
                             // FSM = ρ·I of the free surface at this level.
                             item.TotalFSMTonne = qty > 0 && qty < 1
                                 ? csLoadCaseItemUnits.KilogramsToTonnes(
-                                    wt * FsmInertiaM4(comp, qty, item.FSMType == "2", roomSolidCache, fsProfileCache))
+                                    specificGravity * FsmInertiaM4(comp, qty, item.FSMType == "2", roomSolidCache, fsProfileCache))
                                 : 0;
                         }
 
@@ -180,18 +180,18 @@ namespace BrareLin.Logic.Handlers
                     }
 
                     // Aggregate the loadcase master row from what its rows now hold.
-                    double L = realItems.Sum(x => csLoadCaseItemUnits.ParseMass(x.TotalMassTonne));
+                    double totalMass = realItems.Sum(x => csLoadCaseItemUnits.ParseMass(x.TotalMassTonne));
                     double Lm = 0, Tn = 0, Vr = 0;
                     // With zero total mass the centre stays at 0 instead of dividing by zero.
-                    if (L > 0)
+                    if (totalMass > 0)
                     {
-                        Lm = realItems.Sum(x => csLoadCaseItemUnits.ParseMass(x.TotalMassTonne) * D(x.LongitudinalArm)) / L;
-                        Tn = realItems.Sum(x => csLoadCaseItemUnits.ParseMass(x.TotalMassTonne) * D(x.TransversalArm)) / L;
-                        Vr = realItems.Sum(x => csLoadCaseItemUnits.ParseMass(x.TotalMassTonne) * D(x.VerticalArm)) / L;
+                        Lm = realItems.Sum(x => csLoadCaseItemUnits.ParseMass(x.TotalMassTonne) * D(x.LongitudinalArm)) / totalMass;
+                        Tn = realItems.Sum(x => csLoadCaseItemUnits.ParseMass(x.TotalMassTonne) * D(x.TransversalArm)) / totalMass;
+                        Vr = realItems.Sum(x => csLoadCaseItemUnits.ParseMass(x.TotalMassTonne) * D(x.VerticalArm)) / totalMass;
                     }
 
-                    repoYacht.UpdateLoadCaseItems(lc.ID, realItems, lc.Name, L, Lm, Tn, Vr);
-                    rowsRewritten++;
+                    repoYacht.UpdateLoadCaseItems(lc.ID, realItems, lc.Name, totalMass, Lm, Tn, Vr);
+                    loadCasesRewritten++;
                 }
                 catch (Exception e)
                 {
@@ -201,7 +201,7 @@ namespace BrareLin.Logic.Handlers
                 }
             }
 
-            return rowsRewritten;
+            return loadCasesRewritten;
         }
 
         private static double D(double? v) => v ?? 0.0;
@@ -295,9 +295,9 @@ namespace BrareLin.Logic.Handlers
             if (profile != null) return useMax ? profile.MaxInertia : profile.InertiaAtFill(qty);
 
             // No geometry: a plain rectangular box.
-            double inertiaM = Math.Abs(comp.Fore - comp.Aft) / 1000.0;
+            double lengthM = Math.Abs(comp.Fore - comp.Aft) / 1000.0;
             double breadthM = Math.Abs(comp.Starboard - comp.Port) / 1000.0;
-            return inertiaM * breadthM * breadthM * breadthM / 12.0;
+            return lengthM * breadthM * breadthM * breadthM / 12.0;
         }
 
     }

@@ -39,10 +39,10 @@ namespace BrareLin.Logic.Handlers
 
             // The panel is docked next to the first open panel; with none open, indexing throws
             // and the panel is opened by its ID instead.
-            Guid[] dockBarIDs = Panels.GetOpenPanelIds();
+            Guid[] openPanelIds = Panels.GetOpenPanelIds();
             try
             {
-                Panels.OpenPanel(Panels.PanelDockBar(dockBarIDs[0]), PanelType);
+                Panels.OpenPanel(Panels.PanelDockBar(openPanelIds[0]), PanelType);
             }
             catch
             {

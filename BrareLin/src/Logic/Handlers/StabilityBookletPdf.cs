@@ -483,11 +483,11 @@ namespace BrareLin.Logic.Handlers
 
         private static void BuildWeightOverviewTable(MigraDocCore.DocumentObjectModel.Section sec, List<WeightOverviewRow> rows)
         {
-            var pArea = sec.AddParagraph("Weight overview Table");
-            pArea.Format.Font.Bold = true;
-            pArea.Format.Font.Size = 12;
-            pArea.Format.SpaceBefore = "4pt";
-            pArea.Format.SpaceAfter = "4pt";
+            var heading = sec.AddParagraph("Weight overview Table");
+            heading.Format.Font.Bold = true;
+            heading.Format.Font.Size = 12;
+            heading.Format.SpaceBefore = "4pt";
+            heading.Format.SpaceAfter = "4pt";
 
             var headerFill = new Color(225, 225, 225);
             var t = sec.AddTable();
@@ -546,14 +546,14 @@ namespace BrareLin.Logic.Handlers
                 }
 
                 row.Cells[0].AddParagraph(r.Name ?? "");
-                row.Cells[1].AddParagraph(oi(r.LoadPercent, "0"));
-                row.Cells[2].AddParagraph(oi(r.SG, "0.000"));
-                row.Cells[3].AddParagraph(oi(r.WeightMT, "0.00"));
-                row.Cells[4].AddParagraph(oi(r.VolumeM3, "0.00"));
-                row.Cells[5].AddParagraph(oi(r.LCG, "0.000"));
-                row.Cells[6].AddParagraph(oi(r.TCG, "0.000"));
-                row.Cells[7].AddParagraph(oi(r.VCG, "0.000"));
-                row.Cells[8].AddParagraph(oi(r.FSM, "0.000"));
+                row.Cells[1].AddParagraph(FormatOptional(r.LoadPercent, "0"));
+                row.Cells[2].AddParagraph(FormatOptional(r.SG, "0.000"));
+                row.Cells[3].AddParagraph(FormatOptional(r.WeightMT, "0.00"));
+                row.Cells[4].AddParagraph(FormatOptional(r.VolumeM3, "0.00"));
+                row.Cells[5].AddParagraph(FormatOptional(r.LCG, "0.000"));
+                row.Cells[6].AddParagraph(FormatOptional(r.TCG, "0.000"));
+                row.Cells[7].AddParagraph(FormatOptional(r.VCG, "0.000"));
+                row.Cells[8].AddParagraph(FormatOptional(r.FSM, "0.000"));
                 for (int i = 1; i <= 8; i++) row.Cells[i].Format.Alignment = ParagraphAlignment.Right;
             }
         }
@@ -654,7 +654,7 @@ namespace BrareLin.Logic.Handlers
         }
 
         /// <summary>Formats an optional double for the booklet tables (empty when unknown).</summary>
-        internal static string oi(double? v, string f = "0.000")
+        internal static string FormatOptional(double? v, string f = "0.000")
         {
             // An unknown value leaves the cell blank rather than printing 0, so blank and zero
             // stay distinguishable in the weight table.

@@ -26,12 +26,11 @@ namespace BrareLin.Logic.Handlers
             // A version of 50 or above becomes 70, and anything lower becomes 7.
             options.RhinoVersion = options.RhinoVersion >= 50 ? 70 : 7;
 
-            var formatter = new BinaryFormatter
+            return new BinaryFormatter
             {
                 Context = new StreamingContext(StreamingContextStates.All, options),
                 Binder = new csRhinoCommonBinder()
             };
-            return formatter;
         }
 
         // <summary>
