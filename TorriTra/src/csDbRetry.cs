@@ -38,7 +38,7 @@ namespace TorriTra
                 // the first context.
                 DbConfiguration.Loaded += (s, e) => e.AddDependencyResolver(
                     new ExecutionStrategyResolver<IDbExecutionStrategy>(
-                        "System.Data.SqlClient", null, () => (IDbExecutionStrategy)(Suspended ? (IDbExecutionStrategy)new DefaultExecutionStrategy() : new csSqlTransientRetryStrategy())),
+                        "System.Data.SqlClient", null, () => Suspended ? (IDbExecutionStrategy)new DefaultExecutionStrategy() : new csSqlTransientRetryStrategy()),
                     false);
             }
             catch (InvalidOperationException)

@@ -369,10 +369,10 @@ namespace TorriTra.DataAccessLayer
                 dc.FloodedRoomIds = new List<int>();
                 if (f.Length > 4 && !string.IsNullOrEmpty(f[4]))
                 {
-                    DateTime led;
-                    if (DateTime.TryParse(f[4], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out led))
+                    DateTime lastEdit;
+                    if (DateTime.TryParse(f[4], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out lastEdit))
                     {
-                        dc.LastEdit = led;
+                        dc.LastEdit = lastEdit;
                     }
                 }
                 if (f.Length > 5 && !string.IsNullOrEmpty(f[5]))

@@ -127,8 +127,8 @@ namespace TorriTra.DataAccessLayer
         /// </summary>
         private static void DeleteSingleLoadCase(analyticsEntities db, int loadCaseId)
         {
-            LoadCase item = db.LoadCase.FirstOrDefault(x => x.ID == loadCaseId);
-            if (item == null)
+            LoadCase loadCase = db.LoadCase.FirstOrDefault(x => x.ID == loadCaseId);
+            if (loadCase == null)
             {
                 return;
             }
@@ -137,7 +137,7 @@ namespace TorriTra.DataAccessLayer
             // Items are removed together with their parent so the delete does not rely on the
             // database cascading it.
             db.LoadCaseItem.RemoveRange(rows);
-            db.LoadCase.Remove(item);
+            db.LoadCase.Remove(loadCase);
         }
     }
 }

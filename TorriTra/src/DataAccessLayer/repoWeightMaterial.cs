@@ -741,8 +741,8 @@ namespace TorriTra.DataAccessLayer
                             string.IsNullOrWhiteSpace(m.Unit)
                                 ? WeightMaterialRow.UnitLabel(type) : m.Unit.Trim(),
                             cid, (object)m.LegacyId ?? DBNull.Value,
-                            (object)(m.BaseMaterialID.HasValue && m.BaseMaterialID.Value > 0
-                                ? (object)m.BaseMaterialID.Value : DBNull.Value));
+                            m.BaseMaterialID.HasValue && m.BaseMaterialID.Value > 0
+                                ? (object)m.BaseMaterialID.Value : DBNull.Value);
                         n++;
                     }
                     tx.Commit();

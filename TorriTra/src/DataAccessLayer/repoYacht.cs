@@ -45,8 +45,8 @@ namespace TorriTra.DataAccessLayer
             {
                 try
                 {
-                    var hydroStabLoadCase = db.LoadCase.FirstOrDefault(x => x.ID == loadCaseId);
-                    if (hydroStabLoadCase == null)
+                    var requestedLoadCase = db.LoadCase.FirstOrDefault(x => x.ID == loadCaseId);
+                    if (requestedLoadCase == null)
                         throw new Exception("Load case not found.");
 
                     // The link is found from either side, so the caller may pass the HydroStab or
@@ -406,10 +406,10 @@ namespace TorriTra.DataAccessLayer
         {
             // Defaults are copied from this company's project named "Default", with all masses and
             // arms zeroed; with no such project nothing is added.
-            var defaultYacht = db.WeightInfo.AsNoTracking()
+            var defaultYachtWeights = db.WeightInfo.AsNoTracking()
                 .Where(r => r.Yacht.Name == "Default" && r.Yacht.CompanyID == companyId);
 
-            var defaults = defaultYacht
+            var defaults = defaultYachtWeights
                 .Select(r => new { r.Category, r.CategoryID, r.SubCategoryID, r.Item })
                 .ToList();
             if (defaults.Count == 0) return;

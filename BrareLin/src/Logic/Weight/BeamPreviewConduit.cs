@@ -19,10 +19,9 @@ namespace BrareLin.Logic.Weight
         public BeamPreviewConduit()
         {
             // Shaded in the shared project mark colour.
-            Color markHue = ColorSettings.MarkColor;
             // DisplayMaterial transparency runs from 0 (opaque) to 1, so 0.15 leaves the preview
             // mostly opaque.
-            _material = new DisplayMaterial(markHue) { Transparency = 0.15 };
+            _material = new DisplayMaterial(ColorSettings.MarkColor) { Transparency = 0.15 };
         }
 
         public void Add(Brep brep)

@@ -144,15 +144,15 @@ namespace BrareLin.Logic.Weight
 
                 // A weight-read error wins; otherwise LastReadError now reflects the base read.
                 // Either failure makes the whole load fail.
-                string read = !string.IsNullOrEmpty(weightError)
+                string readError = !string.IsNullOrEmpty(weightError)
                     ? weightError
                     : TorriTra.DataAccessLayer.repoWeightMaterial.LastReadError;
 
                 // A failed read must not turn into the built-in defaults - they would then be saved over
                 // the library.
-                if (!string.IsNullOrEmpty(read))
+                if (!string.IsNullOrEmpty(readError))
                 {
-                    Diag("database read FAILED - " + read);
+                    Diag("database read FAILED - " + readError);
                     // An empty list, not Defaults(): a caller that saves what it loaded would
                     // otherwise replace the library with the built-in entries.
                     return new List<MaterialDef>();

@@ -453,10 +453,10 @@ namespace BrareLin.Logic.Weight
 
             // This is the size of one model unit in metres: a model in millimetres gives 0.001,
             // and a model in metres gives 1.
-            double mToModel = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
+            double toMeters = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
             // The marker is placed only if the dialog invokes the callback, using the CG and total
             // from this report.
-            ReportDialog.ShowReport(results, total, cg, mToModel, () => PlaceCgMarker(doc, cg, total));
+            ReportDialog.ShowReport(results, total, cg, toMeters, () => PlaceCgMarker(doc, cg, total));
         }
 
         private static void SyncEntryNamesFromValvivelWeight(RhinoDoc doc)

@@ -194,9 +194,8 @@ namespace BrareLin.Logic.Weight
                     continue;
 
                 bool objectChanged = false;
-                // This holds material ids rather than layers, so two layers of one material on one
-                // object add one to Objects and two to Layers.
-                HashSet<string> layersChangedOnThisObject = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                // Two layers of one material on one object add one to Objects and two to Layers.
+                HashSet<string> materialIdsChangedOnThisObject = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (WeightEntry entry in entries)
                 {
@@ -248,7 +247,7 @@ namespace BrareLin.Logic.Weight
                     // that matters when the material has no previous entry.
                     Change change = Track(byId, result, mat, oldById, entry.UnitWeight);
                     change.Layers++;
-                    if (layersChangedOnThisObject.Add(mat.EffectiveId))
+                    if (materialIdsChangedOnThisObject.Add(mat.EffectiveId))
                         change.Objects++;   // an object counts once per material, not once per duplicate layer
 
                     entry.UnitWeight = mat.UnitWeight;
@@ -260,7 +259,7 @@ namespace BrareLin.Logic.Weight
 
                 // An object whose only change was linking is still written, but it is not reported
                 // as having changed weight.
-                if (layersChangedOnThisObject.Count > 0)
+                if (materialIdsChangedOnThisObject.Count > 0)
                 {
                     result.ObjectsChanged++;
                     result.ChangedObjectIds.Add(rhObj.Id);

@@ -43,10 +43,10 @@ namespace BrareLin.Logic.Weight
         public static Guid Draw(string category, string item, double weight, double margin,
             double lcg, double tcg, double vcg, int yachtId, int? weightInfoId)
         {
-            // Despite its name, this is only the margin share. For example, 2000 kg with a 10 %
+            // The margin share: for example, 2000 kg with a 10 %
             // margin gives 200, and the label shows 2200 kg as "2.2T".
-            double totalWeight = weight * (margin / 100);
-            string weightString = FormatWeightLabel(weight + totalWeight);
+            double marginWeight = weight * (margin / 100);
+            string weightString = FormatWeightLabel(weight + marginWeight);
             string itemName = item ?? category;
 
             // Record coordinates are in metres and are multiplied by 1000 here, which places the
