@@ -334,7 +334,7 @@ namespace BrareLin.View.Commands
                         }
 
                         // uprav vsechny parts pro dalsi pouziti (cap/join a VMP)
-                        var capped = new List<Mesh>();
+                        var preparedParts = new List<Mesh>();
                         foreach (var pm in parts)
                         {
                             if (pm == null) continue;
@@ -349,29 +349,29 @@ namespace BrareLin.View.Commands
                             pp.Compact();
 
                             if (pp.IsValid && pp.Faces.Count > 0)
-                                capped.Add(pp);
+                                preparedParts.Add(pp);
                         }
 
                         // pokud nemame nic validniho
-                        if (capped.Count == 0)
+                        if (preparedParts.Count == 0)
                         {
                             previewParts?.Invoke(null);
                             list.Add(new TankRow(localH, 0.0, null, false));
                             continue;
                         }
 
-                        previewParts?.Invoke(capped.ToArray());
+                        previewParts?.Invoke(preparedParts.ToArray());
 
                         // Uses the mesh overload, which has no tolerance and does no capping, so
                         // open parts may give a wrong volume.
-                        var totalCap = ComputeTotalVolumeAndCentroid(capped);
-                        if (totalCap == null)
+                        var sliceTotals = ComputeTotalVolumeAndCentroid(preparedParts);
+                        if (sliceTotals == null)
                         {
                             list.Add(new TankRow(localH, 0.0, null, false));
                         }
                         else
                         {
-                            list.Add(new TankRow(localH, totalCap.Value.vol, totalCap.Value.cen, false));
+                            list.Add(new TankRow(localH, sliceTotals.Value.vol, sliceTotals.Value.cen, false));
                         }
                     }
 

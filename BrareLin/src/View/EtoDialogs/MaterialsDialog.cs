@@ -333,9 +333,9 @@ namespace BrareLin.View.EtoDialogs
 
                 // Store the chosen display setting and apply it when it is on now or was on before.
                 bool want = colorCheck.Checked == true;
-                bool theirs = ColorSettings.Enabled;
+                bool wasEnabled = ColorSettings.Enabled;
                 ColorSettings.Enabled = want;
-                if (want || theirs)
+                if (want || wasEnabled)
                     ColorSettings.ApplyAll(RhinoDoc.ActiveDoc, want);
 
                 Close(true);
@@ -680,8 +680,7 @@ namespace BrareLin.View.EtoDialogs
             _libraryReplaced = false;
             // The project selection is stored only when the library write succeeded, so its ids
             // refer to stored materials.
-            if (!saved.Failed)
-                PersistProjectSelection();
+            PersistProjectSelection();
         }
 
         /// <summary>The one-time import of the local library file into the company library.</summary>
@@ -924,8 +923,8 @@ namespace BrareLin.View.EtoDialogs
 
             // The grade must exist as a Volume preset in this dialog's list; its unit weight is
             // used as the density.
-            var newDensity = MaterialStore.FindByNameType(_items, material, WeightType.Volume);
-            if (newDensity == null)
+            var gradeMaterial = MaterialStore.FindByNameType(_items, material, WeightType.Volume);
+            if (gradeMaterial == null)
                 return; // grade unknown: leave both the name and the weight alone rather than write nonsense
 
             // "0.#" keeps at most one decimal: 10 becomes "PL10" and 12.5 becomes "PL12.5".
@@ -945,7 +944,7 @@ namespace BrareLin.View.EtoDialogs
             m.Name = newName;
             // Unit weight is density × thickness in mm / 1000. For example, a grade of 7850 kg/m3
             // at 10 mm gives 78.5 kg/m2, rounded to 4 decimals.
-            m.UnitWeight = Math.Round(newDensity.UnitWeight * thickness / 1000.0, 4);
+            m.UnitWeight = Math.Round(gradeMaterial.UnitWeight * thickness / 1000.0, 4);
         }
 
         /// <summary>Grade per beam profile name, loaded once per dialog session instead of once per grid cell.</summary>

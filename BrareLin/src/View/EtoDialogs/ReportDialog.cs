@@ -53,14 +53,14 @@ namespace BrareLin.View.EtoDialogs
         {
             // The old instance is detached before it is closed, so its Closed handler sees that it
             // is no longer the current instance and leaves the new one registered.
-            var wasOpen = _instance;
+            var previousReport = _instance;
             _instance = null;
-            if (wasOpen != null)
+            if (previousReport != null)
             {
                 // A report replaced by a newer one must not place a CG marker when it closes,
                 // whatever its checkbox says.
-                wasOpen._suppressCgOnClose = true;
-                try { wasOpen.Close(); } catch { }
+                previousReport._suppressCgOnClose = true;
+                try { previousReport.Close(); } catch { }
             }
 
             var form = new ReportDialog(results, totalKg, cg, toMeters);
@@ -469,13 +469,12 @@ namespace BrareLin.View.EtoDialogs
 
         private static GridColumn DCol(string header, Func<DetailRow, string> getter, int width)
         {
-            var col = new GridColumn
+            return new GridColumn
             {
                 HeaderText = header,
                 Width = width,
                 DataCell = new TextBoxCell { Binding = Binding.Delegate(getter) }
             };
-            return col;
         }
 
         private static GridColumn Col(string header, Func<ReportRow, string> getter, int width)
@@ -628,11 +627,11 @@ namespace BrareLin.View.EtoDialogs
                 if (overwritten.Count > 0)
                 {
                     // At most 12 names are listed, and the rest are summarized by count.
-                    var items2 = string.Join("\n", overwritten.Take(12));
-                    if (overwritten.Count > 12) items2 += string.Format("\n  … and {0} more", overwritten.Count - 12);
+                    var overwrittenList = string.Join("\n", overwritten.Take(12));
+                    if (overwritten.Count > 12) overwrittenList += string.Format("\n  … and {0} more", overwritten.Count - 12);
                     var answer = MessageBox.Show(this, string.Format(
                         "{0} item(s) already exist in ValvivelWeight for this project:\n\n{1}\n\nThese will be UPDATED (weight, CG, quantity and category overwritten; names renamed in ValvivelWeight are kept). New items will be added as usual.\n\nContinue?",
-                        overwritten.Count, items2), "Push to ValvivelWeight", MessageBoxButtons.YesNo, MessageBoxType.Warning);
+                        overwritten.Count, overwrittenList), "Push to ValvivelWeight", MessageBoxButtons.YesNo, MessageBoxType.Warning);
                     // Declining returns before any write, so nothing is pushed or linked.
                     if (answer != DialogResult.Yes) return;
                 }

@@ -54,7 +54,7 @@ namespace BrareLin.View.Forms
             {
                 // Initial unit figures come from the fill matching the
                 // default quantity (0.5, half full): centroid of that solid
-                var hf = GetFillCentroidCached(c, 0.5);
+                var fillCentroid = GetFillCentroidCached(c, 0.5);
                 // Centroid coordinates are divided by 1000 to give the arms, e.g. X = 12500 gives
                 // 12.5. Without a centroid the room's stored LCG/TCG/VCG are used, or 0. Mass
                 // example: 10 m³ at 1025 kg/m³ is 10.25 t, so half full is 5.125 t.
@@ -64,9 +64,9 @@ namespace BrareLin.View.Forms
                     CustomItemName = c.Name,
                     Quantity = 0.5,
                     UnitMassTonne = 0.0,
-                    LongitudinalArm = hf != Point3d.Unset ? hf.X / 1000.0 : c.LCG ?? 0.0,
-                    TransversalArm = hf != Point3d.Unset ? hf.Y / 1000.0 : c.TCG ?? 0.0,
-                    VerticalArm = hf != Point3d.Unset ? hf.Z / 1000.0 : c.VCG ?? 0.0,
+                    LongitudinalArm = fillCentroid != Point3d.Unset ? fillCentroid.X / 1000.0 : c.LCG ?? 0.0,
+                    TransversalArm = fillCentroid != Point3d.Unset ? fillCentroid.Y / 1000.0 : c.TCG ?? 0.0,
+                    VerticalArm = fillCentroid != Point3d.Unset ? fillCentroid.Z / 1000.0 : c.VCG ?? 0.0,
                     UnitVolume = c.Volume,
                     TotalMassTonne = F(0.5 * MassTonne(c.Volume, c.SpecificGravity)),
                     FSMType = "1"
@@ -320,7 +320,7 @@ namespace BrareLin.View.Forms
                     if (!byId.TryGetValue(r.CompartmentID, out var compartment)) continue;
 
                     var qty = r.Fill;
-                    var hf  = GetFillCentroidCached(compartment, qty);
+                    var fillCentroid = GetFillCentroidCached(compartment, qty);
 
                     // UnitMassTonne is the full-tank mass; total volume and mass scale with the
                     // fill. FSM starts at 0 with type "1" until another type is picked.
@@ -336,9 +336,9 @@ namespace BrareLin.View.Forms
                         TotalMassTonne   = F(MassTonne(qty * compartment.Volume, compartment.SpecificGravity)),
                         TotalFSMTonne    = 0.0,
                         FSMType          = "1",
-                        LongitudinalArm  = hf != Point3d.Unset ? hf.X / 1000.0 : compartment.LCG ?? 0.0,
-                        TransversalArm   = hf != Point3d.Unset ? hf.Y / 1000.0 : compartment.TCG ?? 0.0,
-                        VerticalArm      = hf != Point3d.Unset ? hf.Z / 1000.0 : compartment.VCG ?? 0.0
+                        LongitudinalArm  = fillCentroid != Point3d.Unset ? fillCentroid.X / 1000.0 : compartment.LCG ?? 0.0,
+                        TransversalArm   = fillCentroid != Point3d.Unset ? fillCentroid.Y / 1000.0 : compartment.TCG ?? 0.0,
+                        VerticalArm      = fillCentroid != Point3d.Unset ? fillCentroid.Z / 1000.0 : compartment.VCG ?? 0.0
                     });
                 }
             }
@@ -407,19 +407,19 @@ namespace BrareLin.View.Forms
                 _roomSolidCache[compartment.ID] = rs;
             }
 
-            var hf = Point3d.Unset;
+            var fillCentroid = Point3d.Unset;
             if (rs.Ok)
             {
                 // The Brep is tried first; the mesh is used only when the Brep gives no valid
                 // point.
                 if (rs.Brep != null)
-                    hf = TankVolumeCentroidHandler.GetFillCentroid(rs.Brep, qty);
-                if (!hf.IsValid && rs.Mesh != null)
-                    hf = TankVolumeCentroidHandler.GetFillCentroid(rs.Mesh, qty);
+                    fillCentroid = TankVolumeCentroidHandler.GetFillCentroid(rs.Brep, qty);
+                if (!fillCentroid.IsValid && rs.Mesh != null)
+                    fillCentroid = TankVolumeCentroidHandler.GetFillCentroid(rs.Mesh, qty);
             }
 
-            _fillCentroidCache[key] = hf;
-            return hf;
+            _fillCentroidCache[key] = fillCentroid;
+            return fillCentroid;
         }
 
         /// <summary>
@@ -594,14 +594,14 @@ namespace BrareLin.View.Forms
                         }
 
                         // Arms from the fill's centroid
-                        var hf = GetFillCentroidCached(room, quantity);
+                        var fillCentroid = GetFillCentroidCached(room, quantity);
                         // Without a centroid the arms already on the row are kept. The room
                         // centroid is used only when all three are 0.
-                        if (hf != Point3d.Unset)
+                        if (fillCentroid != Point3d.Unset)
                         {
-                            item.LongitudinalArm = hf.X / 1000.0;
-                            item.TransversalArm = hf.Y / 1000.0;
-                            item.VerticalArm = hf.Z / 1000.0;
+                            item.LongitudinalArm = fillCentroid.X / 1000.0;
+                            item.TransversalArm = fillCentroid.Y / 1000.0;
+                            item.VerticalArm = fillCentroid.Z / 1000.0;
                         }
                         else if (D(item.LongitudinalArm) == 0.0 &&
                                  D(item.TransversalArm) == 0.0 &&
@@ -811,20 +811,20 @@ namespace BrareLin.View.Forms
                     var totalCase = loadCaseItems.First(x => x.CustomItemName == "Total Loadcase");
 
                     double totalMass = csLoadCaseItemUnits.ParseMass(totalCase.TotalMassTonne);
-                    double lcb = D(totalCase.LongitudinalArm);
-                    double tcb = D(totalCase.TransversalArm);
-                    double vcb = D(totalCase.VerticalArm);
+                    double lcg = D(totalCase.LongitudinalArm);
+                    double tcg = D(totalCase.TransversalArm);
+                    double vcg = D(totalCase.VerticalArm);
 
                     // Only the active tab's case is written; the other tabs' edits stay in memory.
                     if (_loadCaseId.HasValue)
                     {
                         DataAccessLayer.repoYacht.UpdateLoadCaseItems(
-                            _loadCaseId.Value, tanks, tboxName.Text, totalMass, lcb, tcb, vcb);
+                            _loadCaseId.Value, tanks, tboxName.Text, totalMass, lcg, tcg, vcg);
                     }
                     else
                     {
                         DataAccessLayer.repoYacht.SaveLoadCaseItems(
-                            _yachtId, tanks, tboxName.Text, totalMass, lcb, tcb, vcb);
+                            _yachtId, tanks, tboxName.Text, totalMass, lcg, tcg, vcg);
                     }
                 }
 

@@ -134,8 +134,7 @@ namespace BrareLin.View.Forms
 
         private void AddTextColumn(string header, float weight)
         {
-            var col = new DataGridViewTextBoxColumn { HeaderText = header, ReadOnly = true, FillWeight = weight };
-            _grid.Columns.Add(col);
+            _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = header, ReadOnly = true, FillWeight = weight });
         }
 
         /// <summary>Metres with three decimals (millimetre resolution).</summary>
