@@ -33,11 +33,11 @@ namespace BrareLin.View.UserControls
 
         private void loadListView()
         {
-            List<LoadCase> loadCase = DataAccessLayer.repoYacht.getLoadCasesByYachtId(csAppConfig.yachtId);
+            List<LoadCase> loadCases = DataAccessLayer.repoYacht.getLoadCasesByYachtId(csAppConfig.yachtId);
 
             lvLoadCase.Items.Clear();
 
-            foreach (var item in loadCase)
+            foreach (var item in loadCases)
             {
                 ListViewItem listViewItem;
 

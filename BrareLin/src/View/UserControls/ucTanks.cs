@@ -244,7 +244,7 @@ namespace BrareLin.View.UserControls
 
             return joined;
         }
-        private Mesh DrawTankHullIntersectionMesh(Compartment tank)
+        private Mesh CreateTankHullIntersectionMesh(Compartment tank)
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null)
@@ -1146,7 +1146,7 @@ namespace BrareLin.View.UserControls
                 }
             }
 
-            var brepMeshes = new List<Brep>();
+            var roomBreps = new List<Brep>();
             var meshes = new List<Mesh>();
 
             // Rooms are taken from the list rows, so the display follows what the list shows.
@@ -1165,7 +1165,7 @@ namespace BrareLin.View.UserControls
                     // invalid.
                     if (roomBrep != null && roomBrep.IsValid)
                     {
-                        brepMeshes.Add(roomBrep);
+                        roomBreps.Add(roomBrep);
                     }
                     else if (roomMesh != null && roomMesh.IsValid)
                     {
@@ -1174,7 +1174,7 @@ namespace BrareLin.View.UserControls
                 }
             }
 
-            csCompartmentConduitHandler.ShowMultiple(brepMeshes, meshes);
+            csCompartmentConduitHandler.ShowMultiple(roomBreps, meshes);
         }
 
         private void btnCreateTanksInModel_Click(object sender, EventArgs e)
@@ -1354,7 +1354,7 @@ namespace BrareLin.View.UserControls
                     {
                         // Tanks whose intersection fails are dropped, so the tables can cover
                         // fewer tanks than are listed.
-                        var mesh = DrawTankHullIntersectionMesh(tank);
+                        var mesh = CreateTankHullIntersectionMesh(tank);
                         if (mesh != null && mesh.IsValid)
                             tankMeshes.Add((tank.Name, mesh));
                     }

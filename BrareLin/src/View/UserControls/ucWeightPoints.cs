@@ -413,8 +413,8 @@ namespace BrareLin.View.UserControls {
             string yacht = csAppConfig.yachtId.ToString();
 
             // Current category per record id, for this yacht.
-            var recCategory = new Dictionary<int, WeightInfo>();
-            foreach (var w in allRecs) recCategory[w.ID] = w;
+            var recById = new Dictionary<int, WeightInfo>();
+            foreach (var w in allRecs) recById[w.ID] = w;
 
             var itemDots = csWeightObjectLink.AllObjects(doc)
                 .Where(o => o.ObjectType == ObjectType.TextDot
@@ -430,7 +430,7 @@ namespace BrareLin.View.UserControls {
                         NumberStyles.Integer, CultureInfo.InvariantCulture, out int id))
                     continue;
                 WeightInfo rec;
-                if (!recCategory.TryGetValue(id, out rec)) continue;
+                if (!recById.TryGetValue(id, out rec)) continue;
                 string newCat = (rec.Category ?? "").Trim();
                 // A record with no category keeps the category its dot already carries.
                 if (newCat.Length == 0) continue;
@@ -940,8 +940,7 @@ namespace BrareLin.View.UserControls {
                     ". Unlock them in the Layers panel, then run the button again.");
 
             // Linked dots are NOT selected on purpose - leave them exactly as they are.
-            int linkedShown = weightRecs.Count(r => linkedIds.Contains(r.ID) && dotById.ContainsKey(r.ID));
-            result.LinkedShown = linkedShown;
+            result.LinkedShown = weightRecs.Count(r => linkedIds.Contains(r.ID) && dotById.ContainsKey(r.ID));
 
             // Name the points in the command line too, so a highlighted dot can be identified.
             string names = string.Join(", ", unlinked.Take(40).Select(r =>
@@ -1223,16 +1222,16 @@ namespace BrareLin.View.UserControls {
             var handled = new HashSet<string>();
             foreach (var dotObj in dots) {
                 string cat = dotObj.Attributes.GetUserString("Category");
-                double[] tt;
+                double[] catTotals;
                 // A category dot whose category no longer exists (or one left over from Item mode)
                 // is removed.
-                if (dotObj.Attributes.GetUserString("PointMode") == "Item" || cat == null || !totals.TryGetValue(cat, out tt)) {
+                if (dotObj.Attributes.GetUserString("PointMode") == "Item" || cat == null || !totals.TryGetValue(cat, out catTotals)) {
                     _isolatedDots.Remove(dotObj.Id);   // deleted dot → no stale isolation entry
                     doc.Objects.Delete(dotObj, true);
                     continue;
                 }
                 handled.Add(cat);
-                UpdateDotLabel(doc, dotObj, cat, tt[0]);
+                UpdateDotLabel(doc, dotObj, cat, catTotals[0]);
             }
 
             if (!drawMissing) return;
@@ -1536,7 +1535,7 @@ namespace BrareLin.View.UserControls {
 
             // Block instances selected beforehand are captured here, before the dot prompt
             // below changes the selection.
-            List<RhinoObject> preselected = doc.Objects.GetSelectedObjects(false, false)
+            List<RhinoObject> objectsToLink = doc.Objects.GetSelectedObjects(false, false)
                 .Where(o => o != null && o.ObjectType == ObjectType.InstanceReference).ToList();
 
             GetObject go = new GetObject();
@@ -1616,8 +1615,7 @@ namespace BrareLin.View.UserControls {
             }
 
             // Without a preselection, prompt for the block instances to link.
-            var autoObjs = preselected;
-            if (autoObjs.Count == 0) {
+            if (objectsToLink.Count == 0) {
                 GetObject objs = new GetObject();
                 objs.SetCommandPrompt("Select block object(s) to match with this weight point");
                 objs.GeometryFilter = ObjectType.InstanceReference;
@@ -1627,7 +1625,7 @@ namespace BrareLin.View.UserControls {
 
                 for (int i = 0; i < objs.ObjectCount; i++) {
                     var o = objs.Object(i).Object();
-                    if (o != null) autoObjs.Add(o);
+                    if (o != null) objectsToLink.Add(o);
                 }
             }
 
@@ -1638,7 +1636,7 @@ namespace BrareLin.View.UserControls {
             // not stack a second link onto the same object.
             var linkObjs = new List<RhinoObject>();
             var affectedPoints = new HashSet<int>();
-            foreach (var o in autoObjs) {
+            foreach (var o in objectsToLink) {
                 if (o == null) continue;
                 int? otherId = csWeightObjectLink.GetLinkedWeightId(o, yachtId);
                 // An object already linked to this same point passes without a prompt.
@@ -1844,7 +1842,7 @@ namespace BrareLin.View.UserControls {
             }
 
             // A weight point owned by links is judged on its combined CG, not on its own dot.
-            var linkedDots = new HashSet<int>();
+            var judgedByDot = new HashSet<int>();
             var linksByWeight = csWeightObjectLink.EnumerateLinks(doc, csAppConfig.yachtId)
                 .GroupBy(p => p.Value)
                 .ToDictionary(g => g.Key, g => g.Select(p => p.Key).ToList());
@@ -1869,7 +1867,7 @@ namespace BrareLin.View.UserControls {
                 if (linksByWeight.ContainsKey(weightId)) continue;   // judged below, on the links
                 // Collects ids already judged by their dot, so the link loop below does not judge
                 // them again.
-                linkedDots.Add(weightId);
+                judgedByDot.Add(weightId);
                 double dl = dot.Point.X / 1000.0 - w.LCG;
                 double dt = dot.Point.Y / 1000.0 - w.TCG;
                 double dv = dot.Point.Z / 1000.0 - w.VCG;
@@ -1885,7 +1883,7 @@ namespace BrareLin.View.UserControls {
 
             foreach (var kv in linksByWeight) {
                 int weightId = kv.Key;
-                if (linkedDots.Contains(weightId)) continue;
+                if (judgedByDot.Contains(weightId)) continue;
                 if (!recById.ContainsKey(weightId)) continue;
                 var cg = csWeightObjectLink.ComputeCombinedCg(doc, kv.Value);
                 // Baseline-first — raw distance would keep reporting a difference forever after viewing.
@@ -2347,7 +2345,7 @@ namespace BrareLin.View.UserControls {
             var sw = System.Diagnostics.Stopwatch.StartNew();
 
             // Quantities are computed in the document unit system; CG is shown in METERS.
-            double ascale = (doc != null)
+            double toMeters = (doc != null)
                 ? Rhino.RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters)
                 : 1.0;
 
@@ -2414,9 +2412,9 @@ namespace BrareLin.View.UserControls {
                             row.Quantity = m.Quantity;
                             row.WeightKg = m.WeightKg;
                             row.HasCg = true;
-                            row.Lcg = m.Centroid.X * ascale;
-                            row.Tcg = m.Centroid.Y * ascale;
-                            row.Vcg = m.Centroid.Z * ascale;
+                            row.Lcg = m.Centroid.X * toMeters;
+                            row.Tcg = m.Centroid.Y * toMeters;
+                            row.Vcg = m.Centroid.Z * toMeters;
                         }
                     }
                     _definedAll.Add(row);
@@ -2543,14 +2541,14 @@ namespace BrareLin.View.UserControls {
             for (int i = 1; i < lv.Columns.Count; i++) {
                 var c = lv.Columns[i];
                 int hdr = TextRenderer.MeasureText(c.Text, lv.Font).Width + 14;
-                int hdr2 = hdr;
+                int fitWidth = hdr;
                 if (lv.Items.Count > 0) {
                     // Width -1 sizes the column to its longest item. That width is then capped at
                     // 56 px together with the header width, which includes 14 px padding.
                     c.Width = -1;
-                    hdr2 = Math.Max(c.Width, hdr);
+                    fitWidth = Math.Max(c.Width, hdr);
                 }
-                c.Width = Math.Min(hdr2, ValueMax);
+                c.Width = Math.Min(fitWidth, ValueMax);
                 valuesSum += c.Width;
             }
 
@@ -2571,7 +2569,7 @@ namespace BrareLin.View.UserControls {
                 lvDefinedWeights.ShowGroups = _definedFromSelection;
 
                 var groups = new Dictionary<Guid, ListViewGroup>();
-                int shown = 0, shownItems = 0, unmeasured = 0;
+                int shownItems = 0, unmeasured = 0;
                 int linkShown = 0;
                 double kg = 0, linkKg = 0, cgW = 0, sumLcg = 0, sumTcg = 0, sumVcg = 0;
 
@@ -2625,9 +2623,8 @@ namespace BrareLin.View.UserControls {
                 // The inventory is never measured, so its unmeasured count is forced to 0. The ≥
                 // marker only applies to a selection list.
                 _definedShownUnmeasured = _definedFromSelection ? unmeasured : 0;
-                shown = shownItems;
                 AppendTotalRow(kg, linkKg, _definedShownUnmeasured, anyRows: (shownItems + linkShown) > 0);
-                UpdateDefinedHeader(groups.Count, shown, kg, linkShown, linkKg);
+                UpdateDefinedHeader(groups.Count, shownItems, kg, linkShown, linkKg);
             }
             finally {
                 lvDefinedWeights.EndUpdate();
