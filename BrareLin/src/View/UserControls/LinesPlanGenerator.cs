@@ -123,18 +123,18 @@ namespace BrareLin.View.UserControls
             for (int l = 0; l < buttocks.Count; l++)
             {
                 double y = buttocks[l];
-                Plane frSection = new Plane(new Point3d(0.0, y, 0.0), -Vector3d.YAxis);
-                var frCurves = sectioner.Section(frSection) ?? new Curve[0];
-                foreach (var crv in frCurves)
+                Plane blSection = new Plane(new Point3d(0.0, y, 0.0), -Vector3d.YAxis);
+                var blCurves = sectioner.Section(blSection) ?? new Curve[0];
+                foreach (var crv in blCurves)
                 {
                     var color = csLayerHandler.GetFrameColor(l);
-                    Curve frDraw = crv.DuplicateCurve();
-                    frDraw.Transform(Transform.PlaneToPlane(frSection, Plane.WorldXY));
+                    Curve blDraw = crv.DuplicateCurve();
+                    blDraw.Transform(Transform.PlaneToPlane(blSection, Plane.WorldXY));
                     // Rotates the buttock profile by -90° about the origin. This must happen
                     // before the Y translation, or the offset would be rotated as well.
-                    frDraw.Transform(Transform.Rotation(-0.5 * Math.PI, new Point3d(0, 0, 0)));
-                    frDraw.Translate(0, buttockYOffset, 0);
-                    Guid id = AddFlatCurve(doc, frDraw);
+                    blDraw.Transform(Transform.Rotation(-0.5 * Math.PI, new Point3d(0, 0, 0)));
+                    blDraw.Translate(0, buttockYOffset, 0);
+                    Guid id = AddFlatCurve(doc, blDraw);
                     var fo = doc.Objects.Find(id);
                     string blName = "B" + l;
                     var col = csLayerHandler.GetFrameColor(l);
@@ -142,15 +142,15 @@ namespace BrareLin.View.UserControls
                     fo.Attributes.LayerIndex = blId;
                     fo.CommitChanges();
 
-                    double start = frDraw.Domain.Min;
-                    double end = frDraw.Domain.Max;
+                    double start = blDraw.Domain.Min;
+                    double end = blDraw.Domain.Max;
                     // The label parameter comes from the copy's domain but is evaluated on the
                     // original crv. This works because DuplicateCurve keeps the domain and
                     // transforms do not reparameterise. The point is then sent through the same
                     // transforms and offset as the drawn curve.
                     double mid = 0.5 * (start + end);
                     Point3d midPoint = crv.PointAt(mid);
-                    midPoint.Transform(Transform.PlaneToPlane(frSection, Plane.WorldXY));
+                    midPoint.Transform(Transform.PlaneToPlane(blSection, Plane.WorldXY));
                     midPoint.Transform(Transform.Rotation(-0.5 * Math.PI, new Point3d(0, 0, 0)));
                     midPoint.Y += buttockYOffset;
 
@@ -167,13 +167,13 @@ namespace BrareLin.View.UserControls
                 double z = waterlines[k];
                 // Waterline sections are already in plan. AddFlatCurve later drops their constant
                 // Z to zero, so only a Y shift is applied here.
-                Plane frSection = new Plane(new Point3d(0, 0, z), Vector3d.ZAxis);
-                var frCurves = sectioner.Section(frSection) ?? new Curve[0];
-                foreach (var crv in frCurves)
+                Plane wlSection = new Plane(new Point3d(0, 0, z), Vector3d.ZAxis);
+                var wlCurves = sectioner.Section(wlSection) ?? new Curve[0];
+                foreach (var crv in wlCurves)
                 {
-                    var frDraw = crv.DuplicateCurve();
-                    frDraw.Translate(0, wlYOffset, 0);
-                    var id = AddFlatCurve(doc, frDraw);
+                    var wlDraw = crv.DuplicateCurve();
+                    wlDraw.Translate(0, wlYOffset, 0);
+                    var id = AddFlatCurve(doc, wlDraw);
 
                     var fo = doc.Objects.Find(id);
                     string wlName = "WL" + k;
@@ -182,9 +182,9 @@ namespace BrareLin.View.UserControls
                     fo.Attributes.LayerIndex = wlId;
                     fo.CommitChanges();
 
-                    double a2 = frDraw.Domain.Min;
-                    double b2 = frDraw.Domain.Max;
-                    double mid = 0.5 * (a2 + b2);
+                    double start = wlDraw.Domain.Min;
+                    double end = wlDraw.Domain.Max;
+                    double mid = 0.5 * (start + end);
 
                     // crv still carries Z = z here, but AddText flattens the label point.
                     Point3d midPoint = crv.PointAt(mid);
@@ -268,9 +268,9 @@ namespace BrareLin.View.UserControls
         public static void DrawWaterlineGrid(RhinoDoc doc, List<double> frames, List<double> buttocks, double
                         wlYOffset, double bbx, double bby, double bbz, double frameSpacing, double buttockSpacing, double wlSpacingr)
         {
-            // curX keeps the waterline view's base Y for the buttock lines. wlYOffset is then
+            // baseY keeps the waterline view's base Y for the buttock lines. wlYOffset is then
             // lowered by half the buttock span so the station ticks start below it.
-            double curX = wlYOffset;
+            double baseY = wlYOffset;
             wlYOffset -= buttockSpacing * (buttocks.Count() - 1) / 2;
 
             int butId = 0, frId = 0;
@@ -289,13 +289,13 @@ namespace BrareLin.View.UserControls
                 // That buttock is labelled "CL" at double height.
                 if (curY == 0)
                 {
-                    AddGridLine(doc, new Point3d(0, curX + curY, 0), new Point3d(bbx, curX + curY, 0));
-                    AddText(doc, "CL", new Point3d(0, curX + curY, 0), textLayerId, 500, TextJustification.BottomLeft);
+                    AddGridLine(doc, new Point3d(0, baseY + curY, 0), new Point3d(bbx, baseY + curY, 0));
+                    AddText(doc, "CL", new Point3d(0, baseY + curY, 0), textLayerId, 500, TextJustification.BottomLeft);
                 }
                 else
                 {
-                    AddGridLine(doc, new Point3d(0, curX + curY, 0), new Point3d(bbx, curX + curY, 0));
-                    AddText(doc, "B" + butId, new Point3d(0, curX + curY, 0), textLayerId, 250, TextJustification.BottomLeft);
+                    AddGridLine(doc, new Point3d(0, baseY + curY, 0), new Point3d(bbx, baseY + curY, 0));
+                    AddText(doc, "B" + butId, new Point3d(0, baseY + curY, 0), textLayerId, 250, TextJustification.BottomLeft);
                 }
                 curY += buttockSpacing;
                 butId++;
