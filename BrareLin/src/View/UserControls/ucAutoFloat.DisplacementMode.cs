@@ -67,7 +67,7 @@ namespace BrareLin.View.UserControls
                 var bbox = combinedHull.GetBoundingBox(true);
                 Point3d centerOfBBox = bbox.Center;
 
-                double bboxHeight =
+                double heightMargin =
                     (bbox.Max.Z - bbox.Min.Z) * 0.2;
 
                 double trimAngleMinRad =
@@ -77,11 +77,11 @@ namespace BrareLin.View.UserControls
                     RhinoMath.ToRadians(10.0);
 
                 double lowerLimit = bbox.Min.Z;
-                double upperLimit = centerOfBBox.Z + bboxHeight;
+                double upperLimit = centerOfBBox.Z + heightMargin;
 
                 double z = 0.0;
                 double trimRad = 0.0;
-                double xCBtransverse = 0.0;
+                double lcbX = 0.0;
 
                 Point3d prevCentroid3D = Point3d.Unset;
 
@@ -125,9 +125,9 @@ namespace BrareLin.View.UserControls
                 int effectiveDraftIterations =
                     NhsCalculationSettings.DraftIterations;
 
-                double trimPrevDraft = double.NaN;
+                double trimPrevAngle = double.NaN;
                 double trimPrevError = double.NaN;
-                double trimCurrentDraft = double.NaN;
+                double trimCurrentAngle = double.NaN;
                 double trimCurrentError = double.NaN;
 
                 var staticMeshBuffers =
@@ -147,9 +147,9 @@ namespace BrareLin.View.UserControls
                             : HydrostaticSolver.SecantOrMidpoint(
                                 trimAngleMinRad,
                                 trimAngleMaxRad,
-                                trimPrevDraft,
+                                trimPrevAngle,
                                 trimPrevError,
-                                trimCurrentDraft,
+                                trimCurrentAngle,
                                 trimCurrentError);
 
                     if (trimIter == 0)
@@ -255,7 +255,7 @@ namespace BrareLin.View.UserControls
                         double currentVolume =
                             Math.Abs(currentVPM.Volume);
 
-                        xCBtransverse =
+                        lcbX =
                             currentVPM.Centroid.X;
 
                         double volumeDifference =
@@ -276,7 +276,7 @@ namespace BrareLin.View.UserControls
 
                             bestMeshInThisLoop = loopMesh;
                             bestPlaneInThisLoop = waterPlane;
-                            tempBestXCB = xCBtransverse;
+                            tempBestXCB = lcbX;
                         }
 
                         if (usedInversionThisIter)
@@ -434,9 +434,9 @@ namespace BrareLin.View.UserControls
                         else
                             trimAngleMaxRad = trimAngle;
 
-                        trimPrevDraft = trimCurrentDraft;
+                        trimPrevAngle = trimCurrentAngle;
                         trimPrevError = trimCurrentError;
-                        trimCurrentDraft = trimAngle;
+                        trimCurrentAngle = trimAngle;
                         trimCurrentError =
                             tempBestXCB - LCG * 1000.0;
                     }
@@ -453,7 +453,7 @@ namespace BrareLin.View.UserControls
 
                     z = bestFinalZ;
                     trimRad = bestFinalTrimRad;
-                    xCBtransverse = bestFinalXCB;
+                    lcbX = bestFinalXCB;
                 }
 
                 if (
@@ -528,32 +528,32 @@ namespace BrareLin.View.UserControls
                 resultTrimDeg = RhinoMath.ToDegrees(trimRad);
                 double volume_m3 = Math.Abs(finalVolumeProps.Volume) * 1.0e-9;
 
-                double LCB_x = finalVolumeProps.Centroid.Z / unitScale;
-                double LCB_y = finalVolumeProps.Centroid.X / unitScale;
+                double kb_m = finalVolumeProps.Centroid.Z / unitScale;
+                double lcb_m = finalVolumeProps.Centroid.X / unitScale;
 
                 CalculateSecondMomentOfArea(joinedCurves.ToList(), out double Ix, out double Iy, out double Ip);
 
                 double Ix_m4 = Ix * 1.0e-12;
                 double Iy_m4 = Iy * 1.0e-12;
 
-                double KM = (volume_m3 > 2.3283064365386963e-10) ? (Iy_m4 / volume_m3) : 0.0;
+                double BMt = (volume_m3 > 2.3283064365386963e-10) ? (Iy_m4 / volume_m3) : 0.0;
                 double BML = (volume_m3 > 2.3283064365386963e-10) ? (Ix_m4 / volume_m3) : 0.0;
 
-                double kLat = 0.0;
-                double kLong = 0.0;
+                double lcfX = 0.0;
+                double lcfZ = 0.0;
 
                 if (joinedCurves.Length > 0)
                 {
-                    var vola = ComputeCentroidFromClosedCurves(joinedCurves.ToList());
-                    kLat = vola.X;
-                    kLong = vola.Z;
+                    var waterplaneCentroid = ComputeCentroidFromClosedCurves(joinedCurves.ToList());
+                    lcfX = waterplaneCentroid.X;
+                    lcfZ = waterplaneCentroid.Z;
                 }
 
-                ComputeDraftFpAp(finalPlane, joinedCurves, out double midDraftFP_mm, out double midDraftAP_mm);
+                ComputeDraftFpAp(finalPlane, joinedCurves, out double draftFp_mm, out double draftAp_mm);
 
-                var LCG_Pt_mm = new Point3d(xCBtransverse, 0.0, KG * 1000.0);
+                var LCG_Pt_mm = new Point3d(lcbX, 0.0, KG * 1000.0);
                 var LCB_Pt_mm = new Point3d(finalVolumeProps.Centroid.X, 0.0, finalVolumeProps.Centroid.Z);
-                var LCF_Pt_mm = new Point3d(kLat, 0.0, kLong);
+                var LCF_Pt_mm = new Point3d(lcfX, 0.0, lcfZ);
 
                 DeleteOldDots(doc);
 

@@ -30,7 +30,7 @@ namespace BrareLin.View.UserControls
         /// </summary>
         private void btnSelectHull_Click(object sender, EventArgs e)
         {
-            // Step 6 (003): sample yacht is read-only built-in sample data —
+            // The sample yacht is read-only built-in sample data —
             // no hull selection / replacement.
             if (TorriTra.Objects.csSampleProject.IsSampleYacht(
                     csAppConfig.yachtId))
@@ -49,7 +49,7 @@ namespace BrareLin.View.UserControls
                 this.SendToBack();
 
                 // Here the flag only picks the button caption.
-                bool isAdmin = csAppConfig.cBoxWeight; // 007: admin flag == 'Upload' flag
+                bool isAdmin = csAppConfig.cBoxWeight; // the admin flag is the 'Upload' flag
                 // hasHull also decides, further down, whether the replace confirmation is shown.
                 bool hasHull = (csAppConfig.yachtId > 0 ||
                                 TorriTra.Objects.csSampleProject.IsSampleYacht(
@@ -84,7 +84,7 @@ namespace BrareLin.View.UserControls
                     RhinoDoc doc = RhinoDoc.ActiveDoc;
                     csLogger.debug($"Update Hull: {go.ObjectCount} polysurface(s) picked, checking...");
 
-                    // 007 gate: validate any newly selected polysurface BEFORE accepting
+                    // Validate any newly selected polysurface BEFORE accepting
                     // it as hull; open/invalid ones are skipped so they can't enter panel
                     // counting / station / hydrostatics / stability.
                     var validIds = new List<Guid>();
@@ -191,7 +191,7 @@ namespace BrareLin.View.UserControls
                             System.Windows.Forms.MessageBoxIcon.Information);
                     }
 
-                    // 007: validate the hull surface(s) and give the user a chance to
+                    // Validate the hull surface(s) and give the user a chance to
                     // review before HullIds is replaced.
                     var validationSurfaces = validIds
                         .Select(gid =>
@@ -278,7 +278,7 @@ namespace BrareLin.View.UserControls
                         }
                     }
 
-                    // 007: warnings acknowledged above must not re-prompt on the next
+                    // Warnings acknowledged above must not re-prompt on the next
                     // calculation with this same hull.
                     csAppConfig.HullIds = validIds;
                     // Order matters: the new HullIds must be set before the cache is dropped and
@@ -483,8 +483,8 @@ namespace BrareLin.View.UserControls
                 hullMesh.Normals.ComputeNormals();
                 hullMesh.Compact();
 
-                double heelRad = RhinoMath.ToRadians(inputTrimDeg);
-                Plane waterPlane = CreateWaterplane(inputDraft, heelRad, hullCenter);
+                double trimRad = RhinoMath.ToRadians(inputTrimDeg);
+                Plane waterPlane = CreateWaterplane(inputDraft, trimRad, hullCenter);
 
                 if (!TrySubmergedVolumeFull(
                         combinedHull,

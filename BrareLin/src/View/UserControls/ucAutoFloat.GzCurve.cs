@@ -274,7 +274,7 @@ namespace BrareLin.View.UserControls
 
             // Extra VPP values over the same heel sweep. A failure here never
             // invalidates the curve.
-            HydrostaticSolver.VppGZExtras rpnExtras = null;
+            HydrostaticSolver.VppGZExtras vppExtras = null;
             // The extras need their own welded hull mesh. Any exception is only logged at debug
             // level, so the curve is still written without Vcg, separation, beam or the
             // wetted-surface and windward-volume curves.
@@ -283,9 +283,9 @@ namespace BrareLin.View.UserControls
                 Brep _weldedForExtras;
                 var weldedForExtras = HydrostaticSolver.BuildWeldedHullMesh(out _weldedForExtras);
                 if (weldedForExtras != null)
-                    rpnExtras = HydrostaticSolver.TryComputeVppExtras(weldedForExtras, CG, density, displacementTonnes, directionSign,
+                    vppExtras = HydrostaticSolver.TryComputeVppExtras(weldedForExtras, CG, density, displacementTonnes, directionSign,
                         gzAngles, trimMode, fixedTrim_m);
-                if (rpnExtras == null)
+                if (vppExtras == null)
                     RhinoApp.WriteLine("[HydroStab] VPP extras could not be computed (no usable float at any heel angle) — NHS_Vcg / NHS_HullSeparation / NHS_DemihullBeam and the Tier-2 curves were NOT stamped.");
             }
             catch (Exception ex) { csLogger.debug($"[VPP] extras skipped: {ex.Message}"); }
@@ -308,20 +308,20 @@ namespace BrareLin.View.UserControls
                 Gz = gzValues,
                 // Volume implied by the load case.
                 GzDisplacedVolume = density > 0 ? displacementTonnes * 1000.0 / density : double.NaN,
-                Vcg = rpnExtras == null || double.IsNaN(rpnExtras.VcgAboveWL_m) ? (double?)null : rpnExtras.VcgAboveWL_m,
-                HullSeparation = rpnExtras == null || double.IsNaN(rpnExtras.HullSeparation_m) ? (double?)null : rpnExtras.HullSeparation_m,
-                DemihullBeam = rpnExtras == null || double.IsNaN(rpnExtras.DemihullBeam_m) ? (double?)null : rpnExtras.DemihullBeam_m,
+                Vcg = vppExtras == null || double.IsNaN(vppExtras.VcgAboveWL_m) ? (double?)null : vppExtras.VcgAboveWL_m,
+                HullSeparation = vppExtras == null || double.IsNaN(vppExtras.HullSeparation_m) ? (double?)null : vppExtras.HullSeparation_m,
+                DemihullBeam = vppExtras == null || double.IsNaN(vppExtras.DemihullBeam_m) ? (double?)null : vppExtras.DemihullBeam_m,
                 GMtFromCurve = double.IsNaN(gMtFromCurve) ? (double?)null : gMtFromCurve,
-                WsAngles = rpnExtras != null ? rpnExtras.Angles : null,
-                WettedSurface = rpnExtras != null ? rpnExtras.WettedSurface_m2 : null,
-                HullFlyingAngle = rpnExtras == null || double.IsNaN(rpnExtras.HullFlyingAngleDeg) ? (double?)null : rpnExtras.HullFlyingAngleDeg,
-                WwAngles = (rpnExtras != null && rpnExtras.WindwardVolume_m3.Count >= 2) ? rpnExtras.Angles : null,
-                WindwardVolume = (rpnExtras != null && rpnExtras.WindwardVolume_m3.Count >= 2) ? rpnExtras.WindwardVolume_m3 : null,
+                WsAngles = vppExtras != null ? vppExtras.Angles : null,
+                WettedSurface = vppExtras != null ? vppExtras.WettedSurface_m2 : null,
+                HullFlyingAngle = vppExtras == null || double.IsNaN(vppExtras.HullFlyingAngleDeg) ? (double?)null : vppExtras.HullFlyingAngleDeg,
+                WwAngles = (vppExtras != null && vppExtras.WindwardVolume_m3.Count >= 2) ? vppExtras.Angles : null,
+                WindwardVolume = (vppExtras != null && vppExtras.WindwardVolume_m3.Count >= 2) ? vppExtras.WindwardVolume_m3 : null,
                 DownfloodingAngle = double.IsNaN(downfloodingAngle) ? (double?)null : downfloodingAngle,
                 WaterDensity = density > 0 ? density : (double?)null,
                 LoadCondition = loadConditionLabel,
-                DemihullVolume = rpnExtras == null || double.IsNaN(rpnExtras.DemihullVolume_m3) ? (double?)null : rpnExtras.DemihullVolume_m3,
-                DemihullWettedSurface = rpnExtras == null || double.IsNaN(rpnExtras.DemihullWettedSurface_m2) ? (double?)null : rpnExtras.DemihullWettedSurface_m2,
+                DemihullVolume = vppExtras == null || double.IsNaN(vppExtras.DemihullVolume_m3) ? (double?)null : vppExtras.DemihullVolume_m3,
+                DemihullWettedSurface = vppExtras == null || double.IsNaN(vppExtras.DemihullWettedSurface_m2) ? (double?)null : vppExtras.DemihullWettedSurface_m2,
                 // LCG is x → metres.
                 Lcg = CG.X / 1000.0,
             };

@@ -85,8 +85,8 @@ namespace BrareLin.View.UserControls
                 var nurbsRect = rectCurve.ToNurbsCurve();
                 // The rectangle is mapped back onto the curve's original plane, so each Brep lies
                 // where its curve lies.
-                var backZ = Transform.PlaneToPlane(Plane.WorldXY, plane);
-                nurbsRect.Transform(backZ);
+                var fromXY = Transform.PlaneToPlane(Plane.WorldXY, plane);
+                nurbsRect.Transform(fromXY);
 
                 // 4) Nurbs curve’den planar brep oluştur
                 var breps = Brep.CreatePlanarBreps(nurbsRect, RhinoMath.ZeroTolerance);
@@ -430,19 +430,17 @@ namespace BrareLin.View.UserControls
             // Same watertightness gate as the Displacement path.
             if (!Logic.Handlers.csHullValidator.ConfirmBeforeCalc(null))
                 return;
-            // In Draft mode the variables named disp and lcg actually hold the draft and trim read
-            // from the draft and trim boxes.
-            if (!tBoxDraft.Text.TryToNumber(out var disp) ||
-                !tBoxTrim.Text.TryToNumber(out var lcg) ||
+            if (!tBoxDraft.Text.TryToNumber(out var draft) ||
+                !tBoxTrim.Text.TryToNumber(out var trimDeg) ||
                 !tbKG.Text.TryToNumber(out var kg) ||
                 !tbDensity.Text.TryToNumber(out var density))
             {
                 MessageBox.Show("Please enter valid numeric values.");
                 return;
             }
-            var results = CalculateFixedTrimmedFloat(kg, density, csAppConfig.HullId, disp, lcg, false);
-            lblResultDraft.Text = disp.ToStr(3) ?? "";
-            lblResultTrim.Text = lcg.ToStr(3) ?? "";
+            var results = CalculateFixedTrimmedFloat(kg, density, csAppConfig.HullId, draft, trimDeg, false);
+            lblResultDraft.Text = draft.ToStr(3) ?? "";
+            lblResultTrim.Text = trimDeg.ToStr(3) ?? "";
             lstHydrostatics.Items.Clear();
             foreach (var item in results)
                 lstHydrostatics.Items.Add(item);
@@ -723,9 +721,9 @@ namespace BrareLin.View.UserControls
             {
                 // IDs are deleted from the session list → a half-switched project
                 // can no longer list orphaned (now-deleted) 3D hulls.
-                var existing = new HashSet<Guid>(ids);
+                var loadedHullIds = new HashSet<Guid>(ids);
                 csAppConfig.HullIds = (csAppConfig.HullIds ?? new List<Guid>())
-                    .Where(id => !existing.Contains(id)).ToList();
+                    .Where(id => !loadedHullIds.Contains(id)).ToList();
                 csHullProvider.InvalidateCache(); // no stale doc objects in the solver cache
             }
             return deleted;

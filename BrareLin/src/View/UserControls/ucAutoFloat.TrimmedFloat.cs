@@ -65,7 +65,7 @@ namespace BrareLin.View.UserControls
                 double minGlobalZ = bbox.Min.Z;
                 double zInit = 0;
                 double acceptedTrimRad = 0;
-                Point3d zCentroid = Point3d.Unset;
+                Point3d waterplaneCentroid = Point3d.Unset;
                 csLogger.debug("Calculating trim angle (Brep volume)..");
                 if (_boolCache == null)
                 {
@@ -100,8 +100,8 @@ namespace BrareLin.View.UserControls
 
                 int trimIters = uprightFlag ? 1 : NhsCalculationSettings.TrimIterations;
                 int draftIters = NhsCalculationSettings.DraftIterations;
-                double trimQ0 = double.NaN, trimQ2 = double.NaN;
-                double draftError0 = double.NaN, draftError2 = double.NaN;
+                double trimPrev = double.NaN, trimLast = double.NaN;
+                double lcbErrorPrev = double.NaN, lcbErrorLast = double.NaN;
 
                 HydrostaticSolver.GZMeshBuffers staticMeshBuffers = HydrostaticSolver.CreateStaticMeshBuffers(hullMesh);
 
@@ -119,19 +119,14 @@ namespace BrareLin.View.UserControls
                 double analyticTrimRad = double.NaN;
                 if (canUseAnalyticTrim)
                 {
-                    var analyticMeshBuffers = staticMeshBuffers;
-                    var analyticBbox = bbox;
-                    Func<double, double, Plane> analyticPlane = (zz, tr) => CreateWaterplane(zz, tr, analyticBbox.Center);
+                    Func<double, double, Plane> analyticPlane = (zz, tr) => CreateWaterplane(zz, tr, bbox.Center);
                     double analyticMeshTarget = dispThresholdCubic - outerVolBias;
                     double analyticLcbTarget = LCG * sc;
-                    double analyticLcbTol = lcbLcgTolerance;
-                    double analyticTr0 = tMin;
-                    double analyticTr1 = tMax;
                     double analyticZInit = bbox.Min.Z;
                     double analyticZHi = bbox.Max.Z;
-                    if (HydrostaticSolver.TrySolveEquilibriumTrimAnalytic(analyticMeshBuffers, analyticBbox,
-                            analyticPlane, analyticMeshTarget, analyticLcbTarget, analyticLcbTol,
-                            analyticTr0, analyticTr1, analyticZInit, analyticZHi, volTolerance,
+                    if (HydrostaticSolver.TrySolveEquilibriumTrimAnalytic(staticMeshBuffers, bbox,
+                            analyticPlane, analyticMeshTarget, analyticLcbTarget, lcbLcgTolerance,
+                            tMin, tMax, analyticZInit, analyticZHi, volTolerance,
                             out double adopted, out double analyticErr))
                     {
                         analyticTrimRad = adopted;
@@ -156,7 +151,7 @@ namespace BrareLin.View.UserControls
                     {
                         // From the second pass on, trim comes from the two latest LCB errors by
                         // secant, or from the midpoint while those are still NaN.
-                        trimAngle = HydrostaticSolver.SecantOrMidpoint(tMin, tMax, trimQ0, draftError0, trimQ2, draftError2);
+                        trimAngle = HydrostaticSolver.SecantOrMidpoint(tMin, tMax, trimPrev, lcbErrorPrev, trimLast, lcbErrorLast);
                     }
 
                     double zMin, zMax;
@@ -192,7 +187,7 @@ namespace BrareLin.View.UserControls
                         // Rotation is about the centre of the last waterline area once it is
                         // known, so a trim change barely shifts the waterline. Before that, the
                         // hull box centre is used.
-                        Point3d rotPt = zCentroid.IsValid ? zCentroid : bbox.Center;
+                        Point3d rotPt = waterplaneCentroid.IsValid ? waterplaneCentroid : bbox.Center;
                         double zMid;
                         bool analyticOk = false;
                         // After three analytic drafts in a row miss the volume tolerance, the
@@ -231,10 +226,10 @@ namespace BrareLin.View.UserControls
                         HydrostaticSolver.PumpUiMessagesThrottled(150);
 
                         double lcbX = submergedCentroid.X;
-                        // draftError is in mm³, and tolCubicM converts it to m³ for comparison
+                        // draftError is in mm³, and volumeErrorM3 converts it to m³ for comparison
                         // with the m³ tolerance.
                         double draftError = Math.Abs(meshVol - dispThresholdCubic);
-                        double tolCubicM = draftError * 1e-9;
+                        double volumeErrorM3 = draftError * 1e-9;
                         // Only the best evaluation is kept. The accepted plane may come from an
                         // earlier draft step than the last one tried.
                         if (draftError < iterDraftError)
@@ -248,10 +243,10 @@ namespace BrareLin.View.UserControls
                             iterSub = submergedSolid;
                         }
 
-                        if ((draftIter == 0 || draftIter == draftIters - 1 || tolCubicM < dispTolM3 * 5))
+                        if ((draftIter == 0 || draftIter == draftIters - 1 || volumeErrorM3 < dispTolM3 * 5))
                         {
                             csLogger.debug(
-                                $"zMid={zMid.ToStr(2)} trim={RhinoMath.ToDegrees(trimAngle).ToStr(2)} vol={(meshVol / 1e9).ToStr(2)} m3 target={(dispThresholdCubic / 1e9).ToStr(2)} m3 err={tolCubicM.ToStr(2)} m3");
+                                $"zMid={zMid.ToStr(2)} trim={RhinoMath.ToDegrees(trimAngle).ToStr(2)} vol={(meshVol / 1e9).ToStr(2)} m3 target={(dispThresholdCubic / 1e9).ToStr(2)} m3 err={volumeErrorM3.ToStr(2)} m3");
                         }
                         // Persist bias only after an analytic draft — it is defined with reference to
                         // the analytic objective (mesh - target).
@@ -260,10 +255,10 @@ namespace BrareLin.View.UserControls
                             // The bias adds up across draft steps and trim passes, and it is saved
                             // at the end for the next call.
                             outerVolBias += meshVol - dispThresholdCubic;
-                            analyticDisableStreak = tolCubicM <= dispTolM3 ? 0 : analyticDisableStreak + 1;
+                            analyticDisableStreak = volumeErrorM3 <= dispTolM3 ? 0 : analyticDisableStreak + 1;
                         }
 
-                        if (tolCubicM <= dispTolM3) break;
+                        if (volumeErrorM3 <= dispTolM3) break;
 
                         // Too much submerged volume means the plane is too high, so the upper
                         // bound comes down. This keeps the secant fallback bracketed.
@@ -307,7 +302,7 @@ namespace BrareLin.View.UserControls
                         lastWaterlineCurves = wcAttempt;
                         // The waterline area centroid becomes the pivot for the next trim's
                         // waterplanes.
-                        zCentroid = ComputeCentroidFromClosedCurves(wcAttempt);
+                        waterplaneCentroid = ComputeCentroidFromClosedCurves(wcAttempt);
                         if (iter == 0 && !uprightFlag)
                         {
                             CalculateSecondMomentOfArea(wcAttempt, out double wlIyy, out double wlIxx, out double wlArea);
@@ -342,12 +337,12 @@ namespace BrareLin.View.UserControls
                     {
                         tMax = trimAngle;
                     }
-                    trimQ0 = trimQ2;
-                    draftError0 = draftError2;
-                    trimQ2 = trimAngle;
+                    trimPrev = trimLast;
+                    lcbErrorPrev = lcbErrorLast;
+                    trimLast = trimAngle;
                     // The signed LCB error is stored as the secant history for the next trim
                     // guess.
-                    draftError2 = (iterLcbX - targetLcbX);
+                    lcbErrorLast = (iterLcbX - targetLcbX);
                 }
                 tSolve = sw.Elapsed.TotalSeconds;
                 sw.Set(80);
@@ -444,55 +439,52 @@ namespace BrareLin.View.UserControls
                 // produced one.
                 resultZ = zInit;
                 resultTrimDeg = RhinoMath.ToDegrees(acceptedTrimRad);
-                // dispTons is actually a volume in m³ (mm³ × 1e-9). It is labelled as volume in
-                // the report.
-                double dispTons = finalVol * 1e-9;
+                double volumeM3 = finalVol * 1e-9;
 
                 double totalKB = finalCentroid2.Z / unitScale;
                 double totalLCB = finalCentroid2.X / unitScale;
 
-                double submergedIyy_mm4 = 0, submergedIxx_mm4 = 0, maxWlArea_mm2 = 0;
+                double submergedIyy_mm4 = 0, submergedIxx_mm4 = 0, wlArea_mm2 = 0;
                 if (wlCurves != null && wlCurves.Length > 0)
                 {
-                    CalculateSecondMomentOfArea(wlCurves.ToList(), out submergedIyy_mm4, out submergedIxx_mm4, out maxWlArea_mm2);
+                    CalculateSecondMomentOfArea(wlCurves.ToList(), out submergedIyy_mm4, out submergedIxx_mm4, out wlArea_mm2);
                 }
                 var submergedMeshProp = submergedMesh != null
                     ? AreaMassProperties.Compute(submergedMesh) 
                     : null;
                 // Wetted area is the total surface of the closed submerged mesh minus the
                 // waterplane cap.
-                double submergedWetArea_mm2 = (submergedMeshProp?.Area ?? 0.0) - maxWlArea_mm2;
+                double submergedWetArea_mm2 = (submergedMeshProp?.Area ?? 0.0) - wlArea_mm2;
                 double submergedIyy_m4 = submergedIyy_mm4 * 1e-12;
 
                 // BM = I / V. The moments of inertia go from mm⁴ to m⁴ (1e-12) and are divided by
                 // the displaced volume in m³.
-                double BMt = (dispTons > 2.3283064365386963E-10) ? (submergedIxx_mm4 * 1e-12 / dispTons) : 0.0;
-                double BML = (dispTons > 2.3283064365386963E-10) ? (submergedIyy_m4 / dispTons) : 0.0;
+                double BMt = (volumeM3 > 2.3283064365386963E-10) ? (submergedIxx_mm4 * 1e-12 / volumeM3) : 0.0;
+                double BML = (volumeM3 > 2.3283064365386963E-10) ? (submergedIyy_m4 / volumeM3) : 0.0;
                 // GMt = KB + BMt − KG. KG is passed in metres, while totalKB is already in metres.
                 double GMt = BMt + totalKB - KG;
 
-                double maxKMt = 0.0;
-                double maxKML = 0.0;
+                double lcfX = 0.0;
+                double lcfZ = 0.0;
 
                 if (wlCurves != null && wlCurves.Length > 0)
                 {
                     var centroidWl = ComputeCentroidFromClosedCurves(wlCurves.ToList());
-                    // maxKMt and maxKML are the X and Z of the waterline area centroid, which is
-                    // the LCF position and not a metacentre height.
-                    maxKMt = centroidWl.X;
-                    maxKML = centroidWl.Z;
+                    // The X and Z of the waterline area centroid: the LCF position.
+                    lcfX = centroidWl.X;
+                    lcfZ = centroidWl.Z;
                 }
 
                 ComputeDraftFpAp(lastWaterPlane, wlCurves, out double viewDraftFpZ, out double viewDraftApZ);
 
                 double midY = bbox.Center.Y;
 
-                double lcgZ = LCG * sc;
-                double tbsZ = KG * sc;
+                double lcgX = LCG * sc;
+                double kgZ = KG * sc;
 
-                var lcgPt = new Point3d(lcgZ, midY, tbsZ);
+                var lcgPt = new Point3d(lcgX, midY, kgZ);
                 var lcbPt = new Point3d(finalCentroid2.X, midY, finalCentroid2.Z);
-                var lcfPt = new Point3d(maxKMt, midY, maxKML);
+                var lcfPt = new Point3d(lcfX, midY, lcfZ);
 
                 DeleteOldDots(doc);
 
@@ -535,7 +527,7 @@ namespace BrareLin.View.UserControls
 
                 double viewDraftFp = viewDraftFpZ / sc;
                 double viewDraftAp = viewDraftApZ / sc;
-                double viewDraftLcf = WaterlineZAtX(lastWaterPlane, maxKMt) / sc;
+                double viewDraftLcf = WaterlineZAtX(lastWaterPlane, lcfX) / sc;
                 double viewTrim = viewDraftAp - viewDraftFp;
 
                 double surfaceMinZ = submergedMesh != null ? submergedMesh.GetBoundingBox(true).Min.Z : bbox.Min.Z;
@@ -547,9 +539,7 @@ namespace BrareLin.View.UserControls
                     viewDraftMid = (viewDraftFp + viewDraftAp) / 2.0;
                 }
 
-                double Aw_mm2 = maxWlArea_mm2;
-                // T_m3 is the waterplane area in m² (mm² / 1e6), despite its name.
-                double T_m3 = Aw_mm2 / 1e6;
+                double waterplaneArea_m2 = wlArea_mm2 / 1e6;
                 double A_m2 = submergedWetArea_mm2 / 1e6;
 
                 // The station spacing is at least ten times the model tolerance and at least one
@@ -561,9 +551,8 @@ namespace BrareLin.View.UserControls
                     : 0.0;
                 tSection = sw.Elapsed.TotalSeconds - sxTime;
                 sw.Set(96);
-                // Cm holds the largest cross-section area in m², and the coefficient is worked out
-                // from it below.
-                double Cm = maxXSectionArea_mm2 / 1e6;
+                // The largest cross-section area in m²; the coefficient is worked out from it below.
+                double maxSectionArea_m2 = maxXSectionArea_mm2 / 1e6;
 
                 bool isDemihull = NhsCriteriaSettings.Iso2BoatType == 1;
                 double demihullBeam = 0.0;
@@ -592,25 +581,25 @@ namespace BrareLin.View.UserControls
                 double cbBeam = isDemihull ? demihullBeam : viewBeam;
                 // For a demihull, Cb uses half the volume and one hull's beam. For example, 20 m³,
                 // 12 m LWL, 2 m demihull beam and 0.5 m draft give 10 / 12 = 0.833.
-                double cbVolume = isDemihull ? dispTons / 2.0 : dispTons;
+                double cbVolume = isDemihull ? volumeM3 / 2.0 : volumeM3;
                 double blockCoeff = (viewLwl * cbBeam * viewDraftMid > 2.3283064365386963E-10) ? cbVolume / (viewLwl * cbBeam * viewDraftMid) : 0.0;
                 string blockCoeffLabel = isDemihull ? "Block coeff. (Cb, for demihull)" : "Block coeff. (Cb)";
-                double waterplaneCoeff = (viewLwl * viewBeam > 2.3283064365386963E-10) ? T_m3 / (viewLwl * viewBeam) : 0.0;
-                double midshipCoeff = (viewBeam * viewDraftMid > 2.3283064365386963E-10 && Cm > 0.0) ? Cm / (viewBeam * viewDraftMid) : 0.0;
-                double prismaticCoeff = (Cm * viewLwl > 2.3283064365386963E-10) ? dispTons / (Cm * viewLwl) : 0.0;
+                double waterplaneCoeff = (viewLwl * viewBeam > 2.3283064365386963E-10) ? waterplaneArea_m2 / (viewLwl * viewBeam) : 0.0;
+                double midshipCoeff = (viewBeam * viewDraftMid > 2.3283064365386963E-10 && maxSectionArea_m2 > 0.0) ? maxSectionArea_m2 / (viewBeam * viewDraftMid) : 0.0;
+                double prismaticCoeff = (maxSectionArea_m2 * viewLwl > 2.3283064365386963E-10) ? volumeM3 / (maxSectionArea_m2 * viewLwl) : 0.0;
                 double kb = totalKB;
                 double kmt = kb + BMt;
                 double kml = kb + BML;
                 double gml = BML + kb - KG;
                 // TPC = Aw[m²] × ρ / 100. In mm² that is Aw × ρ × 1e-6 / 100 = Aw × ρ × 1e-11.
-                double tpc = maxWlArea_mm2 * density * 1e-11;
+                double tpc = wlArea_mm2 * density * 1e-11;
                 double mtcLength = viewXMax_mm / sc;
                 double mtcLengthUsed = mtcLength > 2.3283064365386963E-10 ? mtcLength : viewLwl;
                 // MTC = Δ × GML / (100 × L). L is the forward waterline extent measured from the
                 // zero point, with LWL used when that is not positive.
                 double mtcValue = mtcLengthUsed > 2.3283064365386963E-10 ? displacementTons * gml / (100.0 * mtcLengthUsed) : 0.0;
                 double rmAt1Deg = GMt * displacementTons * Math.Sin(RhinoMath.ToRadians(1.0));
-                double sumValue = Math.Abs(resultTrimDeg);
+                double maxDeckInclinationDeg = Math.Abs(resultTrimDeg);
                 // The bias is saved only on success, so a failed run does not carry its error into
                 // the next call.
                 _persistedMeshVolBias = outerVolBias;
@@ -630,7 +619,7 @@ namespace BrareLin.View.UserControls
                 }
 
                 double lcbFromZero = totalLCB;
-                double lcfFromZero = maxKMt / unitScale;
+                double lcfFromZero = lcfX / unitScale;
                 double midshipFromZero = viewMidship_mm / unitScale;
                 // LCB and LCF are reported relative to midship on the waterline, and also measured
                 // from the model origin.
@@ -639,12 +628,12 @@ namespace BrareLin.View.UserControls
                     WaterlineLength = viewLwl,
                     WaterlineBeam = viewBeam,
                     CanoeBodyDraft = viewDraftMid,
-                    DisplacedVolume = dispTons,
+                    DisplacedVolume = volumeM3,
                     WettedSurface = A_m2,
                     PrismaticCoeff = prismaticCoeff,
                     LCB = lcbFromZero - midshipFromZero,
                     LCF = lcfFromZero - midshipFromZero,
-                    WaterplaneArea = T_m3,
+                    WaterplaneArea = waterplaneArea_m2,
                     GMt = GMt,
                     LCBFromZero = lcbFromZero,
                     LCFFromZero = lcfFromZero,
@@ -659,7 +648,7 @@ namespace BrareLin.View.UserControls
                 return new string[]
                 {
                     "Displacement: " + displacementTons.ToStr(3) + " t",
-                    "Volume (displaced): " + dispTons.ToStr(3) + " m^3",
+                    "Volume (displaced): " + volumeM3.ToStr(3) + " m^3",
                     "Heel: 0.00 deg",
                     "Draft at FP: " + viewDraftFp.ToStr(3) + " m",
                     "Draft at AP: " + viewDraftAp.ToStr(3) + " m",
@@ -668,13 +657,13 @@ namespace BrareLin.View.UserControls
                     "WL Length: " + viewLwl.ToStr(3) + " m",
                     "Beam max extents on WL: " + viewBeam.ToStr(3) + " m",
                     "Wetted Area: " + A_m2.ToStr(3) + " m^2",
-                    "Waterpl. Area: " + T_m3.ToStr(3) + " m^2",
+                    "Waterpl. Area: " + waterplaneArea_m2.ToStr(3) + " m^2",
                     "Prismatic coeff. (Cp): " + prismaticCoeff.ToStr(3),
                     blockCoeffLabel + ": " + blockCoeff.ToStr(3),
                     "Max Sect. area coeff. (Cm): " + midshipCoeff.ToStr(3),
                     "Waterpl. area coeff. (Cwp): " + waterplaneCoeff.ToStr(3),
                     "LCB from zero pt. (+ve fwd): " + totalLCB.ToStr(3) + " m",
-                    "LCF from zero pt. (+ve fwd): " + (maxKMt / unitScale).ToStr(3) + " m",
+                    "LCF from zero pt. (+ve fwd): " + (lcfX / unitScale).ToStr(3) + " m",
                     "KB: " + kb.ToStr(3) + " m",
                     "KG: " + KG.ToStr(3) + " m",
                     "BMt: " + BMt.ToStr(3) + " m",
@@ -686,7 +675,7 @@ namespace BrareLin.View.UserControls
                     "Immersion (TPc): " + tpc.ToStr(3) + " tonne/cm",
                     "MTc: " + mtcValue.ToStr(3) + " tonne.m",
                     "RM at 1deg = GMt.Disp.sin(1): " + rmAt1Deg.ToStr(3) + " tonne.m",
-                    "Max deck inclination: " + sumValue.ToStr(4) + " deg",
+                    "Max deck inclination: " + maxDeckInclinationDeg.ToStr(4) + " deg",
                     "Trim angle (+ve by stern): " + resultTrimDeg.ToStr(4) + " deg"
                 };
             }

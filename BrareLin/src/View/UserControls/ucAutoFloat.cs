@@ -264,7 +264,7 @@ namespace BrareLin.View.UserControls
                 int topMargin = S(10);
                 int rowGap = S(5);
                 int groupWeightGap = S(8);
-                int checkDataH = S(28);
+                int actionBtnH = S(28);
                 int narrowBtnH = S(26);
                 int inputHeight = S(24);
                 int projectBarH = S(56);
@@ -311,9 +311,9 @@ namespace BrareLin.View.UserControls
                 // Header height is the taller of the refresh button and the version label plus the
                 // up-to-date note. The note's preferred height is counted even when it is hidden,
                 // so showing it later does not move the rest of the layout.
-                int headerVisualTop = Math.Max(_btnGlobalRefresh != null ? _btnGlobalRefresh.Bottom : 0,
+                int headerBottom = Math.Max(_btnGlobalRefresh != null ? _btnGlobalRefresh.Bottom : 0,
                     label8.Bottom + (lblUpToDate != null ? lblUpToDate.GetPreferredSize(Size.Empty).Height + 1 : 0));
-                y = headerVisualTop + S(4);
+                y = headerBottom + S(4);
 
                 // The picture is centred in the content width but never placed left of the side
                 // margin when it is wider than the content.
@@ -374,29 +374,29 @@ namespace BrareLin.View.UserControls
                 // Select / Load hull row; Select takes the full width when Load is hidden.
                 btnSelectHull.Location = new Point(sideMargin, y);
                 // Without the Load button, Select spans the full content width.
-                btnSelectHull.Size = new Size(_showLoadHullButton ? halfWidth : contentWidth, checkDataH);
+                btnSelectHull.Size = new Size(_showLoadHullButton ? halfWidth : contentWidth, actionBtnH);
                 btnLoadHull.Location = new Point(rightX, y);
-                btnLoadHull.Size = new Size(halfWidth, checkDataH);
+                btnLoadHull.Size = new Size(halfWidth, actionBtnH);
                 // Visibility is set here, so ApplyHullButtonLayout is the place to change it; any
                 // other setting is overwritten by the next layout pass.
                 btnLoadHull.Visible = _showLoadHullButton;
-                y += checkDataH + rowGap;
+                y += actionBtnH + rowGap;
 
                 // Only the buttons for the current mode are positioned; the other mode's buttons
                 // keep their old bounds, and their visibility is left to the mode handler.
                 if (rBtnDisplacement.Checked)
                 {
                     btnCalculateUpright.Location = new Point(sideMargin, y);
-                    btnCalculateUpright.Size = new Size(halfWidth, checkDataH);
+                    btnCalculateUpright.Size = new Size(halfWidth, actionBtnH);
                     btnTrimmedFloat.Location = new Point(rightX, y);
-                    btnTrimmedFloat.Size = new Size(halfWidth, checkDataH);
+                    btnTrimmedFloat.Size = new Size(halfWidth, actionBtnH);
                 }
                 else
                 {
                     btnCalculate.Location = new Point(sideMargin, y);
-                    btnCalculate.Size = new Size(contentWidth, checkDataH);
+                    btnCalculate.Size = new Size(contentWidth, actionBtnH);
                 }
-                y += checkDataH + S(6);
+                y += actionBtnH + S(6);
 
                 // Results: label column on the same left x as everything else.
                 label1.Location = new Point(sideMargin, y + S(3));
@@ -534,7 +534,7 @@ namespace BrareLin.View.UserControls
 
                 // The selected load case is read before the combos are rebound, so it can be
                 // reselected when it still exists in the reloaded list.
-                object _conditionType = cboxConditionType.SelectedValue;
+                object previousConditionId = cboxConditionType.SelectedValue;
                 cboxProject.DataSource = null;
                 cboxProject.Items.Clear();
                 List<TorriTra.Objects.csYacht> yachts = TorriTra.DataAccessLayer.repoYacht.GetRecordsToCsYacht();
@@ -581,9 +581,9 @@ namespace BrareLin.View.UserControls
                 cboxConditionType.ValueMember = "ID";
                 // The old selection is kept only when it was an int id present in the new list;
                 // otherwise the data-bound default, the first load case, stays selected.
-                if (_conditionType is int)
+                if (previousConditionId is int)
                 {
-                    int prevId = (int)_conditionType;
+                    int prevId = (int)previousConditionId;
                     if (conditions.Any(c => c.ID == prevId)) cboxConditionType.SelectedValue = prevId;
                 }
             }

@@ -677,13 +677,13 @@ double tol)
         if (m.IsClosed)
             return m;
 
-        var nookedEdges = m.GetNakedEdges();
-        if (nookedEdges == null || nookedEdges.Length == 0)
+        var nakedEdges = m.GetNakedEdges();
+        if (nakedEdges == null || nakedEdges.Length == 0)
             return m;
 
         Mesh capMesh = new Mesh();
 
-        foreach (Polyline edgeLoop in nookedEdges)
+        foreach (Polyline edgeLoop in nakedEdges)
         {
             if (edgeLoop == null)
                 continue;
