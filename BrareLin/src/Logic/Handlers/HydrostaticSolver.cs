@@ -176,8 +176,7 @@ namespace BrareLin.Logic.Handlers
 
             // Equivalent volume-form: Δ / ρ gives submerged volume in m^3.
             var submergedVolumeM3 = displacementKg / density;
-            double angleRad = (-LCG_m + LCB_m) * submergedVolumeM3 / Ix_m4;
-            return angleRad;
+            return (-LCG_m + LCB_m) * submergedVolumeM3 / Ix_m4;
         }
 
 
@@ -236,11 +235,10 @@ namespace BrareLin.Logic.Handlers
             Mesh closedHullMesh = CreateClosedHullMesh(hull, doc);
             draftBuf = CreateStaticMeshBuffers(closedHullMesh);
 
-            double uprightVolume = 0.0;
+            double meshVolumeCorrection = 0.0;
             int uprightAnalyticStreak = 0;
 
-            TimeSpan _t = calc.Elapsed;
-            double _t0 = _t.TotalSeconds;
+            double tMesh = calc.Elapsed.TotalSeconds;
             calc.Set(15);
 
             for (; iter < maxIter; iter++)
@@ -252,7 +250,7 @@ namespace BrareLin.Logic.Handlers
                 {
                     // The target is corrected by the accumulated difference between brep and mesh
                     // volumes, so the mesh solve aims at the draft where the brep volume matches.
-                    if (TrySolveDraftAnalyticForPlane(draftBuf, bbox, zz => new Plane(new Point3d(0, 0, zz), -Vector3d.ZAxis), targetVolume - uprightVolume, DUZ, YUZ, doc.ModelAbsoluteTolerance, out double zStart))
+                    if (TrySolveDraftAnalyticForPlane(draftBuf, bbox, zz => new Plane(new Point3d(0, 0, zz), -Vector3d.ZAxis), targetVolume - meshVolumeCorrection, DUZ, YUZ, doc.ModelAbsoluteTolerance, out double zStart))
                     {
                         draft = zStart;
                         analyticHit = true;
@@ -280,7 +278,7 @@ namespace BrareLin.Logic.Handlers
                 {
                     // Adds this iteration's brep-minus-target error to the mesh correction used on
                     // the next analytic solve.
-                    uprightVolume += v - targetVolume;
+                    meshVolumeCorrection += v - targetVolume;
                     // Streak resets on a hit within tolerance and counts consecutive misses
                     // otherwise.
                     uprightAnalyticStreak = Math.Abs(v - targetVolume) < tolerance
@@ -370,8 +368,7 @@ namespace BrareLin.Logic.Handlers
                     doc.Objects.AddCurve(c, attr);
             }
 
-            var lcfPt = ComputeCentroidFromClosedCurves(waterplaneOutline);
-            LCF = lcfPt;
+            LCF = ComputeCentroidFromClosedCurves(waterplaneOutline);
 
             // Buoyancy properties of the submerged cut.
             var massProps = VolumeMassProperties.Compute(submergedBrep, true, true, false, false);
@@ -391,25 +388,25 @@ namespace BrareLin.Logic.Handlers
             double vcb = massProps.Centroid.Z / unitScale;
 
             // Overwritten below with the GMt value; this first assignment is not used.
-            double vcg = vcb - kg;
+            double gmt = vcb - kg;
 
             double lcb = massProps.Centroid.X / unitScale;
             CalculateSecondMomentOfArea(waterplaneOutline, out double iLongitudinal, out double iTransverse, out double wparea);
-            double iLongitudinalMeters2 = iLongitudinal * 1e-12;  // mm^4 -> m^4
+            double iLongitudinalM4 = iLongitudinal * 1e-12;  // mm^4 -> m^4
             // BMt = I_transverse / ∇, with mm^4 converted to m^4 by 1e-12. Example: I = 2 m^4, ∇ =
             // 8 m³ gives BM = 0.25 m.
             double bm = (iTransverse * 1e-12) / volumeM3;
-            double bml = (iLongitudinalMeters2) / volumeM3;
+            double bml = (iLongitudinalM4) / volumeM3;
 
             // GMt = BMt + KB - KG, with KB = VCB (pure hydrostatic).
-            vcg = bm + vcb - kg;
-            gmtOut = vcg;
+            gmt = bm + vcb - kg;
+            gmtOut = gmt;
 
             draft_GZ = draft;
 
             // LCB is passed where the formula expects it; trim follows (LCB-LCG)·∇/Ix using the
             // longitudinal inertia in m^4.
-            trimDeg = RhinoMath.ToDegrees(CalculateInitialTrimAngle(lcg, displacement, density, lcb, iLongitudinalMeters2));
+            trimDeg = RhinoMath.ToDegrees(CalculateInitialTrimAngle(lcg, displacement, density, lcb, iLongitudinalM4));
 
             doc.Views.Redraw();
 
@@ -417,7 +414,7 @@ namespace BrareLin.Logic.Handlers
             elapsed = calc.Elapsed;
             double tProps = elapsed.TotalSeconds;
             csLogger.debug(
-                $"[Perf][Upright] mesh {_t0:0.00}s | draft solve {tConverge - _t0:0.00}s ({draftEvals} exact evals) | " +
+                $"[Perf][Upright] mesh {tMesh:0.00}s | draft solve {tConverge - tMesh:0.00}s ({draftEvals} exact evals) | " +
                 $"outline {tOutline - tConverge:0.00}s | props {tProps - tOutline:0.00}s | total {tProps:0.00}s");
 
             return new[]
@@ -432,7 +429,7 @@ namespace BrareLin.Logic.Handlers
             $"KG: {kg.ToStr(3)} m",
             $"BM: {bm.ToStr(3)} m",
             $"BML: {bml.ToStr(3)} m",
-            $"GMt: {vcg.ToStr(3)} m",
+            $"GMt: {gmt.ToStr(3)} m",
             $"Waterplane Area: {(wparea / 1e6).ToStr(3)} m^2",
             $"Immersion Tcp: {(wparea * density * 1e-11).ToStr(3)} ton/cm"
             };
@@ -638,15 +635,15 @@ namespace BrareLin.Logic.Handlers
 
         private static void SetAngleSign(ref double angle, Curve[] a)
         {
-            Point3d po = new Point3d( 999999, 0, 0);
-            Point3d ptno = new Point3d(-999999, 0, 0);
-            a[0].ClosestPoint(po, out double param);
-            a[0].ClosestPoint(ptno, out double param1);
-            var zo = a[0].PointAt(param);
-            var zno = a[0].PointAt(param1);
+            Point3d farPlusX = new Point3d( 999999, 0, 0);
+            Point3d farMinusX = new Point3d(-999999, 0, 0);
+            a[0].ClosestPoint(farPlusX, out double param);
+            a[0].ClosestPoint(farMinusX, out double param1);
+            var nearPlusX = a[0].PointAt(param);
+            var nearMinusX = a[0].PointAt(param1);
             // Compares curve heights at the ends nearest +X and -X; if the +X end is lower the
             // sign of angle is flipped.
-            if (zo.Z < zno.Z)
+            if (nearPlusX.Z < nearMinusX.Z)
             {
                 angle = -angle;
             }
@@ -952,8 +949,8 @@ namespace BrareLin.Logic.Handlers
             // If the far-below point has a non-positive distance, the kept (submerged) side is the
             // negative side; side = -1 then flips every test below so "inside" always means
             // side*dist <= tol.
-            bool keepAbove = waterplane.DistanceTo(qFar) <= 0.0;
-            double side = keepAbove ? 1.0 : -1.0;
+            bool keepNegative = waterplane.DistanceTo(qFar) <= 0.0;
+            double side = keepNegative ? 1.0 : -1.0;
 
             // Normalized waterplane normal + origin, for exact per-face plane tests.
             Vector3d nrm = waterplane.Normal;
@@ -1014,7 +1011,7 @@ namespace BrareLin.Logic.Handlers
                     // Only edges with both ends on the plane belong to the waterplane boundary;
                     // their cross products, dotted with the normal, sum to twice the enclosed
                     // waterplane area (shoelace rule in 3D).
-                    if (Math.Abs((double)polyD[k]) <= onPlaneTol && Math.Abs((double)polyD[k1]) <= onPlaneTol)
+                    if (Math.Abs(polyD[k]) <= onPlaneTol && Math.Abs(polyD[k1]) <= onPlaneTol)
                     {
                         Point3d p = poly[k];
                         Point3d q = poly[k1];
@@ -1138,8 +1135,7 @@ namespace BrareLin.Logic.Handlers
                 return false;
 
             // Absolute value: the mesh orientation may make vol6 negative.
-            double visibleVol = Math.Abs(vol6) / 6.0;
-            volume = visibleVol;
+            volume = Math.Abs(vol6) / 6.0;
             // Dividing by the signed vol6 cancels the winding sign, so the centroid is right
             // whether the mesh is wound inward or outward.
             centroid = new Point3d(Mx / (4.0 * vol6), My / (4.0 * vol6), Mz / (4.0 * vol6));
@@ -1544,12 +1540,12 @@ namespace BrareLin.Logic.Handlers
             double lcb = massProps.Centroid.X / unitScale;
 
             CalculateSecondMomentOfArea(intersectionCurves.ToList(), out double iLongitudinal, out double iTransverse, out double wparea);
-            double iLongitudinalMeters2 = iLongitudinal * 1e-12;
+            double iLongitudinalM4 = iLongitudinal * 1e-12;
             double bm = (iTransverse * 1e-12) / volumeM3;
-            double bml = iLongitudinalMeters2 / volumeM3;
+            double bml = iLongitudinalM4 / volumeM3;
             gmt = bm + vcb - kg;
 
-            trimDeg = RhinoMath.ToDegrees(CalculateInitialTrimAngle(lcg, displacement, density, lcb, iLongitudinalMeters2));
+            trimDeg = RhinoMath.ToDegrees(CalculateInitialTrimAngle(lcg, displacement, density, lcb, iLongitudinalM4));
 
             doc.Views.Redraw();
 
@@ -1567,7 +1563,7 @@ namespace BrareLin.Logic.Handlers
             $"BML: {bml.ToStr(3)} m",
             $"GMt: {gmt.ToStr(3)} m",
             $"Waterplane Area: {(wparea / 1e6).ToStr(3)} m^2",
-            $"Waterplane Ix: {iLongitudinalMeters2.ToStr(3)} m^4",
+            $"Waterplane Ix: {iLongitudinalM4.ToStr(3)} m^4",
             $"Immersion Tcp: {(wparea / 1e5 / density).ToStr(3)} ton/cm",
             $"Estimated Trim Angle: {trimDeg.ToStr(3)}°"
             };

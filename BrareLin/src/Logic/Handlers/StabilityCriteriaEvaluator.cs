@@ -509,14 +509,14 @@ namespace BrareLin.Logic.Handlers
             double lh = iso != null ? iso.HullLength_m : double.NaN;
             int boatType = NhsCriteriaSettings.Iso2BoatType;
             bool multi = boatType >= 1;
-            bool owAssess = !multi;
+            bool assessAsMonohull = !multi;
             if (multi)
             {
                 double bcb = NhsCriteriaSettings.Iso2Bcb_m;
                 // Multihulls switch to clause 6 only when BCB is set and LH is known.
                 if (bcb > 0 && !double.IsNaN(lh) && lh > 5 * bcb)
                 {
-                    owAssess = true;
+                    assessAsMonohull = true;
                     results.Add(Info(sec, "7.1.1 Requirements to be applied",
                         $"LH = {lh:0.##} m > 5·BCB = {5 * bcb:0.##} m — the boat is treated as a monohull (clause 6 requirements)"));
                 }
@@ -534,7 +534,7 @@ namespace BrareLin.Logic.Handlers
                 dfReqNote = "required from Criteria settings — set hull length LH for the Figure 2 value";
             }
             // 7.3 for clause-7 (multihull) boats; plain 6.2.2 for monohull-assessed ones.
-            string dfRowName = (multi && !owAssess) ? "7.3 Downflooding height (6.2.2)" : "6.2.2 Downflooding height at equilibrium";
+            string dfRowName = (multi && !assessAsMonohull) ? "7.3 Downflooding height (6.2.2)" : "6.2.2 Downflooding height at equilibrium";
             double dfActual = iso != null ? iso.EquilibriumDownfloodHeight_m : double.NaN;
             if (!double.IsNaN(dfActual))
             {
@@ -562,7 +562,7 @@ namespace BrareLin.Logic.Handlers
                 results.Add(row);
             }
 
-            if (owAssess)
+            if (assessAsMonohull)
             {
                 EvaluateIso12217_2_Clause6(results, sec, cat, anglesDeg, gz_m, avs, mKg, iso);
             }
@@ -981,13 +981,13 @@ namespace BrareLin.Logic.Handlers
                                                          : -GZAt(anglesDeg, gz_m, -phi);
 
             // A1: heeling area between the rolled angle and θ0
-            double negA1 = -IntegrateFunc(phi => gzOdd(phi) - lever0, lo, theta0);
+            double a1 = -IntegrateFunc(phi => gzOdd(phi) - lever0, lo, theta0);
             // A2: residual area from θ0 to the upper limit
             double a2 = IntegrateFunc(phi => gzOdd(phi) - lever0, theta0, hi);
 
             // A zero or negative heeling area would make the ratio meaningless or infinite, so a
             // pending row is reported instead.
-            if (negA1 <= 1e-9)
+            if (a1 <= 1e-9)
             {
                 row.Pass = null;
                 row.Note = $"Heeling area ≈ 0 (θ0 = {theta0:0.#}°). " + notes;
@@ -995,7 +995,7 @@ namespace BrareLin.Logic.Handlers
                 return;
             }
 
-            double ratio = a2 / negA1 * 100.0;
+            double ratio = a2 / a1 * 100.0;
             row.Actual = ratio;
             row.Pass = ratio >= 100.0;
             row.Note = $"θ0 = {theta0:0.#}°, window {lo:0.#}°…{theta0:0.#}° vs {theta0:0.#}°…{hi:0.#}°; " +

@@ -943,7 +943,7 @@ namespace BrareLin.Logic.Handlers
                 if (rec != null && !string.IsNullOrWhiteSpace(rec.Item))
                     wanted[rec.ID] = rec.Item.Trim();
 
-            int moved = 0;
+            int renamed = 0;
             foreach (var kv in EnumerateLinks(doc, yachtId).ToList())
             {
                 string name;
@@ -971,9 +971,9 @@ namespace BrareLin.Logic.Handlers
                 // This writes the attributes directly rather than through ModifyAttributes.
                 o.Attributes.SetUserString(csWeightObjectLink.KeyEntryName, name);
                 WeightData.AssignMany(o, entries);
-                moved++;
+                renamed++;
             }
-            return moved;
+            return renamed;
         }
 
         // ------------------------------------------------------------------
