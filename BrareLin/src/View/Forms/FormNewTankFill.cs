@@ -1,4 +1,5 @@
 using BrareLin.Logic.Extensions;
+using BrareLin.Logic.Handlers;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -86,40 +87,12 @@ namespace BrareLin.View.Forms
                 _grid.Rows[i].Tag = t.ID;
             }
 
-            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 46 };
-            var buttons = new FlowLayoutPanel
-            {
-                Dock = DockStyle.Fill,
-                FlowDirection = FlowDirection.RightToLeft,
-                Padding = new Padding(0, 8, 10, 0)
-            };
-            var btnCancel = new Button { Text = "Skip", Width = 90, Height = 30, DialogResult = DialogResult.Cancel };
-            var btnOk = new Button { Text = "Add", Width = 90, Height = 30, DialogResult = DialogResult.OK };
-            btnOk.Click += BtnOk_Click;
-            var btnAll = new Button { Text = "All", Width = 60, Height = 30 };
-            btnAll.Click += (s, e) => SetAll(true);
-            var btnNone = new Button { Text = "None", Width = 60, Height = 30 };
-            btnNone.Click += (s, e) => SetAll(false);
-            // Right to left: Skip at the far right, then Add, then the tick helpers.
-            buttons.Controls.Add(btnCancel);
-            buttons.Controls.Add(btnOk);
-            buttons.Controls.Add(btnNone);
-            buttons.Controls.Add(btnAll);
-            bottom.Controls.Add(buttons);
+            var bottom = csTickListBar.Create(this, _grid, ColPick, "Add", "Skip", BtnOk_Click);
 
             // The Fill grid is added first so it takes the space the docked label and bar leave.
             Controls.Add(_grid);
             Controls.Add(lblInfo);
             Controls.Add(bottom);
-            AcceptButton = btnOk;
-            CancelButton = btnCancel;
-        }
-
-        private void SetAll(bool pick)
-        {
-            _grid.EndEdit();
-            foreach (DataGridViewRow r in _grid.Rows)
-                r.Cells[ColPick].Value = pick;
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using BrareLin.Logic.Handlers;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -105,31 +106,11 @@ namespace BrareLin.View.Forms
                 if (Math.Abs(dv) >= 0.0001) row.Cells[9].Style.Font = bold;
             }
 
-            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 46 };
-            var buttons = new FlowLayoutPanel
-            {
-                Dock = DockStyle.Fill,
-                FlowDirection = FlowDirection.RightToLeft,
-                Padding = new Padding(0, 8, 10, 0)
-            };
-            var btnCancel = new Button { Text = "Cancel", Width = 90, Height = 30, DialogResult = DialogResult.Cancel };
-            var btnOk = new Button { Text = "Write", Width = 90, Height = 30, DialogResult = DialogResult.OK };
-            btnOk.Click += BtnOk_Click;
-            var btnAll = new Button { Text = "All", Width = 60, Height = 30 };
-            btnAll.Click += (s, e) => SetAll(true);
-            var btnNone = new Button { Text = "None", Width = 60, Height = 30 };
-            btnNone.Click += (s, e) => SetAll(false);
-            buttons.Controls.Add(btnCancel);
-            buttons.Controls.Add(btnOk);
-            buttons.Controls.Add(btnNone);
-            buttons.Controls.Add(btnAll);
-            bottom.Controls.Add(buttons);
+            var bottom = csTickListBar.Create(this, _grid, ColPick, "Write", "Cancel", BtnOk_Click);
 
             Controls.Add(_grid);
             Controls.Add(lblInfo);
             Controls.Add(bottom);
-            AcceptButton = btnOk;
-            CancelButton = btnCancel;
         }
 
         private void AddTextColumn(string header, float weight)
@@ -141,13 +122,6 @@ namespace BrareLin.View.Forms
         private static string M(double metres)
         {
             return metres.ToString("0.000", CultureInfo.CurrentCulture);
-        }
-
-        private void SetAll(bool pick)
-        {
-            _grid.EndEdit();
-            foreach (DataGridViewRow r in _grid.Rows)
-                r.Cells[ColPick].Value = pick;
         }
 
         private void BtnOk_Click(object sender, EventArgs e)
