@@ -179,13 +179,13 @@ namespace BrareLin.Fairing
                     bool any = false;
                     foreach (var face in brep.Faces)
                     {
-                        // Each face's underlying surface is converted and smoothed separately, and
-                        // the result is not assigned back to the face; only RebuildEdges then
-                        // touches the brep.
+                        // Each face's underlying surface is converted and smoothed separately, then
+                        // put back on the face; RebuildEdges moves the face's edges onto it.
                         var ns = face.UnderlyingSurface()?.ToNurbsSurface();
                         if (ns == null) continue;
                         for (int pass = 0; pass < passes; pass++)
                             SmoothSurface(ns, id, state, strength, doU, doV);
+                        face.ChangeSurface(brep.AddSurface(ns));
                         face.RebuildEdges(doc.ModelAbsoluteTolerance, false, true);
                         any = true;
                     }

@@ -57,6 +57,10 @@ namespace Rhino.Geometry
         [NonSerialized]
         private List<int>[] m_faceTris;
 
+        /// <summary>Surfaces added by <see cref="AddSurface"/> for <see cref="BrepFace.ChangeSurface"/>.</summary>
+        [NonSerialized]
+        internal List<NurbsSurface> m_added;
+
         internal Brep()
         {
         }
@@ -268,6 +272,21 @@ namespace Rhino.Geometry
             foreach (var s in other.m_srf)
                 m_srf.Add(s != null ? (NurbsSurface)s.Duplicate() : null);
             Changed();
+        }
+
+        /// <summary>
+        /// Keeps a copy of a surface for a face to take (<see cref="BrepFace.ChangeSurface"/>): its index, or -1
+        /// when the surface has no NURBS form.
+        /// </summary>
+        public int AddSurface(Surface surface)
+        {
+            var ns = surface != null ? surface.ToNurbsSurface() : null;
+            if (ns == null)
+                return -1;
+            if (m_added == null)
+                m_added = new List<NurbsSurface>();
+            m_added.Add(ns);
+            return m_added.Count - 1;
         }
 
         /// <summary>
@@ -496,6 +515,30 @@ namespace Rhino.Geometry
         public Surface UnderlyingSurface()
         {
             return Surface ?? SolidOps.PlanarFaceSurface(this);
+        }
+
+        /// <summary>
+        /// Puts a surface kept by <see cref="Brep.AddSurface"/> under the face. The face is its triangles here, so
+        /// each of its vertices moves to the new surface at the parameters it had on the old one (the two share a
+        /// parameter space, as Rhino expects). False for an unknown index.
+        /// </summary>
+        public bool ChangeSurface(int surfaceIndex)
+        {
+            var added = m_brep.m_added;
+            if (added == null || surfaceIndex < 0 || surfaceIndex >= added.Count)
+                return false;
+            var old = UnderlyingSurface();
+            var moved = new HashSet<int>();
+            foreach (int t in m_brep.FaceTriangles(m_index))
+                for (int k = 0; k < 3; k++)
+                {
+                    int i = m_brep.m_t[3 * t + k];
+                    if (moved.Add(i) && old.ClosestPoint(m_brep.m_v[i], out double u, out double v))
+                        m_brep.m_v[i] = added[surfaceIndex].PointAt(u, v);
+                }
+            m_brep.m_srf[m_index] = added[surfaceIndex];
+            m_brep.Changed();
+            return true;
         }
 
         /// <summary>

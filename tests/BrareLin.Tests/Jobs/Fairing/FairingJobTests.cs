@@ -234,6 +234,17 @@ namespace BrareLin.Tests.Jobs.Fairing
 
             Run("_nhsHullFairingSmooth _Direction=UandV _Enter");
             Assert.NotEqual(0, Bump(1)[1]);
+
+            // A polysurface of two panels keeps both faces, each smoothed: the crown at u = 2 and
+            // 3 is pulled in toward its neighbours, and the faces' triangles follow.
+            Guid hull = doc.Objects.AddBrep(Brep.JoinBreps(new[] { Panel(0).ToBrep(), Panel(10000).ToBrep() }, 1)[0], new ObjectAttributes());
+            double crown = doc.Objects.FindId(hull).Geometry.GetBoundingBox(true).Max.Y;
+            Run("_nhsHullFairingToggle _Add {0} _Enter", hull);
+            Assert.Contains("Smooth applied to 3 object(s)", Run("_nhsHullFairingSmooth _Enter"));
+            var faces = ((Brep)doc.Objects.FindId(hull).Geometry).Faces;
+            Assert.Equal(2, faces.Count);
+            Assert.All(faces, f => Assert.True(((NurbsSurface)f.UnderlyingSurface()).Points.GetControlPoint(2, 2).Location.Y < Panel(0).Points.GetControlPoint(2, 2).Location.Y));
+            Assert.True(doc.Objects.FindId(hull).Geometry.GetBoundingBox(true).Max.Y < crown - 1);
         }
 
         /// <summary>What a's control points in row v stand out from b's, in y.</summary>
