@@ -1474,7 +1474,7 @@ namespace BrareLin.Logic.Handlers
             for (; iter < maxIter; iter++)
             {
                 draft = (DUZ + YUZ) / 2.0;
-                plane.Transform(Transform.Translation(new Vector3d(LCF)));
+                plane.Origin = new Point3d(LCF.X, LCF.Y, draft);
 
                 Brep bbPlane = GetCutterBrep(plane, cutterLen, cutterLen);
                 submerged = GetSections(hull, bbPlane);
@@ -1556,7 +1556,7 @@ namespace BrareLin.Logic.Handlers
             $"Volume (displaced): {volumeM3.ToStr(3)} m^3",
             $"Heel: 0.00 deg",
             $"LCB: {lcb.ToStr(3)} m",
-            $"LCF: {LCF.X.ToStr(3)} m",
+            $"LCF: {(LCF.X / 1000).ToStr(3)} m",
             $"VCB (KB): {vcb.ToStr(3)} m",
             $"KG: {kg.ToStr(3)} m",
             $"BM: {bm.ToStr(3)} m",
@@ -1770,6 +1770,7 @@ namespace BrareLin.Logic.Handlers
                 Plane planka = new Plane(new Point3d(0, 0, DUZ), -Vector3d.ZAxis);
                 Brep bbPlane = GetCutterBrep(planka, cutterLen, cutterLen);
                 sections = GetSections(rotated, bbPlane);
+                if (sections == null) return null;
                 csHullConduitHandler.UpdateConduit(rotated);
                 var intersection = Intersection.BrepPlane(rotated, planka, doc.ModelAbsoluteTolerance, out intersectionCurves, out points);
                 var volume = sections.

@@ -47,6 +47,12 @@ namespace BrareLin.Tests.Jobs.Hydro
             Assert.Equal(L / 2 * 1000, lcf.X, 0);
             Assert.Equal(0.4 + B * B / (12 * 0.8) - KG, gmt, 3);
             Assert.Equal(0.3 / (L * L / (12 * 0.8)) * 180 / Math.PI, trimDeg, 3);
+
+            // The bisecting float cuts at each new draft and reports its LCF in metres.
+            string[] shown = HydrostaticSolver.CalculateGZHullNOTTTT(Displacement(0.8), Rho, KG, L / 2 - 0.3,
+                (Brep)RhinoDoc.ActiveDoc.Objects.FindId(hull).Geometry, Plane.WorldXY, out draft, out plane, out _, out lcf, out _);
+            Assert.Equal(800, draft, 0);
+            Assert.Contains("LCF: 6.000 m", shown);
         }
 
         /// <summary>At small heel a box's righting lever is GMt·sin φ (wall-sided: plus BMt/2·tan²φ·sin φ).</summary>
