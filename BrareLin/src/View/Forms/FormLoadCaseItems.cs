@@ -1095,9 +1095,10 @@ namespace BrareLin.View.Forms
                 insertAt = loadCaseItems.Count - 1;
             }
 
-            // No recalculation is needed: the new row's figures are all 0.
             loadDgv();
             SelectRow(insertAt, colItemName.Index); // straight into the name cell
+            // Gives the new row its total mass, which saving requires.
+            RecalculateAll();
         }
 
         // ------------------------------------------------------------

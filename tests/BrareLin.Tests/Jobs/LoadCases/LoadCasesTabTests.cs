@@ -227,6 +227,9 @@ namespace BrareLin.Tests.Jobs.LoadCases
             var hydro = Show<ucAutoFloat>(panel);
             PanelTests.SelectProject(hydro, Db.ProjectDbTests.NewProject(fixture.Db, "Save case other"));
             Type(Grid(form), diesel, "colItemName", "Diesel");
+            // A load added and only named is saved with its zero mass.
+            Click(form, "btnAddLoad");
+            Type(Grid(form), Grid(form).CurrentCell.RowIndex, "colItemName", "Spares");
             Assert.Equal(new[] { "Information: Load case items have been saved successfully." }, Click(form, "btnSave"));
             Assert.True(form.IsDisposed);
             PanelTests.SelectProject(hydro, yachtId);
@@ -235,7 +238,7 @@ namespace BrareLin.Tests.Jobs.LoadCases
 
             LoadCase saved = repoYacht.getLoadCasesByYachtId(yachtId).Single(c => c.Name == "Departure");
             Assert.Equal(("HydroStab", 22.85), (saved.Source, saved.TotalMassTonne.Value));
-            Assert.Equal(new[] { "Diesel|0.850000", "FW|2.000000", "LightShip|20.000000" },
+            Assert.Equal(new[] { "Diesel|0.850000", "FW|2.000000", "LightShip|20.000000", "Spares|0.000000" },
                 repoLoadCase.GetLoadCaseItemsByLoadCaseId(saved.ID).Select(i => i.CustomItemName + "|" + i.TotalMassTonne).OrderBy(l => l));
         }
     }
